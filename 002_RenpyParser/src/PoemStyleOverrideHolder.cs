@@ -1,0 +1,26 @@
+using System;
+using TMPro;
+using UnityEngine;
+
+public class PoemStyleOverrideHolder : ScriptableObject
+{
+	[Serializable]
+	public class PoemStyleOverride
+	{
+		public string[] authors;
+
+		public ExtendedSystemLanguage[] languages;
+
+		public TMP_FontAsset replacementFont;
+
+		public float replacementFontSize;
+	}
+
+	public PoemStyleOverride[] overrides;
+
+	public PoemStyleOverride GetReplacementStyle(string poemAuthor, ExtendedSystemLanguage currentLanguage)
+	{
+		PoemStyleOverride[] array = overrides;
+		return Array.Find(array, (PoemStyleOverride item) => Array.FindIndex(item.authors, (string author) => author == poemAuthor) >= 0 && Array.FindIndex(item.languages, (ExtendedSystemLanguage language) => language == currentLanguage) >= 0);
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+using UnityEngine;
+using UnityEngine.Events;
+
+namespace RenpyEvents
+{
+    [Serializable]
+    public class EventWithParams : UnityEvent<string[]>
+    {
+    }
+}

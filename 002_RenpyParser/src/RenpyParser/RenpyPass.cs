@@ -1,0 +1,13 @@
+/*
+ * An empty dummy line that adds nothing to DummyLine, standing for a pass statement.
+ */
+namespace RenpyParser
+{
+    using System;
+
+
+    [Serializable]
+    class RenpyPass : DummyLine
+    {
+    }
+}

@@ -1,0 +1,28 @@
+/*
+ * Carries a play command: ToWrapper returns the stored Play object, and the line is valid only
+ * when PlayData is non-empty.
+ */
+namespace RenpyParser
+{
+    using System;
+    using UnityEngine;
+
+    [Serializable]
+    public class RenpyPlay : Line, IWrappable
+    {
+        public string PlayData { get; }
+
+        public Play play;
+
+
+        public override bool IsValid()
+        {
+            return PlayData.Length > 0;
+        }
+
+        public IScriptLine ToWrapper(RenpyScript renpyScript)
+        {
+            return play;
+        }
+    }
+}

@@ -1,0 +1,28 @@
+/*
+ * Carries a stop command: ToWrapper returns the stored Stop object, and the line is valid only
+ * when StopData is non-empty.
+ */
+namespace RenpyParser
+{
+    using System;
+    using UnityEngine;
+    using UnityEngine.Serialization;
+
+    [Serializable]
+    public class RenpyStop : Line, IWrappable
+    {
+        public Stop stop;
+
+        public string StopData { get; }
+
+        public override bool IsValid()
+        {
+            return StopData.Length > 0;
+        }
+
+        public IScriptLine ToWrapper(RenpyScript renpyScript)
+        {
+            return stop;
+        }
+    }
+}

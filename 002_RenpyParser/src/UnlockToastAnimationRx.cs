@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class UnlockToastAnimationRx : MonoBehaviour
+{
+    public UnlockToast UnlockToast;
+
+    public void AnimationComplete()
+    {
+        UnlockToast.DisableToast();
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace SimpleExpressionEngine
+{
+    public enum DataType
+    {
+        Unknown,
+        Float,
+        String,
+        ObjectRef,
+        None,
+    }
+}

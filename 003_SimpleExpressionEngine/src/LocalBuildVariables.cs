@@ -1,0 +1,4 @@
+public class LocalBuildVariables
+{
+    public static bool IsLocalBuild = false;
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace SimpleExpressionEngine
+{
+    public class SyntaxException : Exception
+    {
+        public SyntaxException(string message) : base(message)
+        {
+        }
+    }
+}
