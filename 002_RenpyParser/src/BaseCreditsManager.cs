@@ -1,4 +1,3 @@
-using Renpy;
 using UnityEngine;
 using UnityEngine.Playables;
 

@@ -1,4 +1,3 @@
-using Renpy;
 using TMPro;
 using UnityEngine;
 

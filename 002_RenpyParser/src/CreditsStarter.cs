@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.Playables;
-using Renpy;
 
 public class CreditsStarter : MonoBehaviour
 {
@@ -17,7 +16,7 @@ public class CreditsStarter : MonoBehaviour
 
     public static double StartCredits()
     {
-        UnlockSystem.Instance.Trigger("bgm_sofal");
+        UnlockSystem.Instance.Trigger("bgm_sofal", null);
 
         instance.gameObject.SetActive(true);
         instance.Play();
@@ -47,7 +46,7 @@ public class CreditsStarter : MonoBehaviour
     {
         if (Mathf.Abs((float)(director.duration - director.time)) < 0.01f)
         {
-            UnlockSystem.Instance.Trigger("epilogue_cg");
+            UnlockSystem.Instance.Trigger("epilogue_cg", null);
 
             if (renpyMainBase != null)
                 renpyMainBase.ReturnToLauncher(true);

@@ -199,9 +199,9 @@ public class FileBrowserButton : Button
 
         var modality = Renpy.Input.CurrentInputModality;
 
-        // Hover highlighting applies only for unknown or touch input. It promotes None to
+        // Hover highlighting applies only for mouse or touch input. It promotes None to
         // Highlight, so a selected row keeps its stronger state.
-        if (modality == RenpyInputModality.Unknown ||
+        if (modality == RenpyInputModality.Mouse ||
             modality == RenpyInputModality.Touch)
         {
             if (CurrentlySelected == State.None)
@@ -218,7 +218,7 @@ public class FileBrowserButton : Button
 
         var modality = Renpy.Input.CurrentInputModality;
 
-        if (modality == RenpyInputModality.Unknown ||
+        if (modality == RenpyInputModality.Mouse ||
             modality == RenpyInputModality.Touch)
         {
             // Only a hover highlight is cleared on exit; a selected row stays selected.

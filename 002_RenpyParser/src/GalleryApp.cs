@@ -1,4 +1,3 @@
-using DDLC;
 using RenpyLauncher;
 using RenPyParser;
 using System;
@@ -628,7 +627,7 @@ public class GalleryApp : WindowedLauncherApp
             for (int i = 0; i < content.childCount; ++i)
             {
                 var section = content.GetChild(i);
-                var sceneThumb = ((Transform)section.GetComponent<GallerySection>().ThumbnailGrid).transform;
+                var sceneThumb = section.GetComponent<GallerySection>().ThumbnailGrid.transform;
 
                 for (int j = 0; j < sceneThumb.childCount; ++j)
                 {

@@ -777,11 +777,11 @@ public class JukeboxApp : WindowedLauncherApp
         {
             if ((bool)m_CurrentlyPlayingTrackListing)
             {
-                m_CurrentlyPlayingTrackListing.SetPlaying(active: false);
+                m_CurrentlyPlayingTrackListing.SetPlaying(false);
             }
             if ((bool)trackListingEntry)
             {
-                trackListingEntry.SetPlaying(active: true);
+                trackListingEntry.SetPlaying(true);
             }
             m_CurrentlyPlayingTrackListing = trackListingEntry;
         }
@@ -907,7 +907,7 @@ public class JukeboxApp : WindowedLauncherApp
                 }
                 else
                 {
-                    component.SetHighlighted(active: false);
+                    component.SetHighlighted(false);
                 }
 
                 SetRightNavigation(component);
@@ -918,7 +918,7 @@ public class JukeboxApp : WindowedLauncherApp
                 if ((bool)component2)
                 {
                     SetHighlightedTrack(component2);
-                    component2.SetHighlighted(active: true);
+                    component2.SetHighlighted(true);
 
                     SetRightNavigation(component2);
                 }
@@ -937,7 +937,7 @@ public class JukeboxApp : WindowedLauncherApp
             if (m_HighlightedTrackListing != null)
             {
                 m_HighlightedTrackListing.SetSelected();
-                m_HighlightedTrackListing.SetHighlighted(active: true);
+                m_HighlightedTrackListing.SetHighlighted(true);
             }
             if (currentSelectedGameObject == null && GetPlaylist(m_CurrentView).Count <= 0)
             {
@@ -1107,12 +1107,12 @@ public class JukeboxApp : WindowedLauncherApp
         }
         if (m_HighlightedTrackListing != null)
         {
-            m_HighlightedTrackListing.SetHighlighted(active: false);
+            m_HighlightedTrackListing.SetHighlighted(false);
         }
         m_HighlightedTrackListing = trackListingEntry;
         if ((bool)m_HighlightedTrackListing)
         {
-            m_HighlightedTrackListing.SetHighlighted(active: true);
+            m_HighlightedTrackListing.SetHighlighted(true);
         }
     }
 
@@ -1120,7 +1120,7 @@ public class JukeboxApp : WindowedLauncherApp
     {
         foreach (TrackListingEntry item in GetPlaylist(playlistType))
         {
-            item.SetHighlighted(active: false);
+            item.SetHighlighted(false);
         }
     }
 
@@ -1129,7 +1129,7 @@ public class JukeboxApp : WindowedLauncherApp
         Stop();
         int indexOfTrackEntryInPlaylist = GetIndexOfTrackEntryInPlaylist(entry, playlist);
         JukeboxPlayer.Play(indexOfTrackEntryInPlaylist, playlist);
-        entry.SetPlaying(active: true);
+        entry.SetPlaying(true);
         SetTrackInfo(entry.TrackInfo);
     }
 

@@ -141,7 +141,7 @@ public class Renpy
 
         s_Renpy = new Renpy(s_ActiveLabelAssetBundles,
             saveManager,
-            new Characters(),
+            new RenPyParser.Characters.Characters(),
             new ActiveImages(
                 renpyMain.OnScreenHierarchy,
                 renpyMain.OffScreenHierarchy,
@@ -510,7 +510,7 @@ public class Renpy
     //------------------------------------------------------------------------------------
     //	Events
     //------------------------------------------------------------------------------------
-    private void OnSceneUnloaded(Scene current)
+    private void OnSceneUnloaded(UnityEngine.SceneManagement.Scene current)
     {
         if (current.name == "DDLCMain")
         {

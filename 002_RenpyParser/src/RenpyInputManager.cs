@@ -4,8 +4,7 @@ using System.Runtime.CompilerServices;
 using RenPyParser;
 using RenPyParser.AssetManagement;
 using RenpyParser;
-using RenpyStandardProxyLib;
-using SteamPlugin;
+using static RenpyStandardProxyLib;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Object = UnityEngine.Object;
@@ -269,8 +268,8 @@ public class RenpyInputManager : StandaloneInputModule
 
     public Vector2 GetNormalizedMousePosition()
     {
-        m_NormalizedMousePosition.x = (float) Input.mousePosition.x / (float) Screen.width;
-        m_NormalizedMousePosition.y = (float) Input.mousePosition.y / (float) Screen.height;
+        m_NormalizedMousePosition.x = (float) Input.mousePosition.x / (float) UnityEngine.Screen.width;
+        m_NormalizedMousePosition.y = (float) Input.mousePosition.y / (float) UnityEngine.Screen.height;
         return m_NormalizedMousePosition;
     }
 

@@ -15,7 +15,7 @@ using RenpyEvents;
 using RenpyLauncher;
 using RenpyParser;
 using RenpyParser.ProxyLib;
-using RenpyStandardProxyLib;
+using static RenpyStandardProxyLib;
 using SimpleExpressionEngine;
 using TMPro;
 using UnityEngine;
@@ -411,7 +411,7 @@ public class RenpyMainBase : MonoBehaviour, IContextControl
         {
             FirstDisplayCompleted = true;
             LauncherMain.SetLoadingScreenVisible(false);
-            BlackBarController.RefreshBlackBars(out m_ScreenWidth, out m_ScreenHeight);
+            BlackBarController.RefreshBlackBars(out m_ScreenWidth, out m_ScreenHeight, true);
         }
     }
 
@@ -474,11 +474,11 @@ public class RenpyMainBase : MonoBehaviour, IContextControl
 
         Renpy.Images.Update();
 
-        if (m_ScreenHeight != Screen.height || m_ScreenWidth != Screen.width)
+        if (m_ScreenHeight != UnityEngine.Screen.height || m_ScreenWidth != UnityEngine.Screen.width)
         {
             HandleResolution();
             if(LauncherMain._LoadingScreenCanvas != null && !LauncherMain._LoadingScreenCanvas.activeSelf)
-                BlackBarController.RefreshBlackBars(out m_ScreenWidth, out m_ScreenHeight);
+                BlackBarController.RefreshBlackBars(out m_ScreenWidth, out m_ScreenHeight, true);
 
             screenManager.GetScreen<RenpyNameInputScreenUI>(RenpyScreenID.NameInputScreen).OnInitializeStyle();
         }
@@ -537,7 +537,7 @@ public class RenpyMainBase : MonoBehaviour, IContextControl
     IEnumerator OnOneLinePython(OneLinePython arg)
     {
         var ret = RenpyScript.HandleOneLinePython(arg);
-        if (ret.GetDataType() == DataType.Object)
+        if (ret.GetDataType() == DataType.ObjectRef)
         {
             return ret.GetObject() as IEnumerator;
         }
@@ -667,7 +667,7 @@ public class RenpyMainBase : MonoBehaviour, IContextControl
     void OnUnlock(Unlock unlock, UnlockSystem.IUnlockDataProvider unlockDataProvider)
     {
         var unlockSystem = Renpy.UnlockSystem;
-        if (unlock.UnlockType == UnlockType.Undefined)
+        if (unlock.UnlockType == UnlockInfo.UnlockType.Undefined)
         {
             unlockSystem.Trigger(unlock.UnlockId, unlockDataProvider);
         }
@@ -762,7 +762,7 @@ public class RenpyMainBase : MonoBehaviour, IContextControl
             {
                 DataType type = val.GetDataType();
                 
-                if (type == DataType.Integer)
+                if (type == DataType.Float)
                 {
                     character = val.GetInt().ToString();
                 }

@@ -50,4 +50,12 @@ public class RenpyMaterials : MonoBehaviour
 
         s_Instance = this;
     }
+
+    private void OnDestroy()
+    {
+        if (s_Instance == this)
+        {
+            s_Instance = null;
+        }
+    }
 }

@@ -5,6 +5,7 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using RenPyParser.VGPrompter.DataHolders;
 using RenPyParser;
+using SimpleExpressionEngine;
 using TMPro;
 using UnityPS.Platform;
 
@@ -40,21 +41,21 @@ public class RenpyNameInputScreenUI : RenpyScreenBehaviour
 
 		if ( Application.platform == RuntimePlatform.Android || Application.platform == RuntimePlatform.IPhonePlayer )
 		{
-			frame_style.SetPropertyFromValue( StylePropertyId.yalign, 0.2f );
+			frame_style.SetPropertyFromValue( StylePropertyId.yalign, new DataValue( 0.2f ) );
 		}
 
 		Style box_style = new Style();
-		box_style.SetPropertyFromValue( StylePropertyId.xalign, 0.5f );
-		box_style.SetPropertyFromValue( StylePropertyId.yalign, 0.5f );
-		box_style.SetPropertyFromValue( StylePropertyId.spacing, 30f );
+		box_style.SetPropertyFromValue( StylePropertyId.xalign, new DataValue( 0.5f ) );
+		box_style.SetPropertyFromValue( StylePropertyId.yalign, new DataValue( 0.5f ) );
+		box_style.SetPropertyFromValue( StylePropertyId.spacing, new DataValue( 30f ) );
 		
 		Style text_box_style = new Style();
 		text_box_style.SetParentStyle( text_style );
-		text_box_style.SetPropertyFromValue( StylePropertyId.xalign, 0.5f );
+		text_box_style.SetPropertyFromValue( StylePropertyId.xalign, new DataValue( 0.5f ) );
 
 		Style button_box_style = new Style();
-		button_box_style.SetPropertyFromValue( StylePropertyId.xalign, 0.5f );
-		button_box_style.SetPropertyFromValue( StylePropertyId.spacing, 100f );
+		button_box_style.SetPropertyFromValue( StylePropertyId.xalign, new DataValue( 0.5f ) );
+		button_box_style.SetPropertyFromValue( StylePropertyId.spacing, new DataValue( 100f ) );
 
 		StyleHelper.ApplyFrameStyle( frame_style, frame, true, true );
 		StyleHelper.ApplyHVBoxStyle( box_style, vboxLayout, true, true, true );

@@ -68,7 +68,7 @@ public class RenpyNavigationGroupButtonUI : RenpyButtonUI
 
     void OnModalityChanged(RenpyInputModality newModality)
     {
-        m_ModalityEnableOverride = newModality == RenpyInputModality.KeyboardMouse || newModality == RenpyInputModality.Touch;
+        m_ModalityEnableOverride = newModality == RenpyInputModality.Mouse || newModality == RenpyInputModality.Touch;
         SetGroupActive(m_ModalityEnableOverride);
     }
 

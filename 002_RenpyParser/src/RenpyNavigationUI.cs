@@ -11,7 +11,7 @@ using RenpyLauncher;
 using RenPyParser;
 using RenpyParser;
 using RenpyParser.ProxyLib;
-using RenpyStandardProxyLib;
+using static RenpyStandardProxyLib;
 
 public class RenpyNavigationUI : RenpyScreenBehaviour, IScreenAction
 {
@@ -618,7 +618,7 @@ public class RenpyNavigationUI : RenpyScreenBehaviour, IScreenAction
         {
             m_ScreenManager.RequestHideScreen(RenpyScreenID.ConfirmScreen);
 
-            UnlockSystem.Instance.Trigger("dont_quit");
+            UnlockSystem.Instance.Trigger("dont_quit", null);
         }
     }
 

@@ -48,7 +48,7 @@ public class RenpyPoemUI : RenpyScreenBehaviour
 		_ = "[SELECT] " + Renpy.Text.GetLocalisedString("Continue");
 		Renpy.CurrentContext.SetVariableFloat("persistent.first_poem", 1f);
 		Renpy.Saves.SavePersistent();
-		if (Renpy.Input.CurrentInputModality == RenpyInputModality.MouseKeyboard || Renpy.Input.CurrentInputModality == RenpyInputModality.Touch)
+		if (Renpy.Input.CurrentInputModality == RenpyInputModality.Mouse || Renpy.Input.CurrentInputModality == RenpyInputModality.Touch)
 		{
 			continueButtonText.text = Renpy.Text.GetLocalisedString("Continue");
 		}
@@ -61,7 +61,7 @@ public class RenpyPoemUI : RenpyScreenBehaviour
 
 	public void OnModalityChanged(RenpyInputModality modality)
 	{
-		if (Renpy.Input.CurrentInputModality == RenpyInputModality.MouseKeyboard || Renpy.Input.CurrentInputModality == RenpyInputModality.Touch)
+		if (Renpy.Input.CurrentInputModality == RenpyInputModality.Mouse || Renpy.Input.CurrentInputModality == RenpyInputModality.Touch)
 		{
 			continueButtonText.text = Renpy.Text.GetLocalisedString("Continue");
 		}

@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
-using Renpy;
 
 public class RenpyScreenManager : MonoBehaviour {
     public List<RenpyScreenBehaviour> screens;

@@ -17,6 +17,7 @@ using UnityPS;
 
 using Parser = SimpleExpressionEngine.Parser;
 using Random = UnityEngine.Random;
+using Characters = RenPyParser.Characters.Characters;
 
 public class RenpyStandardProxyLib : IRenpyProxyLib
 {
@@ -659,7 +660,7 @@ public class RenpyStandardProxyLib : IRenpyProxyLib
 		{
 			case DataType.Float: return result.GetFloat();
 			case DataType.String: return result.GetString();
-			case DataType.Object: return result.GetObject();
+			case DataType.ObjectRef: return result.GetObject();
 		}
 
 		throw new Exception("Error resolving eval with expression '" + str + "'");
@@ -1491,7 +1492,7 @@ public class RenpyStandardProxyLib : IRenpyProxyLib
 				spriteRenderer.color = color;
 			}
 
-			ApplyTransformData.Apply(gameObject, currentTransform, immediate: false);
+			ApplyTransformData.Apply(gameObject, currentTransform, false);
 		}
 
 		public bool Complete
@@ -1757,7 +1758,7 @@ public class RenpyStandardProxyLib : IRenpyProxyLib
 				currentTransform.Transform.HasYAnchor = true;
 			}
 
-			ApplyTransformData.Apply(gameObject, currentTransform, immediate:false);
+			ApplyTransformData.Apply(gameObject, currentTransform, false);
 			return CPS.HasValue;
 		}
 
@@ -1773,7 +1774,7 @@ public class RenpyStandardProxyLib : IRenpyProxyLib
 					txt.autoSizeTextContainer = false;
 					txt.text = TextValue.Substring(0, cursor) + CaretValue;
 					txt.ForceMeshUpdate();
-					ApplyTransformData.Apply(gameObject, currentTransform, immediate: false);
+					ApplyTransformData.Apply(gameObject, currentTransform, false);
 				}
 
 				cursor++;
@@ -2165,12 +2166,12 @@ public class RenpyStandardProxyLib : IRenpyProxyLib
 		{
 			if (Renpy.ContextControl.IsSkipBeingHeld)
 			{
-				Renpy.ContextControl.ForceHeldSkipOff();
+				Renpy.ContextControl.ForceHeldSkipOff(true);
 			}
 
 			if (Renpy.ContextControl.IsSkipping == false)
 			{
-				Renpy.ContextControl.ForceHeldSkipOff();
+				Renpy.ContextControl.ForceHeldSkipOff(true);
 				if (m_ScreenWipe != null)
 				{
 					float t = 0.0f;
@@ -2450,7 +2451,7 @@ public class RenpyStandardProxyLib : IRenpyProxyLib
 
 			if (!string.IsNullOrEmpty(ImageAsset))
 			{
-				var load = Renpy.Resources.Load<Sprite>(ImageAsset, suppressErrorOnFailure: false);
+				var load = Renpy.Resources.Load<Sprite>(ImageAsset, mustExist: true);
 				if (load != null)
 				{
 					AlphaMask = TextureFromSprite(load);
@@ -2470,14 +2471,14 @@ public class RenpyStandardProxyLib : IRenpyProxyLib
 		{
 			if (Renpy.ContextControl.IsSkipBeingHeld)
 			{
-				Renpy.ContextControl.ForceHeldSkipOff();
+				Renpy.ContextControl.ForceHeldSkipOff(true);
 			}
 
 			if (Renpy.ContextControl.IsSkipping == false)
 			{
 				float t = 0.0f;
 				float alpha = 0.0f;
-				Renpy.ContextControl.ForceHeldSkipOff();
+				Renpy.ContextControl.ForceHeldSkipOff(true);
 				while (t < Duration)
 				{
 					if (From == Renpy.OffscreenRenderer.Stash)
@@ -2516,7 +2517,7 @@ public class RenpyStandardProxyLib : IRenpyProxyLib
 
 			if (ImageAsset != "wipeleft")
 			{
-				var load = Renpy.Resources.Load<Sprite>("wipeleft", suppressErrorOnFailure: false);
+				var load = Renpy.Resources.Load<Sprite>("wipeleft", mustExist: true);
 				if (load != null)
 				{
 					AlphaMask = TextureFromSprite(load);

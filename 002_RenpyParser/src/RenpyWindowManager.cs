@@ -487,7 +487,7 @@ public class RenpyWindowManager : RenpyScreenBehaviour, IListenToPreferences
         if (RenpyScreenManager.Instance.InMainMenu == false)
         {
 
-            if (input.CurrentInputModality == RenpyInputModality.KeyboardMouse)
+            if (input.CurrentInputModality == RenpyInputModality.Mouse)
             {
                 if (input.input.GetMouseButtonDown(1) && RenpyScreenManager.Instance.GameUICanvas.enabled == true) // hide on right click pressing.
                 {

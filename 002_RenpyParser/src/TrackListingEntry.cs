@@ -263,7 +263,7 @@ public class TrackListingEntry : MonoBehaviour,
 
 	public void OnAddRemoveToPlaylistPressed()
 	{
-		if (m_Playlist == JukeboxPlayer.Playlist.Main)
+		if (m_Playlist == JukeboxPlayer.Playlist.AllTracks)
 		{
 			this.JukeboxApp.AddToCustomPlaylist(this);
 		}

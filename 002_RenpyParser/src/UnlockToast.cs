@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Renpy;
 using RenpyParser;
 using TMPro;
 using UnityEngine;
@@ -38,7 +37,7 @@ public class UnlockToast : MonoBehaviour
     {
         if (!unlockInfo.ShowNotification) { return; }
 
-        var localisedName = Text.GetLocalisedString(unlockInfo.DisplayName, LocalisedStringPostProcessing.None, "persistent", false);
+        var localisedName = Renpy.Text.GetLocalisedString(unlockInfo.DisplayName, LocalisedStringPostProcessing.None, "persistent", false);
 
         ShowToast(new ToastInfo { ToastText = localisedName });
     }

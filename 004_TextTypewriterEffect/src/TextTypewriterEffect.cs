@@ -237,6 +237,7 @@ namespace TextTypewriterEffect {
             UpdateTypewriterTextVertColors(text, text.textInfo, m_DisplayedTextCharacterCount, m_ScratchColorBuffer);
 
             bool inMarkup = false;
+            UpdateWaitInterval(DefaultCharactersPerSecond);
 
             do
             {
@@ -351,6 +352,7 @@ namespace TextTypewriterEffect {
             {
                 CoroutineManager.StopCoroutine(coroutineId);
                 coroutineId = CoroutineID.InvalidCoroutineID;
+                m_Waiting = false;
             }
         }
 
@@ -362,6 +364,7 @@ namespace TextTypewriterEffect {
         }
         public void Load(Stream stream, IFormatter formatter)
         {
+            StopTextCoroutine();
             serialisedText = (String)formatter.Deserialize(stream);
             m_FullText = serialisedText;
             m_DisplayedText.Clear();

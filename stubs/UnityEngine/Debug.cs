@@ -3,8 +3,20 @@ using System;
 
 namespace UnityEngine
 {
+    public interface ILogger
+    {
+        void Log(object message);
+    }
+
     public static class Debug
     {
+        sealed class ConsoleLogger : ILogger
+        {
+            public void Log(object message) => Debug.Log(message);
+        }
+
+        public static ILogger unityLogger { get; } = new ConsoleLogger();
+
         public static void Log(object message) => Console.WriteLine(message);
         public static void Log(object message, Object context) => Console.WriteLine(message);
         public static void LogFormat(string format, params object[] args) => Console.WriteLine(format, args);

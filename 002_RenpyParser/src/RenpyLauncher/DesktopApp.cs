@@ -1,14 +1,12 @@
 using Happy;
 using UnityEngine;
 using UnityEngine.Events;
-using Renpy;
 using UnityEngine.UI;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine.EventSystems;
-using Renpy.Http;
 using UnityEngine.SceneManagement;
 using Int64 = System.Int64;
 using UnityEngine.SocialPlatforms;
@@ -132,7 +130,7 @@ namespace RenpyLauncher {
                     continue;
                 }
 
-                buttonText.text = Text.GetLocalisedString(ButtonStrings[i], LocalisedStringPostProcessing.None);
+                buttonText.text = Renpy.Text.GetLocalisedString(ButtonStrings[i], LocalisedStringPostProcessing.None);
             }
             ForceUpdateTime();
         }
@@ -757,7 +755,7 @@ namespace RenpyLauncher {
 
         public void QuitLauncher()
         {
-            LauncherMain.PermitQuit();
+            Renpy.LauncherMain.PermitQuit();
             Application.Quit();
         }
     }

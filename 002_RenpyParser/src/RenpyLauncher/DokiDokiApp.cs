@@ -1,5 +1,4 @@
 using Happy;
-using Renpy;
 using UnityEngine.SceneManagement;
 
 namespace RenpyLauncher {

@@ -181,11 +181,11 @@ namespace RenpyLauncher
 
 			if (originFileName == "poemwords.txt")
 			{
-				UnlockSystem.Instance.Trigger("poemword_file_open");
+				UnlockSystem.Instance.Trigger("poemword_file_open", null);
 			}
 			else if (originFileName == "project plan.txt")
 			{
-				UnlockSystem.Instance.Trigger("project_plan_open");
+				UnlockSystem.Instance.Trigger("project_plan_open", null);
 			}
 
 			FileBrowserEntries.AssetReference assetReference = fileEntry.Asset;
@@ -299,7 +299,7 @@ namespace RenpyLauncher
 
 				var fileNames        = fileEntry.Path.Split ('/');
 				if (fileNames [fileNames.Length - 1] == "monika.chr")
-					UnlockSystem.Instance.Trigger("second_delete");
+					UnlockSystem.Instance.Trigger("second_delete", null);
 			}
 			CoroutineID id = CoroutineManager.AllocateCoroutine();
 			CoroutineManager.StartCoroutine(id, PerformContextMenuDeleteClicked(id));

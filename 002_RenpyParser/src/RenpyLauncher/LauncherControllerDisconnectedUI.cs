@@ -1,5 +1,4 @@
 using RenpyLauncher;
-using Steamworks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

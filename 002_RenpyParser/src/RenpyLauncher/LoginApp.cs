@@ -1,5 +1,4 @@
 using GDX.Utilities;
-using Renpy;
 using System;
 using System.Collections;
 using TMPro;

@@ -305,9 +305,9 @@ namespace RenpyLauncher {
 
 			m_TitlebarComponent.SetCloseButton();
 			
-			// With touch or no input modality nothing is highlighted; otherwise the previous
+			// With mouse or touch nothing is highlighted; otherwise the previous
 			// selection, or else the first row, is selected for keyboard and gamepad.
-			if (Renpy.Input.CurrentInputModality == RenpyInputModality.Touch || Renpy.Input.CurrentInputModality == RenpyInputModality.None) {
+			if (Renpy.Input.CurrentInputModality == RenpyInputModality.Touch || Renpy.Input.CurrentInputModality == RenpyInputModality.Mouse) {
 				ClearItemSelection(m_LastSelected);
 			} else {
 				GameObject defaultObj = DefaultSelectedObject();
@@ -444,7 +444,7 @@ namespace RenpyLauncher {
 			}
 
 			AppMode = MailAppMode.Browsing;
-			if (Renpy.Input.CurrentInputModality == RenpyInputModality.Touch || Renpy.Input.CurrentInputModality == RenpyInputModality.None) {
+			if (Renpy.Input.CurrentInputModality == RenpyInputModality.Touch || Renpy.Input.CurrentInputModality == RenpyInputModality.Mouse) {
 				ClearItemSelection(m_LastSelected);
 			}
 			// Input stays disabled until the closing flow completes; the mail keeps its read
@@ -545,9 +545,9 @@ namespace RenpyLauncher {
 			RenpyInputModality modality = Renpy.Input.CurrentInputModality;
 
 			// Keyboard and gamepad turn the mouse blocker on. The first update after switching
-			// back to touch or none turns it off and clears the highlight; the enabled check
+			// back to mouse or touch turns it off and clears the highlight; the enabled check
 			// limits this to once per switch.
-			if (modality != RenpyInputModality.Touch && modality != RenpyInputModality.None) {
+			if (modality != RenpyInputModality.Touch && modality != RenpyInputModality.Mouse) {
 				LauncherMain.MouseInputBlockerSetEnabled(true);
 			} else if (LauncherMain._MouseInputBlocker.enabled == true) {
 				LauncherMain.MouseInputBlockerSetEnabled(false);

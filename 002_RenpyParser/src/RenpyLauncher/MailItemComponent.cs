@@ -129,16 +129,16 @@ namespace RenpyLauncher
 
 		public void OnPointerEnter(PointerEventData eventData) {
 			RenpyInputModality mod = Renpy.Input.CurrentInputModality;
-			// Hover selects only under touch or no modality, leaving keyboard and gamepad
+			// Hover selects only under mouse or touch, leaving keyboard and gamepad
 			// selection to OnSelect.
-			if (mod == RenpyInputModality.Touch || mod == RenpyInputModality.None) {
+			if (mod == RenpyInputModality.Touch || mod == RenpyInputModality.Mouse) {
 				m_App.OnItemSelected(this);
 			}
 		}
 
 		public void OnPointerExit(PointerEventData eventData) {
 			RenpyInputModality mod = Renpy.Input.CurrentInputModality;
-			if (mod == RenpyInputModality.Touch || mod == RenpyInputModality.None) {
+			if (mod == RenpyInputModality.Touch || mod == RenpyInputModality.Mouse) {
 				m_App.OnItemPointerExit(this);
 			}
 		}

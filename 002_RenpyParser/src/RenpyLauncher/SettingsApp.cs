@@ -5,7 +5,6 @@ using RenpyParser;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityPS;
-using DDLC;
 using TMPro;
 using UnityEngine.EventSystems;
 

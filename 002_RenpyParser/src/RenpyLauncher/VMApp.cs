@@ -153,7 +153,7 @@ namespace RenpyLauncher
         {
             if (!m_ResetDDLC)
             {
-                UnlockSystem.Instance.Trigger("testvm_open");
+                UnlockSystem.Instance.Trigger("testvm_open", null);
             }
 
             string quoteToTest = quotesArray[Random.Range(0, quotesArray.Length)];

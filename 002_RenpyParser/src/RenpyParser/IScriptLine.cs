@@ -15,6 +15,13 @@ namespace RenpyParser
     using System.Runtime.Serialization.Formatters;
     using RenPyParser.VGPrompter.DataHolders;
 
+    /// <summary>
+    /// Marks the runtime commands that script lines turn into (ToWrapper).
+    /// </summary>
+    public interface IScriptLine
+    {
+    }
+
     public interface ISaveable
     {
         /// <summary>

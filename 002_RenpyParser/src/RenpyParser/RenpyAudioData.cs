@@ -103,7 +103,7 @@ namespace RenpyParser
         static private CompiledExpression BuildExpression(string expr) {
             // An empty token yields null, which is treated as no expression.
             if (string.IsNullOrEmpty(expr)) { return null; }
-            return Parser.Compile(expr);
+            return SimpleExpressionEngine.Parser.Compile(expr);
         }
     }
     [Serializable]

@@ -36,7 +36,7 @@ namespace RenpyParser
 			{
 				try
 				{
-					Node parameterData = Parser.Parse(value);
+					Node parameterData = SimpleExpressionEngine.Parser.Parse(value);
 					expression = new CompiledExpression();
 					parameterData.Compile(expression);
 					// A positional value, which has an empty name, is compiled but keeps

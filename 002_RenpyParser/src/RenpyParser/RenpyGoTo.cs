@@ -40,7 +40,7 @@ namespace RenpyParser
 
                 if (expressionMatch.Success)
                 {
-                    Node parsedExpression = Parser.Parse(expressionMatch.Groups[1].Value);
+                    Node parsedExpression = SimpleExpressionEngine.Parser.Parse(expressionMatch.Groups[1].Value);
                     targetExpression = new CompiledExpression();
                     parsedExpression.Compile(targetExpression);
                     // The label is cleared, so only targetExpression names the target.

@@ -21,7 +21,7 @@ namespace RenpyParser
             ConditionText = conditionText;
             // Compiled once when the line is built, so running the line needs no reparse; a
             // condition that cannot be parsed surfaces here, at parse time.
-            CompiledExpression expr = Parser.Compile(conditionText);
+            CompiledExpression expr = SimpleExpressionEngine.Parser.Compile(conditionText);
             CompiledExpression = expr;
         }
 

@@ -140,7 +140,10 @@ namespace RenpyParser
                 }
                 this.Duration = ret;
             }
-            this.Duration = d.GetFloat();
+            else
+            {
+                this.Duration = d.GetFloat();
+            }
         }
     }
 }

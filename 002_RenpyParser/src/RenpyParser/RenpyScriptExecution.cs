@@ -21,9 +21,9 @@ using RenPyParser.Screens.Tear;
 using RenPyParser.Sprites;
 using RenPyParser.Transforms;
 using RenpyParser.ProxyLib;
-using RenpyStandardProxyLib;
+using static RenpyStandardProxyLib;
 using UnityEngine.Events;
-using UnlockSystem;
+using static UnlockSystem;
 
 
 using Expression = RenpyStandardProxyLib.Expression;
@@ -714,7 +714,7 @@ namespace RenpyParser
 						}
 						else
 						{
-							refLine.Action();
+							refLine.Action.Invoke();
 						}
 					}
 					else if (resolved is Window win)

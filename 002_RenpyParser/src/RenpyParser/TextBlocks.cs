@@ -7,7 +7,6 @@ using SimpleExpressionEngine;
 namespace RenpyParser
 {
     using RenpyParser;
-    using RenpyParser.ProxyLib;
     using System.Runtime.Serialization.Formatters;
     using System;
     public enum RenpyDefineType

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using RenpyStandardProxyLib;
 using UnityEngine;
 
 namespace RenPyParser.Characters
@@ -73,7 +72,7 @@ namespace RenPyParser.Characters
         private void RestoreCharacter(string name)
         {
             string characterFile = GetCharacterFile(name);
-            if (Exists(characterFile))
+            if (Exists(name))
             {
                 Renpy.FileSystem.Delete(characterFile);
             }

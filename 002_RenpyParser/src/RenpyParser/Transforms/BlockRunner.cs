@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
 using RenPyParser;
-using RenPyParser.ATL;
 using RenPyParser.VGPrompter.DataHolders;
 using RenpyParser;
 using SimpleExpressionEngine;

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace RenPyParser.Transforms{
     [System.Serializable]
     public class CurrentTransform{
-        public RenpyTransformData Transform = null;
+        public RenpyTransformData Transform;
         public Layer Layer = null;
         
         public int ZOrder;

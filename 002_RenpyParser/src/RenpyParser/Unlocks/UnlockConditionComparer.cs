@@ -46,7 +46,7 @@ namespace RenPyParser.Unlocks{
 
         static bool TryProgressNumber(UnlockInfo.UnlockCondition.ConditionType conditionType, float unlockValue, DataValue contextValue, out float progress){
             progress = 0.0f;
-            if(contextValue.GetDataType() != DataType.Number) return false;
+            if(contextValue.GetDataType() != DataType.Float) return false;
             var value = contextValue.GetFloat();
             switch(conditionType){
                 case UnlockInfo.UnlockCondition.ConditionType.Greater:
@@ -61,7 +61,7 @@ namespace RenPyParser.Unlocks{
         }
         
         static bool CompareNumber(UnlockInfo.UnlockCondition.ConditionType conditionType, float unlockValue, DataValue contextValue){
-            if(contextValue.GetDataType() != DataType.Number) return false;
+            if(contextValue.GetDataType() != DataType.Float) return false;
             var value = contextValue.GetFloat();
             switch(conditionType){
                 case UnlockInfo.UnlockCondition.ConditionType.Equal:
@@ -80,7 +80,7 @@ namespace RenPyParser.Unlocks{
         }
 
         static bool CompareString(UnlockInfo.UnlockCondition.ConditionType conditionType, string unlockValue, DataValue contextValue){
-            if(contextValue.GetDataType() != DataType.Str) return false;
+            if(contextValue.GetDataType() != DataType.String) return false;
             var value = contextValue.GetString();
             switch(conditionType){
                 case UnlockInfo.UnlockCondition.ConditionType.Equal:
@@ -108,7 +108,7 @@ namespace RenPyParser.Unlocks{
         }
         
         static bool CompareListOfString(UnlockInfo.UnlockCondition.ConditionType conditionType, string[] unlockValue, DataValue contextValue){
-            if(contextValue.GetDataType() != DataType.Object) return false;
+            if(contextValue.GetDataType() != DataType.ObjectRef) return false;
             if(contextValue.GetObject() is not string[] value) return false;
             
             switch(conditionType){
@@ -126,7 +126,7 @@ namespace RenPyParser.Unlocks{
         }
 
         static bool CompareLimitedListOfString(UnlockInfo.UnlockCondition.ConditionType conditionType, string[] unlockValue, int minimum, DataValue contextValue){
-            if(contextValue.GetDataType() != DataType.Object) return false;
+            if(contextValue.GetDataType() != DataType.ObjectRef) return false;
             if(contextValue.GetObject() is not string[] value) return false;
             return conditionType == UnlockInfo.UnlockCondition.ConditionType.Contains &&
                    Contains(unlockValue, value, minimum);
@@ -148,7 +148,7 @@ namespace RenPyParser.Unlocks{
         }
         
         static bool CompareListOfNumbers(UnlockInfo.UnlockCondition.ConditionType conditionType, float[] unlockValue, DataValue contextValue){
-            if(contextValue.GetDataType() != DataType.Object) return false;
+            if(contextValue.GetDataType() != DataType.ObjectRef) return false;
             if(contextValue.GetObject() is not float[] value) return false;
             
             switch(conditionType){

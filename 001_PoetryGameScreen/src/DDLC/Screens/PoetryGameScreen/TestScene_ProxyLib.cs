@@ -359,7 +359,7 @@ public class TestScene_ProxyLib : MonoBehaviour, IRenpyProxyLib
 	private void NonGenned__screen_dialog(object message, object ok_action)
 	{
 			var sm = m_ContextControl.GetScreenManager();
-			var dialog = sm.GetScreen<RenpyDialogScreenUI>(RenpyScreenID.MessageDialog);
+			var dialog = sm.GetScreen<RenpyDialogScreenUI>(RenpyScreenID.DialogScreen);
 			string ms = message as string;
 			UnityEngine.Debug.Log("DLogue NonGennedSD:"+ms);
 			// Each real line break becomes a backslash followed by n. Only then is the string
@@ -375,7 +375,7 @@ public class TestScene_ProxyLib : MonoBehaviour, IRenpyProxyLib
 	private void NonGenned__screen_confirm(object message, object yes_action, object no_action)
 	{
 		var sm = m_ContextControl.GetScreenManager();
-		var confirmScreen = sm.GetScreen<RenpyConfirmScreenUI>(RenpyScreenID.Confirm);
+		var confirmScreen = sm.GetScreen<RenpyConfirmScreenUI>(RenpyScreenID.ConfirmScreen);
 		string ms = message as string;
 		UnityEngine.Debug.Log("CScreen NongennedSD:"+ms);
 		ms = ms.Replace("\n", "\\n");
@@ -391,7 +391,7 @@ public class TestScene_ProxyLib : MonoBehaviour, IRenpyProxyLib
 	private void NonGenned__screen_name_input(object message, object ok_action)
 	{
 		var sm = m_ContextControl.GetScreenManager();
-		var screen = sm.GetScreen<RenpyNameInputScreenUI>(RenpyScreenID.NameInput);
+		var screen = sm.GetScreen<RenpyNameInputScreenUI>(RenpyScreenID.NameInputScreen);
 
 		string ms = message as string;
 		screen.SetData(ms, ok_action);
@@ -925,7 +925,7 @@ namespace DDLC.Screens.PoetryGameScreen
                     // pick.
                     PoemGameGlitch = true;
                     RenpyAudioData t4gAudio = context.GetVariableObjectAs<RenpyAudioData>("audio.t4g");
-                    ContextControl.PlayAudio(t4gAudio, Channel.Voice);
+                    ContextControl.PlayAudio(t4gAudio, Channel.Sound, 0f);
                     UnlockSystem.Instance.Trigger("poem_glitch", null);
                     
                     ContextControl.ClearMasterLayer();
@@ -939,7 +939,7 @@ namespace DDLC.Screens.PoetryGameScreen
                     // The click sound path is read from the context variable each time, not
                     // cached.
                     string activate_sound = context.GetVariableString("gui.activate_sound");
-                    ContextControl.PlayAudio(RenpyAudioData.CreateAudioData(activate_sound), Channel.Sound);
+                    ContextControl.PlayAudio(RenpyAudioData.CreateAudioData(activate_sound), Channel.Sound, 0f);
                     
                     // On playthrough 0, every character with a favour of at least 3 hops, so one
                     // word can show up to three stickers.
@@ -1016,14 +1016,14 @@ namespace DDLC.Screens.PoetryGameScreen
                 int rng = UnityEngine.Random.Range(0, 11);
                 if (rng == 0 && !PlayedBaaEffect)
                 {
-                    ContextControl.PlayAudio(RenpyAudioData.CreateAudioData("gui/sfx/baa.ogg"), Channel.Sound);
+                    ContextControl.PlayAudio(RenpyAudioData.CreateAudioData("gui/sfx/baa.ogg"), Channel.Sound, 0f);
                     PlayedBaaEffect = true;
                 }
                 else if (rng <= 5)
                 {
                     // Like the normal click sound, this path is read from the context each time.
                     string activate_sound_glitch = context.GetVariableString("gui.activate_sound_glitch");
-                    ContextControl.PlayAudio(RenpyAudioData.CreateAudioData(activate_sound_glitch), Channel.Sound);
+                    ContextControl.PlayAudio(RenpyAudioData.CreateAudioData(activate_sound_glitch), Channel.Sound, 0f);
                 }
             }
         }

@@ -30,7 +30,7 @@ namespace DDLC.Screens.PoetryGameScreen
 
 		public void OnPointerEnter(PointerEventData eventData)
 		{
-            if (Renpy.Input.CurrentInputModality == RenpyInputModality.POINTER)
+            if (Renpy.Input.CurrentInputModality == RenpyInputModality.Mouse)
             {
 				m_textComponent.fontMaterial = highlightMaterial;
 			}
@@ -69,7 +69,7 @@ namespace DDLC.Screens.PoetryGameScreen
             {
                 if (Mathf.RoundToInt(Renpy.CurrentContext.GetVariableFloat("persistent.playthrough")) == 3)
                 {
-                    StringBuilder stringBuilder = new StringBuilder(Renpy.Text.GetLocalisedString("Monika", RenpyParser.LocalisedStringPostProcessing.NONE, "persistent", isIdentifier: false));
+                    StringBuilder stringBuilder = new StringBuilder(Renpy.Text.GetLocalisedString("Monika", RenpyParser.LocalisedStringPostProcessing.None, "persistent", ignoreSymbolsForEnglish: false));
                     string glitchText_nonunicode = RenpyStandardProxyLib.GlitchText_nonunicode;
                     while (stringBuilder.Length < 6)
                     {
@@ -90,7 +90,7 @@ namespace DDLC.Screens.PoetryGameScreen
                 }
                 else
                 {
-                    m_textComponent.text = Renpy.Text.GetLocalisedString(Word.Word.untranslatedWord, RenpyParser.LocalisedStringPostProcessing.NONE, "poetrywords", isIdentifier: false);
+                    m_textComponent.text = Renpy.Text.GetLocalisedString(Word.Word.untranslatedWord, RenpyParser.LocalisedStringPostProcessing.None, "poetrywords", ignoreSymbolsForEnglish: false);
                 }
             }
         }

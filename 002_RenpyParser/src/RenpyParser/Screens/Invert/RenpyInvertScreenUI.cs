@@ -36,7 +36,7 @@ namespace RenPyParser.Screens.Invert
 			{
 				m_Showing = false;
 				Renpy.ContextControl.ResumeAudio(RenpyParser.Channel.Music);
-				Renpy.ContextControl.StopAudio(RenpyParser.Channel.Sound, faderate:0f);
+				Renpy.ContextControl.StopAudio(RenpyParser.Channel.Sound, fadeout:0f);
 			}
 		}
 
@@ -51,7 +51,7 @@ namespace RenPyParser.Screens.Invert
 			Renpy.ContextControl.PauseAudio(RenpyParser.Channel.Music);
 			Renpy.ContextControl.PlayAudio(RenpyParser.RenpyAudioData.CreateAudioData("sfx/glitch1.ogg"),
 										   RenpyParser.Channel.Sound,
-										   faderate:0);
+										   fadein:0);
 
 			yield return new WaitForSecondsAndPause(m_Length);
 

@@ -126,7 +126,7 @@ namespace RenPyParser.VGPrompter.DataHolders
 
                     switch (resultValue.GetDataType())
                     {
-                        case DataType.Number:
+                        case DataType.Float:
                             defaultDeclaration = AddFloat(key, resultValue.GetFloat());
                             break;
 

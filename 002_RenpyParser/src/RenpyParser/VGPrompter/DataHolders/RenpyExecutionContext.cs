@@ -10,7 +10,6 @@ using RenpyParser;
 using RenpyParser.ProxyLib;
 using SimpleExpressionEngine;
 using UnityEngine;
-using VGPrompter;
 
 namespace RenPyParser.VGPrompter.DataHolders
 {
@@ -805,7 +804,6 @@ namespace RenPyParser.VGPrompter.DataHolders
                 case StylePropertyId.hover_color:
                 case StylePropertyId.foreground:
                 case StylePropertyId.selected_color:
-                case StylePropertyId.selected_insensitive_color:
                     value.ConvertToColor();
                     break;
             }
@@ -945,7 +943,7 @@ namespace RenPyParser.VGPrompter.DataHolders
             this.propertyId = propertyId;
             if (!string.IsNullOrEmpty(expressionStr))
             {
-                expression = Parser.Compile(expressionStr);
+                expression = SimpleExpressionEngine.Parser.Compile(expressionStr);
             }
         }
     }

@@ -695,11 +695,11 @@ namespace RenPyParser.VGPrompter.DataHolders
             frame.image.color = Color.white;
             DataValue backgroundObj; 
             frameStyle.GetPropertyValue(StylePropertyId.background, out backgroundObj, StylePropertyId._COUNT);
-            if (backgroundObj.GetDataType() == DataType.STRING)
+            if (backgroundObj.GetDataType() == DataType.String)
             {
                 frame.image.sprite = LoadAssetFromObj<Sprite>(backgroundObj.GetString());
             }
-            else if (backgroundObj.GetDataType() == DataType.OBJECT)
+            else if (backgroundObj.GetDataType() == DataType.ObjectRef)
             {
                 var frames = backgroundObj.GetObjectAs<RenpyStandardProxyLib.Frame>();
                 if (frames != null)

@@ -3,8 +3,6 @@ using UnityEngine;
 using SimpleExpressionEngine;
 using RenPyParser.AssetManagement;
 using System;
-using static RenPyParser.ScriptReference;
-using static UnityPS.VGPrompter;
 
 namespace RenPyParser.VGPrompter.DataHolders
 {

@@ -1,0 +1,4 @@
+// The in-game "Controller disconnected." message: a dialog screen of its own id (ControllerDisconnectedScreen).
+public class ControllerDisconnectUI : RenpyDialogScreenUI
+{
+}

@@ -1,0 +1,6 @@
+// One option of a UISelector.
+public interface SelectorItem
+{
+    string GetLocalizedString();
+    void ItemSelected();
+}
