@@ -123,7 +123,7 @@ public class RenpyHistoryManager {
         m_ScratchLines.Clear();
         m_ScratchLines.AddRange(m_HistoryLines);
         ClearHistoryList();
-        for (int i = m_ScratchLines.Count + n; i < m_ScratchLines.Count; i++) {
+        for (int i = 0; i < m_ScratchLines.Count - n; i++) {
             m_HistoryLines.Enqueue(m_ScratchLines[i]);
         }
         m_ScratchLines.Clear();

@@ -1,12 +1,13 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 
-public class SaveStateLoadUI : MonoBehaviour
+/// <summary>
+/// The save and load screens (screenID SaveScreen or LoadScreen): one entry a slot, listed through Renpy.Saves.
+/// </summary>
+public class SaveStateLoadUI : RenpyScreenBehaviour
 {
-    /// <summary>
-    /// Serialized fields set in the inspector, with no behaviour defined yet.
-    /// </summary>
     [SerializeField]
     private SaveStateUIElement _saveStateUIElementPrefab;
 
@@ -19,4 +20,56 @@ public class SaveStateLoadUI : MonoBehaviour
     [SerializeField]
     private Button _closeButton;
 
+    private readonly List<SaveStateUIElement> _elements = new List<SaveStateUIElement>();
+
+    private bool IsSaving { get { return screenID == RenpyScreenID.SaveScreen; } }
+
+    public override void OnInitializeStyle()
+    {
+        _closeButton.onClick.AddListener(Return);
+    }
+
+    public override async void OnShow()
+    {
+        _workingText.gameObject.SetActive(false);
+        foreach (var element in _elements)
+            Destroy(element.gameObject);
+        _elements.Clear();
+        for (int slot = IsSaving ? 1 : 0; slot < Renpy.Saves.MaxSaveSlot; ++slot)
+        {
+            SaveStateUIElement element = Instantiate(_saveStateUIElementPrefab, _buttonHolder);
+            element.gameObject.SetActive(true);
+            int chosen = slot;
+            string time = await Renpy.Saves.Exists(slot) ? Renpy.Saves.GetSlotTime(slot).ToString("g") : "-";
+            element.SetData(string.Format("{0}: {1}", slot, time), () => OnSlotSelected(chosen));
+            _elements.Add(element);
+        }
+    }
+
+    private async void OnSlotSelected(int slot)
+    {
+        _workingText.gameObject.SetActive(true);
+        if (IsSaving)
+        {
+            await Renpy.Saves.Save(slot);
+            OnShow();
+        }
+        else if (await Renpy.Saves.Exists(slot))
+        {
+            RequestHide();
+            await Renpy.Saves.Load(slot);
+        }
+        _workingText.gameObject.SetActive(false);
+    }
+
+    public override void Return()
+    {
+        RequestHide();
+        m_ScreenManager.RequestShowScreen(RenpyScreenID.NavigationScreen);
+    }
+
+    public override Selectable GetDefaultSelectable()
+    {
+        return _elements.Count > 0 ? _elements[0].Button : _closeButton;
+    }
 }

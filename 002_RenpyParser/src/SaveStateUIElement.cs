@@ -15,4 +15,13 @@ public class SaveStateUIElement : MonoBehaviour
     /// </summary>
     private string _currentSave = "";
 
+    public Button Button { get { return _loadButton; } }
+
+    public void SetData(string save, UnityEngine.Events.UnityAction onSelected)
+    {
+        _currentSave = save;
+        _textElement.text = _currentSave;
+        _loadButton.onClick.RemoveAllListeners();
+        _loadButton.onClick.AddListener(onSelected);
+    }
 }

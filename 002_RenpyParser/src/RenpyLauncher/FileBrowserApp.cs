@@ -786,7 +786,7 @@ namespace RenpyLauncher
 				{
 					button.FileName = folderName;
 				}
-				else if (button.FileName != "attributions.txt")
+				else if (folderName != "attributions.txt")
 				{
 					button.FileName = Renpy.Text.GetLocalisedString(folderName, LocalisedStringPostProcessing.None, "persistent", false);
 				}

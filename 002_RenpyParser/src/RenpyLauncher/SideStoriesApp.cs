@@ -581,7 +581,7 @@ namespace RenpyLauncher
 			Image img = null;
 			if (selected)
             {
-                img = m_LastSelected.transform.GetChild(0).gameObject.GetComponentInChildren<Image>();
+                img = selected.transform.GetChild(0).gameObject.GetComponentInChildren<Image>();
             }
 			if (img != null)
 			{
