@@ -38,6 +38,7 @@ namespace UnityEngine
         }
 
         public T LoadAsset<T>(string name) where T : Object => (T)m_Assets.Load(name, typeof(T));
+        public Object LoadAsset(string name, Type type) => m_Assets.Load(name, type);
 
         // unloadAllLoadedObjects: also destroy what was loaded from it; otherwise those objects stay usable.
         public void Unload(bool unloadAllLoadedObjects)

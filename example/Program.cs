@@ -1,0 +1,135 @@
+// The start: plays the engine's part. Builds the scenes in code, loads the first one, runs frames, takes the
+// player's commands from standard input and prints what the screens show and what the code logs.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+namespace Example
+{
+    public static class Program
+    {
+        public const float FrameTime = 1f / 60f;
+        static readonly Dictionary<TMP_Text, string> s_Shown = new Dictionary<TMP_Text, string>();
+        static bool s_Quit;
+
+        public static int Main(string[] args)
+        {
+            Scenes.Register();
+            Application.quitting += () => s_Quit = true;
+            Scenes.Start();
+            Run(1f);
+            string line;
+            while (!s_Quit && (line = Console.ReadLine()) != null)
+            {
+                if (!Command(line.Trim()))
+                    Console.WriteLine("commands: submit | cancel | up | down | left | right | click <object> | type <text> | wait <seconds> | quit");
+            }
+            return 0;
+        }
+
+        /// <summary>Carries out one player command; false when it is not known.</summary>
+        public static bool Command(string line)
+        {
+            string[] parts = line.Split(new[] { ' ' }, 2);
+            string arg = parts.Length > 1 ? parts[1] : "";
+            switch (parts[0])
+            {
+                case "": return true;
+                case "quit": s_Quit = true; return true;
+                case "submit": Press("Submit", KeyCode.Return); break;
+                case "cancel": Press("Cancel", KeyCode.Escape); break;
+                case "up": Move("Vertical", 1f, KeyCode.UpArrow); break;
+                case "down": Move("Vertical", -1f, KeyCode.DownArrow); break;
+                case "left": Move("Horizontal", -1f, KeyCode.LeftArrow); break;
+                case "right": Move("Horizontal", 1f, KeyCode.RightArrow); break;
+                case "type": Input.SetInputString(arg); break;
+                case "click": Click(arg); break;
+                case "wait":
+                    Run(float.Parse(arg, CultureInfo.InvariantCulture));
+                    return true;
+                default: return false;
+            }
+            Run(0.5f);
+            return true;
+        }
+
+        /// <summary>Runs frames for the given game time, printing what changed on screen.</summary>
+        public static void Run(float seconds)
+        {
+            for (float t = 0f; t < seconds && !s_Quit; t += FrameTime)
+            {
+                EngineHost.Frame(FrameTime);
+                PrintTexts();
+            }
+        }
+
+        // The game's input settings name the keyboard's inputs after the device, as RenpyInputManager reads them; it
+        // moves the selection itself, so the plain axes stay still (else each move would step twice).
+        const string KeyboardInputs = "Keyboard-StandaloneWindows-";
+
+        static void Press(string button, KeyCode key)
+        {
+            Input.SetButton(button, true);
+            Input.SetButton(KeyboardInputs + button, true);
+            Input.SetKey(key, true);
+            EngineHost.Frame(FrameTime);
+            Input.SetButton(button, false);
+            Input.SetButton(KeyboardInputs + button, false);
+            Input.SetKey(key, false);
+        }
+
+        static void Move(string axis, float value, KeyCode key)
+        {
+            Input.SetAxis(KeyboardInputs + axis, value);
+            Input.SetKey(key, true);
+            EngineHost.Frame(FrameTime);
+            Input.SetAxis(KeyboardInputs + axis, 0f);
+            Input.SetKey(key, false);
+        }
+
+        static void Click(string name)
+        {
+            GameObject target = null;
+            foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>())
+                if (t.name == name && t.gameObject.activeInHierarchy)
+                    target = t.gameObject;
+            if (target == null)
+            {
+                Console.WriteLine("(nothing active is called " + name + ")");
+                return;
+            }
+            EventSystem.current.pointerTarget = target;
+            Input.SetMouseButton(0, true);
+            EngineHost.Frame(FrameTime);
+            Input.SetMouseButton(0, false);
+            EngineHost.Frame(FrameTime);
+            EventSystem.current.pointerTarget = null;
+        }
+
+        static void PrintTexts()
+        {
+            foreach (var text in UnityEngine.Object.FindObjectsOfType<TMP_Text>())
+            {
+                string shown = text.isActiveAndEnabled ? Visible(text) : null;
+                s_Shown.TryGetValue(text, out string before);
+                if (shown == before)
+                    continue;
+                s_Shown[text] = shown;
+                if (!string.IsNullOrEmpty(shown))
+                    Console.WriteLine("[" + text.name + "] " + shown);
+            }
+        }
+
+        // The whole text once the typewriter has revealed all of it, so that a line prints once.
+        static string Visible(TMP_Text text)
+        {
+            string all = text.text;
+            if (string.IsNullOrEmpty(all) || text.maxVisibleCharacters < text.textInfo.characterCount)
+                return null;
+            return all;
+        }
+    }
+}
