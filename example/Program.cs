@@ -14,9 +14,11 @@ namespace Example
         public const float FrameTime = 1f / 60f;
         static readonly Dictionary<TMP_Text, string> s_Shown = new Dictionary<TMP_Text, string>();
         static bool s_Quit;
+        static bool s_RealTime;
 
         public static int Main(string[] args)
         {
+            s_RealTime = true;
             Scenes.Register();
             Application.quitting += () => s_Quit = true;
             Scenes.Start();
@@ -61,7 +63,7 @@ namespace Example
         {
             for (float t = 0f; t < seconds && !s_Quit; t += FrameTime)
             {
-                EngineHost.Frame(FrameTime);
+                Step();
                 PrintTexts();
             }
         }
@@ -70,12 +72,20 @@ namespace Example
         // moves the selection itself, so the plain axes stay still (else each move would step twice).
         const string KeyboardInputs = "Keyboard-StandaloneWindows-";
 
+        // One frame; the program paces its frames in real time (the code also waits on other threads), tests do not.
+        static void Step()
+        {
+            EngineHost.Frame(FrameTime);
+            if (s_RealTime)
+                System.Threading.Thread.Sleep((int)(FrameTime * 1000f));
+        }
+
         static void Press(string button, KeyCode key)
         {
             Input.SetButton(button, true);
             Input.SetButton(KeyboardInputs + button, true);
             Input.SetKey(key, true);
-            EngineHost.Frame(FrameTime);
+            Step();
             Input.SetButton(button, false);
             Input.SetButton(KeyboardInputs + button, false);
             Input.SetKey(key, false);
@@ -85,7 +95,7 @@ namespace Example
         {
             Input.SetAxis(KeyboardInputs + axis, value);
             Input.SetKey(key, true);
-            EngineHost.Frame(FrameTime);
+            Step();
             Input.SetAxis(KeyboardInputs + axis, 0f);
             Input.SetKey(key, false);
         }
@@ -103,9 +113,9 @@ namespace Example
             }
             EventSystem.current.pointerTarget = target;
             Input.SetMouseButton(0, true);
-            EngineHost.Frame(FrameTime);
+            Step();
             Input.SetMouseButton(0, false);
-            EngineHost.Frame(FrameTime);
+            Step();
             EventSystem.current.pointerTarget = null;
         }
 
