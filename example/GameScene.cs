@@ -1,5 +1,6 @@
 // The host's part: builds the scene "DDLCMain" in code: RenpyMainBase with its script data, screens, sources and image hierarchies.
 using System.Collections.Generic;
+using DDLC.Screens.PoetryGameScreen;
 using RenPyParser.Screens;
 using RenPyParser.Screens.Invert;
 using RenPyParser.Screens.Tear;
@@ -20,6 +21,9 @@ namespace Example
         static void BuildGameScene()
         {
             Wiring.Make("GraphicsSettings").AddComponent<RenpyGraphicsSettings>();
+            // The screen manager starts first: the game and the say window load the seen text through it as they start.
+            RectTransform canvas = MakeCanvas("GameUICanvas");
+            var manager = canvas.gameObject.AddComponent<RenpyScreenManager>();
             var main = Wiring.Make("RenpyMain").AddComponent<RenpyMainBase>();
             main.RenpyScript = new RenpyScript();
             main.MainCamera = MakeCamera("MainCamera");
@@ -31,7 +35,11 @@ namespace Example
 
             // The game's own event system: the launcher turns its own off while the game runs.
             var input = Wiring.Make("EventSystem").AddComponent<RenpyInputManager>();
-            Wiring.Add<RenpyMaterials>("RenpyMaterials", null, 1);
+            var materials = Wiring.Add<RenpyMaterials>("RenpyMaterials", null, 1);
+            // The wipe prefabs draw with their own material; a solid colour is a tinted sprite.
+            materials.Dissolve.AddComponent<MeshRenderer>().sharedMaterial = new Material(materials.Sprite);
+            materials.ImageDissolve.AddComponent<MeshRenderer>().sharedMaterial = new Material(materials.Sprite);
+            materials.Solid.AddComponent<SpriteRenderer>().sprite = Asset<Sprite>("white");
             main.CustomMouseCursor = Wiring.Make("MouseCursor").AddComponent<CustomMouseCursor>();
             main.musicSource = Wiring.Make("Music").AddComponent<MusicSource>();
             main.musicPoemSource = Wiring.Make("MusicPoem").AddComponent<MusicSource>();
@@ -45,8 +53,8 @@ namespace Example
             main.Defaults = main.Globals = Asset<Defaults>("Defaults");
             main.AudioDefines = Asset<AudioDefines>("AudioDefines");
             main.Styles = Asset<StyleDefinitions>("StyleDefinitions");
+            main.PoetryWords = Asset<PoetryWords>("PoetryWords");
 
-            RectTransform canvas = MakeCanvas("GameUICanvas");
             main.BlackBarController = BuildBlackBars(canvas);
             input.TooltipTextObject = Text("Tooltip", canvas);
             var screens = new List<RenpyScreenBehaviour>();
@@ -65,11 +73,11 @@ namespace Example
             Screen<RenpyMainMenuUI>(canvas, screens, RenpyScreenID.MainMenu, "main_menu");
             Screen<RenpyTearScreenUI>(canvas, screens, RenpyScreenID.TearScreen, "tear");
             Screen<RenpyInvertScreenUI>(canvas, screens, RenpyScreenID.InvertScreen, "invert");
+            BuildPoemGame(canvas, screens, main);
+            BuildCredits(canvas, main);
             foreach (RenpyScreenBehaviour screen in screens)
                 Wiring.Fill(screen, 2);
 
-            // Added after the screens, so that they start before it turns them off.
-            var manager = canvas.gameObject.AddComponent<RenpyScreenManager>();
             manager.GameUICanvas = canvas.GetComponent<Canvas>();
             manager.RenpyMainBase = main;
             manager.screens = screens;
@@ -113,6 +121,9 @@ namespace Example
             say.DeveloperCommentary.PlayAudioButton = MakeButton("CommentaryPlay", say.DeveloperCommentary.transform);
 
             var quick = Wiring.Make("QuickMenu", say.transform).AddComponent<QuickMenuScreenUI>();
+            quick.screenID = RenpyScreenID.QuickMenu; // a screen the manager must know, as the say window shows it
+            quick.screenName = "quick_menu";
+            screens.Add(quick);
             say.quickMenu = quick;
             say.auto = MakeToggle("Auto", quick.transform);
             say.skip = MakeToggle("Skip", quick.transform);
@@ -184,30 +195,72 @@ namespace Example
             for (int i = 0; i < navigation.buttons.Length; i++)
                 navigation.buttons[i] = MakeButton("Navigation" + (i + 1), navigation.transform);
             navigation.returnButton = MakeButton("NavigationReturn", navigation.transform);
-            navigation.label = Outlined(Text("NavigationLabel", navigation.transform), navigation.transform);
+            Transform title = Wiring.Make("NavigationTitle", navigation.transform).transform; // the page title, hidden on the main menu
+            navigation.label = Outlined(Text("NavigationLabel", title), title);
             foreach (RenpyButtonUI button in navigation.buttons)
                 button.buttonObject.onClick.AddListener(() => navigation.OnButtonSelected(button));
             navigation.returnButton.buttonObject.onClick.AddListener(() => navigation.OnButtonSelected(navigation.returnButton));
         }
 
-        // Four sliders, three toggles and five option groups, as many as the screen fills.
+        // Four sliders, three toggles and five option groups, as many as the screen fills. Each group holds its own
+        // controls (skip toggles; text speed, auto-forward, warnings; volumes; language), as the groups look for them among their children.
         static void BuildPreferences(Transform canvas, List<RenpyScreenBehaviour> screens)
         {
             var preferences = Screen<RenpyPreferencesMenuUI>(canvas, screens, RenpyScreenID.PreferencesMenu, "preferences");
+            for (int i = 0; i < 5; i++)
+                preferences.NavigationGroupButtons.Add(MakeButton<RenpyNavigationGroupButtonUI>("OptionGroup" + (i + 1), preferences.transform));
+            Transform Group(int i) => preferences.NavigationGroupButtons[i].transform;
+            foreach (RenpyNavigationGroupButtonUI group in preferences.NavigationGroupButtons)
+                group.buttonObject.onClick.AddListener(group.OnButtonConfirmed);
+            for (int i = 0; i < 5; i++) // right of the navigation, one under another: keys move between them
+                Group(i).localPosition = new Vector3(400f, -200f * i, 0f);
+            // The navigation's buttons move as it sets them (wrapping up and down), and right into the first group.
+            var navigation = (RenpyNavigationUI)screens.Find(s => s is RenpyNavigationUI);
+            foreach (RenpyButtonUI button in new List<RenpyButtonUI>(navigation.buttons) { navigation.returnButton })
+                RenpyNavigationUI.SetNavigation(button.buttonObject, Navigation.Mode.Explicit, null, null, null, preferences.NavigationGroupButtons[0].buttonObject);
             preferences.sliders = new RenpySliderUI[4];
             for (int i = 0; i < preferences.sliders.Length; i++)
             {
-                RenpySliderUI slider = preferences.sliders[i] = Wiring.Make("Slider" + (i + 1), preferences.transform).AddComponent<RenpySliderUI>();
+                RenpySliderUI slider = preferences.sliders[i] = Wiring.Make("Slider" + (i + 1), Group(i < 2 ? 1 : 2)).AddComponent<RenpySliderUI>();
                 slider.slider = slider.gameObject.AddComponent<Slider>();
                 slider.textObject = Text(slider.name + "Text", slider.transform);
                 slider.outlines = Outlined(slider.textObject, slider.transform);
             }
             for (int i = 0; i < 3; i++)
-                preferences.Toggles.Add(MakeToggle("Option" + (i + 1), preferences.transform));
-            for (int i = 0; i < 5; i++)
-                preferences.NavigationGroupButtons.Add(MakeButton<RenpyNavigationGroupButtonUI>("OptionGroup" + (i + 1), preferences.transform));
+                preferences.Toggles.Add(MakeToggle("Option" + (i + 1), Group(i < 2 ? 0 : 1)));
+            foreach (RenpyNavigationGroupButtonUI group in preferences.NavigationGroupButtons)
+                for (int i = 0; i < group.transform.childCount; i++)
+                    group.transform.GetChild(i).localPosition = new Vector3(0f, -40f * i, 0f);
+            var language = preferences.languageSelector = Wiring.Make("Language", Group(3)).AddComponent<LanguageSelector>();
+            language.languageText = Text("languageText", language.transform);
+            RenpyButtonUI apply = MakeButton("LanguageApply", language.transform);
+            language.applyButton = apply.gameObject;
+            language.applyText = apply.textObject;
+            apply.buttonObject.onClick.AddListener(language.ApplyLanguageChange);
+            Wiring.Fill(language, 1);
+            language.leftArrowButton.onClick.AddListener(language.PreviousLanguage);
+            language.rightArrowButton.onClick.AddListener(language.NextLanguage);
+            language.refreshAction.AddListener(preferences.SwitchLanguage);
             preferences.DefaultSelectedNavigationGroup = preferences.NavigationGroupButtons[0];
             preferences.version = MakeButton("Version", preferences.transform);
+        }
+
+        // The poem word game: a page label and ten word labels, each a button that picks its word.
+        static void BuildPoemGame(Transform canvas, List<RenpyScreenBehaviour> screens, RenpyMainBase main)
+        {
+            var poem = Screen<PoetryGameScreen>(canvas, screens, RenpyScreenID.PoemGameScreen, "poem_game");
+            poem.gameObject.AddComponent<Canvas>();
+            poem.RenpyMainBase = main;
+            poem.PoetryPageLabel = Text("PoemPage", poem.transform);
+            poem.TextParent = Wiring.Make("PoemWords", poem.transform);
+            poem.PoetryWordLabels = new WordSelect[10];
+            for (int i = 0; i < poem.PoetryWordLabels.Length; i++)
+            {
+                var word = Text("PoemWord" + (i + 1), poem.TextParent.transform).gameObject.AddComponent<WordSelect>();
+                word.gameObject.AddComponent<Button>().onClick.AddListener(() => poem.OnWordSelected(word));
+                poem.PoetryWordLabels[i] = word;
+            }
+            poem.DefaultSelectableButton = poem.PoetryWordLabels[0].GetComponent<Button>();
         }
 
         static BlackBarController BuildBlackBars(Transform canvas)

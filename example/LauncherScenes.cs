@@ -40,11 +40,13 @@ namespace Example
             PostProcessLayer layer = camera.gameObject.AddComponent<PostProcessLayer>();
             var volume = Wiring.Make("GlobalPostProcessVolume").AddComponent<PostProcessVolume>();
 
+            Wiring.Make("GraphicsSettings").AddComponent<RenpyGraphicsSettings>(); // applies the display preference
             var events = Wiring.Make("EventSystem");
             var input = events.AddComponent<RenpyInputManager>();
 
             RectTransform canvas = MakeCanvas("LauncherMain");
             var main = canvas.gameObject.AddComponent<LauncherMain>();
+            main.blackBarController = BuildBlackBars(canvas);
             main.launcherCamera = camera.gameObject;
             main.launcherEvents = events;
             main.LauncherInputManager = input;
@@ -66,6 +68,7 @@ namespace Example
 
             main.LauncherSoundSource = Wiring.Make("LauncherSounds").AddComponent<SoundSource>();
             LauncherMain.Sounds.Clear(); // static: a fresh process has it empty (a test may build the scene again)
+            LauncherMain.LoadDDLCScene = LauncherMain.ddlcSceneLoaded = false;
             main.SoundsList = new List<AudioClip>();
             foreach (string sound in new[] { "a2", "n2", "i2", "i4", "n1", "i5", "i3" })
                 main.SoundsList.Add(Asset<AudioClip>(sound));
@@ -87,6 +90,8 @@ namespace Example
             main.MouseInputBlocker = Wiring.Add<Image>("MouseInputBlocker", canvas, 0);
             main.UnlockToast = Wiring.Add<Canvas>("UnlockToast", canvas, 0).gameObject.AddComponent<UnlockToast>();
             Wiring.Fill(main.UnlockToast, 1);
+            Animator toastAnimator = main.UnlockToast.AnimatorComponent; // its controller starts waiting for a toast
+            toastAnimator.Play("Wait", toastAnimator.GetLayerIndex("ShowUnlock"));
 
             main.apps = new List<LauncherApp>();
             BuildBios(App<BiosApp>(main, LauncherAppId.Bios));
@@ -98,20 +103,37 @@ namespace Example
             var gallery = App<GalleryApp>(main, LauncherAppId.Gallery);
             gallery.TitlebarPrefab = Prefab("GalleryTitlebar", gallery, typeof(WindowBarTextRefresher));
             Wiring.Add<Button>("GalleryClose", gallery.TitlebarPrefab.transform, 0);
+            var section = (gallery.ThumbnailSectionPrefab = Prefab("GallerySection", gallery, typeof(GallerySection))).GetComponent<GallerySection>();
+            var thumb = (section.ThumbnailPrefab = Prefab("GalleryThumbnail", gallery, typeof(UnityPS.ButtonSelectionState), typeof(SceneThumbnail))).GetComponent<SceneThumbnail>();
+            Object.DestroyImmediate(thumb.Button.gameObject);
+            thumb.Button = thumb.GetComponent<UnityPS.ButtonSelectionState>();
+            SceneCall.Add(thumb.Button, thumb, nameof(SceneThumbnail.OnSelected));
+            gallery.ThumbnailView = Wiring.Make("ThumbnailView", gallery.transform); // the thumbnails hide with their view
+            gallery.ThumbnailScrollView = Wiring.Add<ScrollRect>("ThumbnailScrollView", gallery.ThumbnailView.transform);
+            gallery.ThumbnailScrollArea = gallery.ThumbnailScrollView.content = Wiring.Make("ThumbnailContent", gallery.ThumbnailScrollView.transform).AddComponent<RectTransform>();
+            gallery.ThumbnailPanel = Wiring.Make("GalleryFilmstrip", gallery.transform).transform; // the preview's strip of neighbours
+            gallery.Thumbnails = new Image[5];
+            for (int i = 0; i < gallery.Thumbnails.Length; i++)
+                gallery.Thumbnails[i] = Wiring.Add<Image>("GalleryStrip" + i, gallery.ThumbnailPanel, 0);
             BuildJukebox(App<JukeboxApp>(main, LauncherAppId.Jukebox));
             App<FileViewerApp>(main, LauncherAppId.FileViewer);
             BuildMail(App<MailApp>(main, LauncherAppId.Mail));
             BuildSettings(App<SettingsApp>(main, LauncherAppId.Settings));
             var stories = App<SideStoriesApp>(main, LauncherAppId.SideStories);
             ListWindow(stories, out stories.ListPanel, out stories.ContentPanel, out stories.ReadingPanel, out stories.TitlebarPrefab, out stories.BottomBarPrefab);
-            App<VMApp>(main, LauncherAppId.VM);
+            BuildSideStories(stories);
+            App<VMApp>(main, LauncherAppId.VM).resetDDLCLinesAsset = Asset<TextAsset>("vmreset");
             foreach (LauncherApp app in main.apps)
             {
                 Share(app, main, main.JukeboxPlayer, volume, layer);
                 Wiring.Fill(app, 3);
+                app.notificationIcon.SetActive(false); // the new-content dot shows once the app finds something new
                 app.gameObject.SetActive(false);
             }
 
+            main.ControllerDisconnectedWindow = Wiring.Make("ControllerDisconnectedWindow", canvas).AddComponent<LauncherControllerDisconnectedUI>();
+            main.ControllerDisconnectedWindow.launcherMain = main;
+            Wiring.Fill(main.ControllerDisconnectedWindow, 1);
             Wiring.Fill(main, 2);
             // Outlines belong to the game's widgets (they follow its graphics settings): the launcher's have none.
             foreach (RenpyOutlinesUI outlines in canvas.GetComponentsInChildren<RenpyOutlinesUI>(true))
@@ -119,6 +141,9 @@ namespace Example
             // Dialogs are hidden until shown.
             main.MessageDialog.gameObject.SetActive(false);
             main.ConfirmationWindow.gameObject.SetActive(false);
+            main.ConfirmationWindow.ConfirmButton.onClick.AddListener(main.ConfirmationWindow.Confirm);
+            main.ConfirmationWindow.CancelButton.onClick.AddListener(main.ConfirmationWindow.Cancel);
+            main.ConfirmationWindow.OKButton.onClick.AddListener(main.ConfirmationWindow.Confirm);
             main.ControllerDisconnectedWindow.gameObject.SetActive(false);
             main.LoadingScreenCanvas.SetActive(false);
         }
@@ -159,6 +184,8 @@ namespace Example
             desktop.StartButtonColouredBg = Wiring.Add<Image>("StartButton", desktop.DesktopDesktop.transform, 0);
             desktop.StartButtonColouredBg.gameObject.AddComponent<Button>();
             desktop.ClockText = Wiring.Add<TextMeshProUGUI>("Clock", desktop.DesktopDesktop.transform, 0);
+            var box = Wiring.Make("DesktopArea", desktop.DesktopDesktop.transform).AddComponent<DesktopBoxDraw>();
+            Wiring.Add<Image>("SelectionBox", box.transform, 0);
             desktop.FadePanel = Wiring.Add<Image>("FadePanel", desktop.transform, 0);
             desktop.FadePanel.gameObject.AddComponent<Button>();
 
@@ -212,6 +239,23 @@ namespace Example
             bottomBar = Prefab(app.appId + "BottomBar", app, typeof(BottomBarComponent), typeof(WindowBarTextRefresher));
         }
 
+        // One row: the side story (unlocked by "sidestory1") and the test entry that opens the VM terminal.
+        static void BuildSideStories(SideStoriesApp stories)
+        {
+            var row = Wiring.Make("SideStoryRow", stories.ContentPanel.transform).AddComponent<SideStoryInfoComponent>();
+            row.UnlockName1 = "sidestory1";
+            row.RenpyLabel1 = "launchb_sidestory";
+            row.RenpyLabel2 = "testvm";
+            row.Button1 = Wiring.Add<Button>("SideStory1", row.transform, 0);
+            row.Button2 = Wiring.Add<Button>("SideStory2", row.transform, 0);
+            foreach (Button button in new[] { row.Button1, row.Button2 })
+                Wiring.Add<Image>(button.name + "Selected", button.transform, 0); // child 0: the selection frame
+            row.ButtonImage1 = Wiring.Add<Image>("SideStory1Image", row.Button1.transform, 0);
+            row.ButtonImage2 = Wiring.Add<Image>("SideStory2Image", row.Button2.transform, 0);
+            Wiring.Fill(row, 1);
+            stories.SideStoryInfoComponents = new[] { row };
+        }
+
         static void BuildMail(MailApp mail)
         {
             ListWindow(mail, out mail.ListPanel, out mail.ContentPanel, out mail.ReadingPanel, out mail.TitlebarPrefab, out mail.BottomBarPrefab);
@@ -231,6 +275,8 @@ namespace Example
             header.BackButton = null; // the close button turns into "back" inside a folder
             header.CloseButton = Wiring.Add<AppActionButtonExtension>("Close", header.transform, 0);
             Wiring.Add<TextMeshProUGUI>("CloseText", header.CloseButton.transform, 0);
+            // The breadcrumbs' children: the root's mark (here the divider), then one entry per folder.
+            Object.DestroyImmediate(header.FolderBreadcrumbs.FileEntryPrefab);
             header.FolderBreadcrumbs.FileEntryPrefab = Prefab("FilesPathEntry", files, typeof(FilePathEntry));
             files.FileListPanel = Prefab("FilesList", files, typeof(CanvasGroup), typeof(FileListComponent));
             files.BottomBarPrefab = Prefab("FilesBottomBar", files, typeof(FileBrowserBottomBarComponent), typeof(WindowBarTextRefresher));
@@ -247,6 +293,11 @@ namespace Example
                 Wiring.Add<ScrollRect>("AllTracks", jukebox.transform), Wiring.Add<ScrollRect>("CustomPlaylist", jukebox.transform),
             };
             jukebox.PlayListParents = new[] { jukebox.PlaylistScrollviews[0].gameObject, jukebox.PlaylistScrollviews[1].gameObject };
+            foreach (ScrollRect list in jukebox.PlaylistScrollviews)
+                list.content = Wiring.Make(list.name + "Content", list.transform).AddComponent<RectTransform>();
+            var track = (jukebox.DesktopTrackListingPrefab = Prefab("JukeboxTrack", jukebox, typeof(Button), typeof(TrackListingEntry))).GetComponent<TrackListingEntry>();
+            SceneCall.Add(track.GetComponent<Button>(), track, nameof(TrackListingEntry.OnClicked));
+            jukebox.BlankPanel = Prefab("JukeboxBlank", jukebox, typeof(Image));
             jukebox.PlaySprites = new[] { Asset<Sprite>("play"), Asset<Sprite>("play_highlight") };
             jukebox.PauseSprites = new[] { Asset<Sprite>("pause"), Asset<Sprite>("pause_highlight") };
         }
@@ -273,6 +324,17 @@ namespace Example
             settings.resolutionSelector = Wiring.Make("Resolution", settings.transform).AddComponent<UISelector>();
             settings.resolutionSelector.itemsProvider = ScriptableObject.CreateInstance<ResolutionSelectorProvider>();
             Wiring.Fill(settings.resolutionSelector, 1);
+            settings.vsyncToggle = Wiring.Add<Toggle>("VSync", settings.transform, 0);
+            var vsync = settings.vsyncToggle.gameObject.AddComponent<VSyncSetter>();
+            vsync.toggle = settings.vsyncToggle;
+            settings.vsyncToggle.onValueChanged.AddListener(vsync.ToggleValueChanged);
+            settings.vsyncToggle.navigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnUp = fullscreen.toggleObject, selectOnDown = settings.resolutionSelector.GetSelectable() };
+            settings.languageSelector = Wiring.Make("Language", settings.transform).AddComponent<LanguageSelector>();
+            settings.languageApplyButton = Wiring.Add<Button>("LanguageApply", settings.languageSelector.transform, 0);
+            settings.languageSelector.applyButton = settings.languageApplyButton.gameObject;
+            settings.languageApplyButton.onClick.AddListener(settings.languageSelector.ApplyLanguageChange);
+            Wiring.Fill(settings.languageSelector, 1);
+            Wiring.Add<Button>("SettingsQuit", settings.transform, 0).onClick.AddListener(settings.QuitLauncher);
         }
 
         // A prefab: an object under the inactive holder with the given components, their references to the owner's

@@ -27,7 +27,7 @@ namespace Example
             while (!s_Quit && (line = Console.ReadLine()) != null)
             {
                 if (!Command(line.Trim()))
-                    Console.WriteLine("commands: submit | cancel | up | down | left | right | click <object> | type <text> | wait <seconds> | quit");
+                    Console.WriteLine("commands: submit | cancel | up | down | left | right | click <object> | drag <object> | press <input> | type <text> | wait <seconds> | suspend | close | quit");
             }
             return 0;
         }
@@ -41,14 +41,19 @@ namespace Example
             {
                 case "": return true;
                 case "quit": s_Quit = true; return true;
+                case "close": Application.Quit(); break; // the window's close button: the game may ask first
                 case "submit": Press("Submit", KeyCode.Return); break;
                 case "cancel": Press("Cancel", KeyCode.Escape); break;
+                case "press": Press(arg, KeyCode.None); break;
                 case "up": Move("Vertical", 1f, KeyCode.UpArrow); break;
                 case "down": Move("Vertical", -1f, KeyCode.DownArrow); break;
                 case "left": Move("Horizontal", -1f, KeyCode.LeftArrow); break;
                 case "right": Move("Horizontal", 1f, KeyCode.RightArrow); break;
                 case "type": Input.SetInputString(arg); break;
                 case "click": Click(arg); break;
+                case "suspend": Suspend(); break;
+                case "resize": Resize(arg); break;
+                case "drag": Drag(arg); break;
                 case "wait":
                     Run(float.Parse(arg, CultureInfo.InvariantCulture));
                     return true;
@@ -69,7 +74,8 @@ namespace Example
         }
 
         // The game's input settings name the keyboard's inputs after the device, as RenpyInputManager reads them; it
-        // moves the selection itself, so the plain axes stay still (else each move would step twice).
+        // moves the selection and submits to it itself, so the plain axes and buttons stay still (else each move would
+        // step twice and a toggle would flip back).
         const string KeyboardInputs = "Keyboard-StandaloneWindows-";
 
         // One frame; the program paces its frames in real time (the code also waits on other threads), tests do not.
@@ -82,11 +88,9 @@ namespace Example
 
         static void Press(string button, KeyCode key)
         {
-            Input.SetButton(button, true);
             Input.SetButton(KeyboardInputs + button, true);
             Input.SetKey(key, true);
             Step();
-            Input.SetButton(button, false);
             Input.SetButton(KeyboardInputs + button, false);
             Input.SetKey(key, false);
         }
@@ -100,7 +104,9 @@ namespace Example
             Input.SetKey(key, false);
         }
 
-        static void Click(string name)
+        static void Click(string name) => Click(name, false);
+
+        static bool Click(string name, bool hold)
         {
             GameObject target = null;
             foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>())
@@ -109,14 +115,43 @@ namespace Example
             if (target == null)
             {
                 Console.WriteLine("(nothing active is called " + name + ")");
-                return;
+                return false;
             }
             EventSystem.current.pointerTarget = target;
             Input.SetMouseButton(0, true);
             Step();
+            if (hold)
+                return true;
             Input.SetMouseButton(0, false);
             Step();
             EventSystem.current.pointerTarget = null;
+            return true;
+        }
+
+        // Presses the left button over the object, moves the mouse by (200, 100) pixels and releases it.
+        static void Drag(string name)
+        {
+            if (!Click(name, true))
+                return;
+            Input.SetMousePosition(Input.mousePosition + new Vector3(200f, 100f));
+            Step();
+            Input.SetMouseButton(0, false);
+            Step();
+            EventSystem.current.pointerTarget = null;
+        }
+
+        // The player resizes the window to "<width> <height>" pixels.
+        static void Resize(string size)
+        {
+            string[] wh = size.Split(' ');
+            Screen.SetResolution(int.Parse(wh[0]), int.Parse(wh[1]), Screen.fullScreenMode);
+        }
+
+        // The platform sends the app to the background: a running game writes its lifecycle save, which the next start resumes.
+        static void Suspend()
+        {
+            if (UnityEngine.Object.FindObjectOfType<RenpyMainBase>() != null)
+                _ = Renpy.Saves.SaveLifecycleSaveFile();
         }
 
         static void PrintTexts()

@@ -39,7 +39,7 @@ namespace Example
             {
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null)
+                    if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null || field.IsNotSerialized)
                         continue;
                     object value = field.GetValue(target);
                     if (value is UnityEngine.Object uo ? uo != null : value != null)

@@ -1,4 +1,4 @@
-// The start (example/): from the launcher's desktop into the sample script's first line, with scripted input.
+// The start (example/): from the launcher's desktop through the main menu into the sample script's first line, with scripted input.
 using RenpyLauncher;
 using Xunit;
 
@@ -13,7 +13,7 @@ namespace Tests
             Assert.Equal(LauncherAppId.Desktop, TestHost.ToDesktop().ActiveAppId);
 
             TestHost.Do("submit", "wait 3");
-            RenpyWindowManager say = TestHost.Find<RenpyWindowManager>();
+            RenpyWindowManager say = TestHost.NewGame();
             Assert.Equal("Welcome to the club.", say.whatText.text);
             Assert.Equal("Mira", say.whoText.text);
         }

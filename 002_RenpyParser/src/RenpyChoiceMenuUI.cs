@@ -68,9 +68,14 @@ public class RenpyChoiceMenuUI : RenpyScreenBehaviour
 		}
 	}
 
+	// With a keyboard or controller the focus goes to the choices (the quick menu may hold it).
 	public override void OnShow()
 	{
 		Renpy.CurrentLanguageSet += this.OnCurrentLanguageSet;
+		if (Renpy.Input.CurrentInputModalityIsKeyboardOrController && this.m_Count > 0)
+		{
+			UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(this.GetDefaultSelectable().gameObject);
+		}
 	}
 
 	public override void OnHide()

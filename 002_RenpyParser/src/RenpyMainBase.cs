@@ -287,8 +287,9 @@ public class RenpyMainBase : MonoBehaviour, IContextControl
 
     public async void ResetVariablesOnNewGame()
     {
-        scriptExecution.GetContext().ClearAllVariables();
-        scriptExecution.GetContext().InitializeContext(RenpyScript.AudioDefines, RenpyScript.Defaults, RenpyScript.Globals, RenpyScript.Styles);
+        // The game's own context: GetContext() gives the one last run, which may be an image's block (the main menu's art).
+        context.ClearAllVariables();
+        context.InitializeContext(RenpyScript.AudioDefines, RenpyScript.Defaults, RenpyScript.Globals, RenpyScript.Styles);
 
         Renpy.ResetExecutionVariables();
         if(!SkipPersistentState)

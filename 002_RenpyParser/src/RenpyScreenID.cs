@@ -18,4 +18,5 @@ public enum RenpyScreenID
     PoemGameScreen,
     TearScreen,
     InvertScreen,
+    QuickMenu,
 }

@@ -56,9 +56,10 @@ public class RenpySliderUI : MonoBehaviour, IRenpyUISelectable
 
     public DisplayStyle CurrentDisplayStyle { get; set; }
 
+    // Changes while hidden (the menu setting the range up) are not the player's.
     void OnValueChanged(float value)
     {
-        if (!m_SettingValue)
+        if (!m_SettingValue && gameObject.activeSelf)
         {
             Renpy.Preferences.SetPreference(m_PreferenceType, value);
         }

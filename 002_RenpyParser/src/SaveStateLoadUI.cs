@@ -29,8 +29,10 @@ public class SaveStateLoadUI : RenpyScreenBehaviour
         _closeButton.onClick.AddListener(Return);
     }
 
+    // Beside the navigation, as the other game menu screens.
     public override async void OnShow()
     {
+        m_ScreenManager.RequestShowScreen(RenpyScreenID.NavigationScreen);
         _workingText.gameObject.SetActive(false);
         foreach (var element in _elements)
             Destroy(element.gameObject);
@@ -57,15 +59,30 @@ public class SaveStateLoadUI : RenpyScreenBehaviour
         else if (await Renpy.Saves.Exists(slot))
         {
             RequestHide();
-            await Renpy.Saves.Load(slot);
+            if (await Renpy.Saves.Load(slot))
+            {
+                // Out of the menus into the loaded game, as RenpyMainBase does after its own load.
+                m_ScreenManager.InMainMenu = false;
+                m_ScreenManager.RequestHideScreen(RenpyScreenID.MainMenu);
+                m_ScreenManager.GetScreen<RenpyNavigationUI>(RenpyScreenID.NavigationScreen).OnMenuClose();
+                Renpy.ContextControl.GameLoaded();
+            }
         }
         _workingText.gameObject.SetActive(false);
+    }
+
+    public override void OnHide()
+    {
+        m_ScreenManager.RequestHideScreen(RenpyScreenID.NavigationScreen);
     }
 
     public override void Return()
     {
         RequestHide();
-        m_ScreenManager.RequestShowScreen(RenpyScreenID.NavigationScreen);
+        if (m_ScreenManager.InMainMenu)
+            m_ScreenManager.RequestShowScreen(RenpyScreenID.MainMenu);
+        else
+            m_ScreenManager.GetScreen<RenpyNavigationUI>(RenpyScreenID.NavigationScreen).OnMenuClose();
     }
 
     public override Selectable GetDefaultSelectable()

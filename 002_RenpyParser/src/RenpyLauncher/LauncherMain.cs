@@ -621,6 +621,7 @@ namespace RenpyLauncher
         {
             UnlockSystem.Initialize(UnlockConfiguration.UnlockList);
         }
+        UnlockSystem.Instance.OnUnlockCompletedEvent += UnlockToast.ShowUnlock;
 
         Renpy.Initialize(this);
 
@@ -796,6 +797,7 @@ namespace RenpyLauncher
     void OnDestroy()
     {
         m_Exited = true;
+        UnlockSystem.Instance.OnUnlockCompletedEvent -= UnlockToast.ShowUnlock;
     }
 
     void HandleCloseSubscription(LauncherAppId newLid)

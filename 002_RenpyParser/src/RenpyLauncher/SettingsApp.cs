@@ -300,7 +300,7 @@ namespace RenpyLauncher
 
         public override GameObject DefaultSelectedObject()
         {
-            return m_Sliders[0].slider.gameObject;
+            return m_Sliders[0] != null ? m_Sliders[0].slider.gameObject : null; // null until Start has run
         }
 
         public async void QuitLauncher()

@@ -137,7 +137,7 @@ namespace RenpyLauncher
             m_TitlebarComponent.Setup(null, () => OnSideStoryCloseClicked());
             BackButtonSeparator = m_TitlebarComponent.BackButtonSeparator;
 
-            Instantiate(bottombarPrefab, parent);
+            m_bottomBarTextRefresher = Instantiate(bottombarPrefab, parent).GetComponent<WindowBarTextRefresher>();
 
             var windowRectTransform = Window.transform as RectTransform;
 
@@ -236,7 +236,7 @@ namespace RenpyLauncher
                 var ja = Renpy.LauncherMain.GetApp<JukeboxApp>(LauncherAppId.Jukebox);
                 if (ja != null)
                 {
-                    ja.Stop();
+                    ja.JukeboxPlayer.Stop(); // ja.Stop() also refreshes the jukebox window, built only once it has been opened
                 }
 
                 OnVMClicked();

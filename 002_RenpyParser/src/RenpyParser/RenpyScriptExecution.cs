@@ -240,7 +240,7 @@ namespace RenpyParser
 		private void StartExecution()
 		{
 			Executing = true;
-			CoroutineID coroutineTag = CoroutineManager.AllocateCoroutine();
+			CoroutineID coroutineTag = CoroutineManager.AllocateCoroutine(CoroutineFlags.OnComponentDestroyOnLoad | CoroutineFlags.StopOnRevert);
 			IEnumerator coroutine = RunCoroutine(_executionContext, 0, coroutineTag, false);
 			CoroutineManager.StartCoroutine(coroutineTag, coroutine);
 		}

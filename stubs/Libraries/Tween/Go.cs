@@ -30,11 +30,13 @@ public static class Go
 
     internal static void Clear() => s_Tweens.Clear();
 
+    // The runner updates before the scene's objects, as the callers expect (a window's start flow hides the window
+    // only after the app's Start): a tween played during this frame moves from the next one.
     internal static void Tick(float deltaTime)
     {
         foreach (AbstractGoTween tween in s_Tweens.ToArray())
         {
-            if (tween.state != GoTweenState.Running || !s_Tweens.Contains(tween)) continue;
+            if (tween.state != GoTweenState.Running || !s_Tweens.Contains(tween) || tween.PlayFrame == Time.frameCount) continue;
             try { tween.Seek(tween.Elapsed + deltaTime, true); }
             catch (Exception e) { Debug.LogException(e); tween.destroy(); continue; }
             tween.AfterTick();
@@ -47,6 +49,7 @@ public abstract class AbstractGoTween
     Action<AbstractGoTween> m_OnBegin, m_OnComplete;
     internal AbstractGoTween Parent;
     internal float Elapsed;
+    internal int PlayFrame = -1;
     internal bool Begun, Done;
 
     public GoTweenState state { get; protected set; } = GoTweenState.Paused;
@@ -59,6 +62,7 @@ public abstract class AbstractGoTween
     public void play()
     {
         if (state == GoTweenState.Destroyed) return;
+        if (state != GoTweenState.Running) PlayFrame = Time.frameCount;
         state = GoTweenState.Running;
         if (Parent == null) Go.Add(this);
     }
@@ -72,6 +76,7 @@ public abstract class AbstractGoTween
     public void restart(bool skipDelay = true)
     {
         Rewind();
+        PlayFrame = Time.frameCount;
         play();
     }
 

@@ -50,6 +50,26 @@ namespace UnityPS.Platform
         }
     }
 
+    sealed class TypeSurrogate : ISerializationSurrogate
+    {
+        public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
+        {
+            info.SetType(typeof(TypeReference));
+            info.AddValue("name", ((Type)obj).AssemblyQualifiedName);
+        }
+
+        public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector) => obj;
+    }
+
+    [Serializable]
+    sealed class TypeReference : ISerializable, IObjectReference
+    {
+        readonly string m_Name;
+        TypeReference(SerializationInfo info, StreamingContext context) { m_Name = info.GetString("name"); }
+        public void GetObjectData(SerializationInfo info, StreamingContext context) => info.AddValue("name", m_Name);
+        public object GetRealObject(StreamingContext context) => Type.GetType(m_Name);
+    }
+
     // Files under the folder named by env GAME_DATA, else Application.persistentDataPath; relative paths are taken
     // from there. Every operation completes synchronously.
     sealed class DiskFileSystem : IFileSystem
@@ -76,7 +96,13 @@ namespace UnityPS.Platform
             else File.Create(full).Dispose();
         }
 
-        public IFormatter BuildBinaryFormatter() => new BinaryFormatter();
+        // The engine's runtime serialises a Type (by name); .NET no longer does, so a surrogate writes its name.
+        public IFormatter BuildBinaryFormatter()
+        {
+            var selector = new SurrogateSelector();
+            selector.AddSurrogate(typeof(Type).GetType(), new StreamingContext(StreamingContextStates.All), new TypeSurrogate());
+            return new BinaryFormatter { SurrogateSelector = selector };
+        }
 
         public void Delete(string path)
         {

@@ -57,6 +57,7 @@ namespace UnityEngine
         static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
         static readonly StringBuilder s_PendingString = new StringBuilder();
         static Touch[] s_Touches = new Touch[0];
+        static string[] s_Joysticks = new string[0];
 
         // ---- host setters ----
         public static void SetKey(KeyCode key, bool down) => s_Keys.Set(key, down);
@@ -66,6 +67,7 @@ namespace UnityEngine
         public static void SetMousePosition(Vector3 position) => mousePosition = position;
         public static void SetInputString(string typed) => s_PendingString.Append(typed);
         public static void SetTouches(params Touch[] touches) => s_Touches = touches ?? new Touch[0];
+        public static void SetJoystickNames(params string[] names) => s_Joysticks = names ?? new string[0];
 
         // ---- queries ----
         public static Vector3 mousePosition { get; private set; }
@@ -75,7 +77,7 @@ namespace UnityEngine
         public static bool anyKeyDown => s_Keys.Down.Count > 0 || s_Mouse.Down.Count > 0 || s_Buttons.Down.Count > 0;
         public static Touch[] touches => (Touch[])s_Touches.Clone();
         public static int touchCount => s_Touches.Length;
-        public static string[] GetJoystickNames() => new string[0];
+        public static string[] GetJoystickNames() => (string[])s_Joysticks.Clone();
 
         public static bool GetKey(KeyCode key) => s_Keys.Held(key);
         public static bool GetKeyDown(KeyCode key) => s_Keys.Down.Contains(key);
@@ -130,6 +132,7 @@ namespace UnityEngine
             s_PendingString.Clear();
             inputString = "";
             s_Touches = new Touch[0];
+            s_Joysticks = new string[0];
             mousePosition = default;
         }
     }
