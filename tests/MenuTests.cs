@@ -11,8 +11,10 @@ namespace Tests
     {
         static RenpyScreenManager Screens => RenpyScreenManager.Instance;
 
+        // The entries' texts; the quit entry, which names the game, as its first word.
         static string[] NavigationTexts() =>
-            TestHost.Find<RenpyNavigationUI>().buttons.Where(b => b.gameObject.activeSelf).Select(b => b.textObject.text).ToArray();
+            TestHost.Find<RenpyNavigationUI>().buttons.Where(b => b.gameObject.activeSelf).Select(b => b.textObject.text)
+                .Select(t => t.StartsWith("Exit ") ? "Exit" : t).ToArray();
 
         static string Say() => TestHost.Find<RenpyWindowManager>().whatText.text;
 
@@ -29,7 +31,7 @@ namespace Tests
             ToMainMenu();
             Assert.True(Screens.IsScreenShowing(RenpyScreenID.MainMenu));
             Assert.True(Screens.InMainMenu);
-            Assert.Equal(new[] { "New Game", "Load Game", "Settings", "Exit DDLC" }, NavigationTexts());
+            Assert.Equal(new[] { "New Game", "Load Game", "Settings", "Exit" }, NavigationTexts());
             Assert.False(TestHost.Find<RenpyNavigationUI>().label.mainText.gameObject.activeInHierarchy); // no page title
         }
 
@@ -61,7 +63,7 @@ namespace Tests
             TestHost.ToFirstLine();
             TestHost.Do("click History");
             Assert.True(Screens.IsScreenShowing(RenpyScreenID.HistoryScreen));
-            Assert.Equal(new[] { "History", "Save Game", "Load Game", "Main Menu", "Settings", "Exit DDLC" }, NavigationTexts());
+            Assert.Equal(new[] { "History", "Save Game", "Load Game", "Main Menu", "Settings", "Exit" }, NavigationTexts());
             Assert.Equal("History", TestHost.Find<RenpyNavigationUI>().label.mainText.text);
 
             TestHost.Do("click Navigation5");
