@@ -74,6 +74,7 @@ namespace Example
             Screen<RenpyTearScreenUI>(canvas, screens, RenpyScreenID.TearScreen, "tear");
             Screen<RenpyInvertScreenUI>(canvas, screens, RenpyScreenID.InvertScreen, "invert");
             BuildPoemGame(canvas, screens, main);
+            BuildPoemScreen(canvas, screens);
             BuildCredits(canvas, main);
             foreach (RenpyScreenBehaviour screen in screens)
                 Wiring.Fill(screen, 2);
@@ -261,6 +262,19 @@ namespace Example
                 poem.PoetryWordLabels[i] = word;
             }
             poem.DefaultSelectableButton = poem.PoetryWordLabels[0].GetComponent<Button>();
+        }
+
+        // A poem on its paper: its text in a scroll view, and the continue hint.
+        static void BuildPoemScreen(Transform canvas, List<RenpyScreenBehaviour> screens)
+        {
+            var poem = Screen<RenpyPoemUI>(canvas, screens, RenpyScreenID.PoemScreen, "poem");
+            var scroll = Wiring.Add<ScrollRect>("PoemScroll", poem.transform, 0);
+            scroll.content = poem.ContentSize = (RectTransform)Wiring.Make("PoemContent", scroll.transform).transform;
+            poem.text = Text("PoemText", scroll.content);
+            scroll.verticalScrollbar = poem.PoemScrollbar = Wiring.Add<Scrollbar>("PoemScrollbar", poem.transform, 0);
+            poem.continueButtonText = Text("PoemContinue", poem.transform);
+            poem.styleOverrideHolder = ScriptableObject.CreateInstance<PoemStyleOverrideHolder>();
+            poem.styleOverrideHolder.overrides = new PoemStyleOverrideHolder.PoemStyleOverride[0];
         }
 
         static BlackBarController BuildBlackBars(Transform canvas)

@@ -117,5 +117,22 @@ namespace Tests
             Assert.True(toast.GetComponent<Canvas>().enabled);
             Assert.Contains(toast.ToastText.text, new[] { "A poem written", "A perfect poem" });
         }
+
+        // "call screen poem(...)": the poem the script made shows on its paper; submit hides it and the word game follows.
+        [Fact]
+        public void PoemShowsItsTextAndSubmitContinues()
+        {
+            TestHost.ToFirstLine();
+            var screens = RenpyScreenManager.Instance;
+            for (int i = 0; i < 30 && !screens.IsScreenShowing(RenpyScreenID.PoemScreen); i++)
+                TestHost.Do("submit");
+            Assert.True(screens.IsScreenShowing(RenpyScreenID.PoemScreen));
+            Assert.Contains("The kettle hums along.", TestHost.Find<RenpyPoemUI>().text.text);
+            Assert.True(Renpy.Images.TryGetImage("paper", out _));
+            TestHost.Do("submit", "wait 1");
+            Assert.False(screens.IsScreenShowing(RenpyScreenID.PoemScreen));
+            Assert.False(Renpy.Images.TryGetImage("paper", out _));
+            Assert.True(screens.IsScreenShowing(RenpyScreenID.PoemGameScreen));
+        }
     }
 }

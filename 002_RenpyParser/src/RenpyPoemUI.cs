@@ -73,7 +73,7 @@ public class RenpyPoemUI : RenpyScreenBehaviour
 
 	public override void OnRefreshStyle()
 	{
-		GetComponentInChildren<ScrollRect>().verticalNormalizedPosition = 1f;
+		GetComponentInChildren<ScrollRect>(true).verticalNormalizedPosition = 1f;
 		RefreshScrollbarStep();
 		string text = m_Poem.text.Trim().Replace("\n", "\\n");
 		string title = string.Empty;

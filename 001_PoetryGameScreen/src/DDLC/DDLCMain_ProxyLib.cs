@@ -36,6 +36,32 @@ public class DDLCMain_ProxyLib : MonoBehaviour, IRenpyProxyLib
 	}
 
 	/// <summary>
+	/// "call screen poem(poem, paper)": shows a poem on its paper; the script waits until input continues.
+	/// </summary>
+	public void _screen_poem(object poem, string paper)
+	{
+		var ui = m_ContextControl.GetScreenManager().GetScreen<RenpyPoemUI>(RenpyScreenID.PoemScreen);
+		ui.SetData(poem, paper);
+		ui.RequestShow();
+		StartCoroutine(HideOnInput(ui));
+	}
+
+	private System.Collections.IEnumerator HideOnInput(RenpyPoemUI ui)
+	{
+		yield return null; // the input that led here is not the one that continues
+		yield return new WaitUntil(ui.OnInput);
+		ui.RequestHide();
+	}
+
+	/// <summary>
+	/// "$ poem_m = Poem(author, title, text)": a poem for the poem screen.
+	/// </summary>
+	public RenPyParser.Screens.PoemScreen.Poem Poem(string author, string title, string text)
+	{
+		return new RenPyParser.Screens.PoemScreen.Poem(author, title, text);
+	}
+
+	/// <summary>
 	/// "$ autosave()": the next say line writes the autosave slot.
 	/// </summary>
 	public void autosave()
