@@ -140,9 +140,8 @@ namespace Tests
             Assert.StartsWith("Initializing...", vm.label.text);
             TestHost.Do("wait 40"); // the glitch text types for up to half a minute
             Assert.Contains("Connection lost", vm.label.text);
-            // A click closes it. (Cancel closes it too, but the cancel is still flagged when Side Stories re-enables the
-            // input manager that was off during its opening, and it closes as well.)
-            TestHost.Do("click VM", "wait 1");
+            // Cancel closes it (as a click does) back to Side Stories, which stays open.
+            TestHost.Do("cancel", "wait 1");
             Assert.Equal(LauncherAppId.SideStories, main.ActiveAppId);
             TestHost.Do("cancel", "wait 1");
 

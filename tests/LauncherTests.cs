@@ -91,7 +91,10 @@ namespace Tests
             Assert.False(items[0].UnreadIcon.enabled);
             Assert.True(items[1].UnreadIcon.enabled);
 
-            TestHost.Do("cancel", "wait 1", "cancel", "wait 1");
+            TestHost.Do("cancel", "wait 1"); // back to the list
+            Assert.Equal(LauncherAppId.Mail, main.ActiveAppId);
+            Assert.False(mail.ReadingPanel.activeSelf);
+            TestHost.Do("cancel", "wait 1");
             Assert.Equal(LauncherAppId.Desktop, main.ActiveAppId);
             Assert.False(mail.notificationIcon.activeSelf);
 

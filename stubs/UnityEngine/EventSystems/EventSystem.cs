@@ -163,7 +163,8 @@ namespace UnityEngine.EventSystems
                 chosen.ActivateModule();
                 return;
             }
-            if (m_CurrentInputModule != null && m_CurrentInputModule.IsActive()) m_CurrentInputModule.Process();
+            // A current module switched off stays current and is still processed, as in Unity.
+            if (m_CurrentInputModule != null) m_CurrentInputModule.Process();
         }
     }
 }
