@@ -7,6 +7,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Rendering.PostProcessing;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace Example
@@ -130,6 +131,18 @@ namespace Example
                 app.notificationIcon.SetActive(false); // the new-content dot shows once the app finds something new
                 app.gameObject.SetActive(false);
             }
+
+            // The settings app is active in the scene, so that its language selector wakes with it and applies the saved
+            // language when the login loads the preferences; it is hidden once the scene has woken, before its first frame
+            // (the selector stops listening at its first Update).
+            GameObject settingsApp = main.GetApp<SettingsApp>(LauncherAppId.Settings).gameObject;
+            settingsApp.SetActive(true);
+            UnityAction<Scene, LoadSceneMode> hideSettings = null;
+            SceneManager.sceneLoaded += hideSettings = (scene, mode) =>
+            {
+                SceneManager.sceneLoaded -= hideSettings;
+                settingsApp.SetActive(false);
+            };
 
             main.ControllerDisconnectedWindow = Wiring.Make("ControllerDisconnectedWindow", canvas).AddComponent<LauncherControllerDisconnectedUI>();
             main.ControllerDisconnectedWindow.launcherMain = main;

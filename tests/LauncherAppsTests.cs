@@ -83,6 +83,8 @@ namespace Tests
             Assert.False(Screen.fullScreen);
             Assert.Equal(0f, Renpy.Preferences.GetPreference(PreferenceType.Fullscreen));
             Assert.Equal(0, QualitySettings.vSyncCount);
+            TestHost.Do("down", "down", "right", "submit"); // the language: French, applied
+            Assert.Equal(ExtendedSystemLanguage.French, Renpy.CurrentLanguage);
 
             // The quit dialog: cancel keeps the launcher, confirm quits.
             bool quit = false;
@@ -101,6 +103,7 @@ namespace Tests
             TestHost.Do("wait 8", "submit", "wait 3");
             Assert.Equal(music + 0.1f, Renpy.Preferences.GetPreference(PreferenceType.MusicVolume), 3);
             Assert.Equal(0f, Renpy.Preferences.GetPreference(PreferenceType.Fullscreen));
+            Assert.Equal(ExtendedSystemLanguage.French, Renpy.CurrentLanguage); // the launcher starts in the saved language
             foreach (PreferenceType pref in new[] { PreferenceType.Fullscreen, PreferenceType.VSync }) // the process's defaults again
                 Renpy.Preferences.SetPreference(pref, 1f);
             Renpy.Preferences.SetPreference(PreferenceType.MusicVolume, music);
