@@ -147,11 +147,14 @@ namespace Example
             Screen.SetResolution(int.Parse(wh[0]), int.Parse(wh[1]), Screen.fullScreenMode);
         }
 
-        // The platform sends the app to the background: a running game writes its lifecycle save, which the next start resumes.
+        // The platform sends the app to the background: a running game writes its lifecycle save, which the next start
+        // resumes; in the launcher, the platform's low-memory warning makes it write which app is open, which the next start reopens.
         static void Suspend()
         {
             if (UnityEngine.Object.FindObjectOfType<RenpyMainBase>() != null)
                 _ = Renpy.Saves.SaveLifecycleSaveFile();
+            else
+                EngineHost.LowMemory();
         }
 
         static void PrintTexts()

@@ -44,7 +44,7 @@ namespace Tests
                 jukebox.AddToCustomPlaylist(jukebox.TrackListInfo.TrackList[0]);
             TestHost.Do("up", "up", "submit", "wait 1"); // open Settings
             Assert.Equal(LauncherAppId.Settings, main.ActiveAppId);
-            _ = main.SaveLauncherLifecycle();
+            TestHost.Do("suspend"); // the launcher writes which app is open
             TestHost.Do("cancel", "wait 1"); // closing a windowed app saves the launcher
             Assert.Equal(LauncherAppId.Desktop, main.ActiveAppId);
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(data, "save_launcher.sav")));

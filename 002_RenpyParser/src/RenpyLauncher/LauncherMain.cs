@@ -610,6 +610,7 @@ namespace RenpyLauncher
 
         StreamingFolder = Path.Combine(Application.streamingAssetsPath, "AssetBundles", PathHelpers.GetPlatformForAssetBundles(Application.platform));
         Application.targetFrameRate = 60;
+        Application.lowMemory += LowMemory;
 
         SteamManager.Initialize();
         _LoadingScreenCanvas = LoadingScreenCanvas;
@@ -798,6 +799,7 @@ namespace RenpyLauncher
     {
         m_Exited = true;
         UnlockSystem.Instance.OnUnlockCompletedEvent -= UnlockToast.ShowUnlock;
+        Application.lowMemory -= LowMemory;
     }
 
     void HandleCloseSubscription(LauncherAppId newLid)

@@ -22,8 +22,10 @@ namespace UnityEngine
 
     public static class Application
     {
+        public delegate void LowMemoryCallback();
         public static event Func<bool> wantsToQuit;
         public static event Action quitting;
+        public static event LowMemoryCallback lowMemory;
 
         // The desktop player the game ships for.
         public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
@@ -71,7 +73,9 @@ namespace UnityEngine
             quitting?.Invoke();
         }
 
-        internal static void Reset() { wantsToQuit = null; quitting = null; }
+        internal static void RaiseLowMemory() => lowMemory?.Invoke();
+
+        internal static void Reset() { wantsToQuit = null; quitting = null; lowMemory = null; }
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }

@@ -39,6 +39,9 @@ namespace UnityEngine
 
         public static void Frame(float deltaTime) => PlayerLoop.Frame(deltaTime);
 
+        // The platform warns that memory runs low: raises Application.lowMemory.
+        public static void LowMemory() => Application.RaiseLowMemory();
+
         public static void Reset() => PlayerLoop.Reset();
     }
 
