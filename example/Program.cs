@@ -27,7 +27,7 @@ namespace Example
             while (!s_Quit && (line = Console.ReadLine()) != null)
             {
                 if (!Command(line.Trim()))
-                    Console.WriteLine("commands: submit | cancel | up | down | left | right | click <object> | drag <object> | press <input> | type <text> | wait <seconds> | suspend | close | quit");
+                    Console.WriteLine("commands: submit | cancel | up | down | left | right | click <object> | drag <object> | press <input> | type <text> | wait <seconds> | suspend | controller plug|unplug | close | quit");
             }
             return 0;
         }
@@ -52,6 +52,7 @@ namespace Example
                 case "type": Input.SetInputString(arg); break;
                 case "click": Click(arg); break;
                 case "suspend": Suspend(); break;
+                case "controller": Input.SetJoystickNames(arg == "plug" ? new[] { "Xbox Controller" } : new string[0]); break; // a pad, as the device names it
                 case "resize": Resize(arg); break;
                 case "drag": Drag(arg); break;
                 case "wait":
@@ -77,6 +78,8 @@ namespace Example
         // moves the selection and submits to it itself, so the plain axes and buttons stay still (else each move would
         // step twice and a toggle would flip back).
         const string KeyboardInputs = "Keyboard-StandaloneWindows-";
+        // While a pad is plugged in (`controller plug`), the commands press its inputs, named the same way, instead of keys.
+        static string Inputs => Input.GetJoystickNames().Length > 0 ? "Xbox-StandaloneWindows-" : KeyboardInputs;
 
         // One frame; the program paces its frames in real time (the code also waits on other threads), tests do not.
         static void Step()
@@ -88,19 +91,21 @@ namespace Example
 
         static void Press(string button, KeyCode key)
         {
-            Input.SetButton(KeyboardInputs + button, true);
+            key = Inputs == KeyboardInputs ? key : KeyCode.None;
+            Input.SetButton(Inputs + button, true);
             Input.SetKey(key, true);
             Step();
-            Input.SetButton(KeyboardInputs + button, false);
+            Input.SetButton(Inputs + button, false);
             Input.SetKey(key, false);
         }
 
         static void Move(string axis, float value, KeyCode key)
         {
-            Input.SetAxis(KeyboardInputs + axis, value);
+            key = Inputs == KeyboardInputs ? key : KeyCode.None;
+            Input.SetAxis(Inputs + axis, value);
             Input.SetKey(key, true);
             Step();
-            Input.SetAxis(KeyboardInputs + axis, 0f);
+            Input.SetAxis(Inputs + axis, 0f);
             Input.SetKey(key, false);
         }
 

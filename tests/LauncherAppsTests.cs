@@ -166,17 +166,13 @@ namespace Tests
         {
             LauncherMain main = TestHost.ToDesktop();
             UnlockSystem.Instance.Trigger("sidestory1", null);
-            Input.SetJoystickNames("Xbox Controller");
-            TestHost.Do("down", "submit", "wait 1", "submit"); // Side Stories, its story: "Begin this Side Story?"
+            TestHost.Do("controller plug", "wait 1");
+            TestHost.Do("down", "submit", "wait 1", "submit"); // on the pad: Side Stories, its story: "Begin this Side Story?"
             Assert.True(main.ConfirmationWindow.gameObject.activeSelf);
-
-            // A move on the controller makes it the input; unplugged, the launcher says so over the open question.
-            Input.SetAxis("Xbox-StandaloneWindows-Horizontal", 1f);
-            TestHost.Do("wait 0.1");
-            Input.SetAxis("Xbox-StandaloneWindows-Horizontal", 0f);
             Assert.Equal(RenpyInputModality.Controller, RenpyInputManager.Instance.CurrentInputModality);
-            Input.SetJoystickNames();
-            TestHost.Do("wait 1.5");
+
+            // Unplugged while in use, the launcher says so over the open question.
+            TestHost.Do("controller unplug", "wait 1.5");
             LauncherControllerDisconnectedUI dialog = main.ControllerDisconnectedWindow;
             Assert.True(dialog.gameObject.activeSelf);
             Assert.Equal("Controller disconnected.", dialog.Message.text);

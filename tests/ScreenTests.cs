@@ -62,14 +62,9 @@ namespace Tests
         public void UnpluggedControllerShowsADialogThatOkCloses()
         {
             TestHost.ToFirstLine();
-            Input.SetJoystickNames("Xbox Controller");
-            TestHost.Do("wait 1.5");
-            Input.SetButton("Xbox-StandaloneWindows-Submit", true); // the pad's A button: the player now uses the pad
-            TestHost.Do("wait 0.1");
-            Input.SetButton("Xbox-StandaloneWindows-Submit", false);
+            TestHost.Do("controller plug", "wait 1", "submit"); // the game finds the pad; its A button makes it the input
             Assert.Equal(RenpyInputModality.Controller, Renpy.Input.CurrentInputModality);
-            Input.SetJoystickNames();
-            TestHost.Do("wait 1.5");
+            TestHost.Do("controller unplug", "wait 1.5");
             Assert.True(RenpyScreenManager.Instance.IsScreenShowing(RenpyScreenID.ControllerDisconnectedScreen));
             Assert.Equal("Controller disconnected.", TestHost.Find<ControllerDisconnectUI>().text.text);
             TestHost.Do("click ControllerDisconnectedScreenOk");
