@@ -799,7 +799,6 @@ namespace RenpyLauncher
     {
         m_Exited = true;
         UnlockSystem.Instance.OnUnlockCompletedEvent -= UnlockToast.ShowUnlock;
-        Application.lowMemory -= LowMemory;
     }
 
     void HandleCloseSubscription(LauncherAppId newLid)
