@@ -40,6 +40,10 @@ namespace Example
             materials.Dissolve.AddComponent<MeshRenderer>().sharedMaterial = new Material(materials.Sprite);
             materials.ImageDissolve.AddComponent<MeshRenderer>().sharedMaterial = new Material(materials.Sprite);
             materials.Solid.AddComponent<SpriteRenderer>().sprite = Asset<Sprite>("white");
+            var prefabs = Wiring.Make("Prefabs", materials.transform); // kept asleep under an inactive holder
+            prefabs.SetActive(false);
+            foreach (GameObject prefab in new[] { materials.Dissolve, materials.ImageDissolve, materials.Solid, materials.TextCanvas, materials.AnimatedMask })
+                prefab.transform.SetParent(prefabs.transform, false);
             main.CustomMouseCursor = Wiring.Make("MouseCursor").AddComponent<CustomMouseCursor>();
             main.musicSource = Wiring.Make("Music").AddComponent<MusicSource>();
             main.musicPoemSource = Wiring.Make("MusicPoem").AddComponent<MusicSource>();

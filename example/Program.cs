@@ -3,9 +3,12 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using RenPyParser.Screens;
+using RenpyLauncher;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace Example
 {
@@ -69,6 +72,7 @@ namespace Example
             for (float t = 0f; t < seconds && !s_Quit; t += FrameTime)
             {
                 Step();
+                PrintScreen();
                 PrintTexts();
             }
         }
@@ -153,6 +157,123 @@ namespace Example
             if (UnityEngine.Object.FindObjectOfType<RenpyMainBase>() != null)
                 _ = Renpy.Saves.SaveLifecycleSaveFile();
         }
+
+        // The blank placeholder that the scene builders give every Image (the scene's own art, which never changes).
+        const string BlankSprite = "m_Sprite";
+        static readonly Dictionary<object, string> s_Drawn = new Dictionary<object, string>();
+        static readonly Dictionary<object, string> s_LastFrame = new Dictionary<object, string>(); // where an image was a frame ago
+
+        // What the screen draws besides text and what the speakers play, as the engine would: the pictures of images and
+        // sprites, the script's images and where they settle, the clips of audio sources, screens shown and hidden, the
+        // black bars and the apps' new-content dots. One line a change.
+        static void PrintScreen()
+        {
+            var main = UnityEngine.Object.FindObjectOfType<RenpyMainBase>();
+            string barsNow = null; // the launcher's and the game's bars cover the same screen
+            foreach (Component c in UnityEngine.Object.FindObjectsOfType<Component>(true))
+            {
+                string now, before;
+                switch (c)
+                {
+                    case Image image:
+                        Print(image, image.sprite != null && image.sprite.name != BlankSprite && image.color.a > 0f && Drawn(image) ? image.sprite.name : null);
+                        break;
+                    case RawImage raw:
+                        Print(raw, raw.texture != null && raw.color.a > 0f && Drawn(raw) ? raw.texture.name : null);
+                        break;
+                    case SpriteRenderer sprite:
+                        now = sprite.enabled && sprite.gameObject.activeInHierarchy && sprite.sprite != null && sprite.color.a > 0f ? sprite.sprite.name : null;
+                        Print(sprite, now != null && sprite.color != Color.white ? now + " #" + ColorUtility.ToHtmlStringRGB(sprite.color) : now);
+                        break;
+                    case AudioSource audio:
+                        now = audio.isActiveAndEnabled && audio.isPlaying ? audio.clip.name : null;
+                        if (Changed(audio, now, out before))
+                            Say(audio, now != null ? "plays " + now : "stops " + before);
+                        break;
+                    case RenpyScreenBehaviour screen:
+                        Print(screen, Drawn(screen) ? "shown" : null, "hidden");
+                        break;
+                    case BlackBarController bars when Drawn(bars) && bars.TopBar.activeSelf:
+                        barsNow = "top and bottom, " + Mathf.RoundToInt(((RectTransform)bars.TopBar.transform).sizeDelta.y) + " high";
+                        break;
+                    case BlackBarController bars when Drawn(bars) && bars.LeftBar.activeSelf:
+                        barsNow = "left and right, " + Mathf.RoundToInt(((RectTransform)bars.LeftBar.transform).sizeDelta.x) + " wide";
+                        break;
+                    case LauncherApp app when app.notificationIcon != null:
+                        Print(app, app.notificationIcon.activeInHierarchy ? "new-content dot shown" : null, "new-content dot hidden");
+                        break;
+                    case Transform t when main != null && t.parent != null && t.parent.CompareTag("Layer"):
+                        PrintImage(t, main);
+                        break;
+                }
+            }
+            if (Changed("BlackBars", barsNow, out _))
+                Say("BlackBars", barsNow ?? "none");
+        }
+
+        // An image of the script, on screen unless stashed (a transition draws the off-screen one); one that moves prints
+        // where it settles, once the same two frames running.
+        static void PrintImage(Transform t, RenpyMainBase main)
+        {
+            Transform hierarchy = t.parent.parent;
+            bool onScreen = t.gameObject.activeInHierarchy && (hierarchy == main.OnScreenHierarchy.transform || hierarchy == main.OffScreenHierarchy.transform);
+            string now = onScreen ? t.name + "\t" + Placed(t) : null;
+            s_LastFrame.TryGetValue(t, out string last);
+            s_LastFrame[t] = now;
+            s_Drawn.TryGetValue(t, out string before);
+            if ((now == null || before == null || now == last) && Changed(t, now, out before))
+            {
+                string[] was = before?.Split('\t'), image = now?.Split('\t');
+                if (image == null)
+                    Say(was[0], "hidden");
+                else if (was == null || was[0] != image[0])
+                    Say(image[0], "shown");
+                else
+                    Say(image[0], "moves from " + was[1] + " to " + image[1]);
+            }
+        }
+
+        static string Placed(Transform t)
+        {
+            Vector3 p = t.position, s = t.localScale;
+            string at = "(" + Mathf.RoundToInt(p.x) + ", " + Mathf.RoundToInt(p.y) + ")";
+            return s == Vector3.one ? at : at + " scale " + s.x.ToString("0.##", CultureInfo.InvariantCulture);
+        }
+
+        // Drawn on screen: active, under no disabled canvas and no transparent canvas group.
+        static bool Drawn(Component c)
+        {
+            if (!c.gameObject.activeInHierarchy)
+                return false;
+            for (Transform t = c.transform; t != null; t = t.parent)
+            {
+                Canvas canvas = t.GetComponent<Canvas>();
+                CanvasGroup group = t.GetComponent<CanvasGroup>();
+                if (canvas != null && !canvas.enabled || group != null && group.enabled && group.alpha <= 0f)
+                    return false;
+            }
+            return true;
+        }
+
+        static bool Changed(object key, string now, out string before)
+        {
+            s_Drawn.TryGetValue(key, out before);
+            if (now == before)
+                return false;
+            s_Drawn[key] = now;
+            return true;
+        }
+
+        // Prints what it now shows, or gone when it no longer shows anything.
+        static void Print(Component c, string now, string gone = null)
+        {
+            if (Changed(c, now, out _) && (now ?? gone) != null)
+                Say(c, now ?? gone);
+        }
+
+        static void Say(Component c, string what) => Say(c.name, what);
+
+        static void Say(string name, string what) => Console.WriteLine("[" + name + "] " + what);
 
         static void PrintTexts()
         {

@@ -136,6 +136,7 @@ namespace Tests
             Assert.Equal("master", bg.Ref.Transform.Layer.Name);
             SpriteRenderer solid = bg.Ref.Object.GetComponentInChildren<SpriteRenderer>();
             Assert.Equal("88AACC", ColorUtility.ToHtmlStringRGB(solid.color));
+            Assert.Single(Object.FindObjectsOfType<SpriteRenderer>()); // the solid prefab itself is not drawn
             Assert.Equal("This is my second visit.", say.whatText.text); // the dissolve still runs
             Assert.False(Renpy.Images.TryGetImage("mira", out _));
 
