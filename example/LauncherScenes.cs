@@ -108,10 +108,15 @@ namespace Example
             Object.DestroyImmediate(thumb.Button.gameObject);
             thumb.Button = thumb.GetComponent<UnityPS.ButtonSelectionState>();
             SceneCall.Add(thumb.Button, thumb, nameof(SceneThumbnail.OnSelected));
+            thumb.ThumbNailImage.sprite = Asset<Sprite>("locked"); // the prefab's picture, which a locked entry keeps
             gallery.ThumbnailView = Wiring.Make("ThumbnailView", gallery.transform); // the thumbnails hide with their view
             gallery.ThumbnailScrollView = Wiring.Add<ScrollRect>("ThumbnailScrollView", gallery.ThumbnailView.transform);
             gallery.ThumbnailScrollArea = gallery.ThumbnailScrollView.content = Wiring.Make("ThumbnailContent", gallery.ThumbnailScrollView.transform).AddComponent<RectTransform>();
-            gallery.ThumbnailPanel = Wiring.Make("GalleryFilmstrip", gallery.transform).transform; // the preview's strip of neighbours
+            gallery.PreviewView = Wiring.Make("PreviewView", gallery.transform); // the pictures hide with their views too
+            gallery.ThumbnailPanel = Wiring.Make("GalleryFilmstrip", gallery.PreviewView.transform).transform; // the preview's strip of neighbours
+            gallery.PreviewImage = Wiring.Add<Image>("PreviewImage", gallery.PreviewView.transform, 0);
+            gallery.FullScreen = Wiring.Make("FullScreen", gallery.transform);
+            gallery.FullScreenImage = Wiring.Add<Image>("FullScreenImage", gallery.FullScreen.transform, 0);
             gallery.Thumbnails = new Image[5];
             for (int i = 0; i < gallery.Thumbnails.Length; i++)
                 gallery.Thumbnails[i] = Wiring.Add<Image>("GalleryStrip" + i, gallery.ThumbnailPanel, 0);

@@ -181,6 +181,7 @@ namespace Tests
 
             TestHost.Do("submit", "wait 1");
             Assert.True(gallery.PreviewView.activeSelf);
+            Assert.False(gallery.FullScreenImage.gameObject.activeInHierarchy); // it shows with its view
             Assert.Equal("The club room after school.", gallery.SceneDescription.text);
             Assert.Equal("[ACQUISITION PROCEDURE] Open the gallery.", gallery.UnlockCondition.text);
             TestHost.Do("right", "wait 1"); // next unlocked picture
