@@ -91,6 +91,8 @@ namespace Tests
         public void CancelReturnsToTheGame()
         {
             TestHost.ToFirstLine();
+            TestHost.Do("click History", "click NavigationReturn"); // the click that closes the menu does not go on
+            Assert.Equal("Welcome to the club.", Say());
             TestHost.Do("click History", "cancel"); // the first cancel goes to the navigation, the second returns
             Assert.True(Screens.IsScreenShowing(RenpyScreenID.HistoryScreen));
             TestHost.Do("cancel", "submit");

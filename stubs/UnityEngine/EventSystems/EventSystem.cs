@@ -125,12 +125,13 @@ namespace UnityEngine.EventSystems
         }
 
         public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
-        public bool IsPointerOverGameObject(int pointerId) => pointerTarget != null && pointerTarget.activeInHierarchy;
+        // As Unity: from the pointer data of the current input module's last processing, not the object now.
+        public bool IsPointerOverGameObject(int pointerId) => m_CurrentInputModule != null && m_CurrentInputModule.IsPointerOverGameObject(pointerId);
 
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
-            if (IsPointerOverGameObject())
+            if (pointerTarget != null && pointerTarget.activeInHierarchy)
                 raycastResults.Add(new RaycastResult { gameObject = pointerTarget, module = m_CurrentInputModule, screenPosition = eventData.position });
         }
 

@@ -42,6 +42,7 @@ namespace UnityEngine.EventSystems
         public virtual void ActivateModule() { }
         public virtual void DeactivateModule() { }
         public virtual void UpdateModule() { }
+        public virtual bool IsPointerOverGameObject(int pointerId) => false;
 
         protected static MoveDirection DetermineMoveDirection(float x, float y, float deadZone)
         {
@@ -91,6 +92,9 @@ namespace UnityEngine.EventSystems
     {
         PointerEventData m_Mouse;
         readonly List<RaycastResult> m_RaycastResults = new List<RaycastResult>();
+
+        // The object that was under the pointer when this module last processed it.
+        public override bool IsPointerOverGameObject(int pointerId) => m_Mouse != null && m_Mouse.pointerId == pointerId && m_Mouse.pointerEnter != null;
 
         // The left mouse button over EventSystem.pointerTarget: enter/exit, down/up/click, select, drag.
         protected void ProcessMouseEvent()
