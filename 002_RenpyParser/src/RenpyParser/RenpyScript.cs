@@ -155,7 +155,7 @@ namespace RenpyParser
         #region Text
         public string GetText(string tag, string parentLabel, int textID, bool toInterpolate)
         {
-            string text = m_Lines.GetValue(parentLabel, textID);
+            string text = ((Lines)Renpy.Text).GetValue(parentLabel, textID); // the current language's lines
             return toInterpolate ? InterpolateText(text) : text;
         }
 
