@@ -28,8 +28,9 @@ namespace Tests
             Assert.Equal(ExtendedSystemLanguage.French, Renpy.CurrentLanguage);
             Assert.Equal("Vitesse du texte", TestHost.Find<RenpyPreferencesMenuUI>().sliders[0].textObject.text);
             Assert.Contains("Bienvenue au club.", say.whatText.text);
-            TestHost.Do("cancel", "cancel", "submit"); // the next line comes in French
+            TestHost.Do("cancel", "cancel", "submit"); // the next line comes in French, under its speaker's whole name
             Assert.Equal("Merci. C'est plus calme ici que je ne pensais.", say.whatText.text);
+            Assert.Equal("Tomo", say.whoText.text);
             TestHost.Do("click Settings", "click leftArrowButton", "click LanguageApply");
             Assert.Equal("Text Speed", TestHost.Find<RenpyPreferencesMenuUI>().sliders[0].textObject.text);
 
