@@ -68,8 +68,8 @@ namespace Example
             var history = Screen<RenpyHistoryMenuUI>(canvas, screens, RenpyScreenID.HistoryScreen, "history");
             history.HistoryText = Text("HistoryText", history.transform);
             BuildPreferences(canvas, screens);
-            Screen<SaveStateLoadUI>(canvas, screens, RenpyScreenID.SaveScreen, "save");
-            Screen<SaveStateLoadUI>(canvas, screens, RenpyScreenID.LoadScreen, "load");
+            var saveLoad = new[] { Screen<SaveStateLoadUI>(canvas, screens, RenpyScreenID.SaveScreen, "save"),
+                                   Screen<SaveStateLoadUI>(canvas, screens, RenpyScreenID.LoadScreen, "load") };
             Screen<RenpyMainMenuUI>(canvas, screens, RenpyScreenID.MainMenu, "main_menu");
             Screen<RenpyTearScreenUI>(canvas, screens, RenpyScreenID.TearScreen, "tear");
             Screen<RenpyInvertScreenUI>(canvas, screens, RenpyScreenID.InvertScreen, "invert");
@@ -78,6 +78,8 @@ namespace Example
             BuildCredits(canvas, main);
             foreach (RenpyScreenBehaviour screen in screens)
                 Wiring.Fill(screen, 2);
+            foreach (SaveStateLoadUI screen in saveLoad) // the slot prefab is an asset, not an object of the scene
+                screen.transform.Find("_saveStateUIElementPrefab").gameObject.SetActive(false);
 
             manager.GameUICanvas = canvas.GetComponent<Canvas>();
             manager.RenpyMainBase = main;

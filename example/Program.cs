@@ -27,7 +27,7 @@ namespace Example
             while (!s_Quit && (line = Console.ReadLine()) != null)
             {
                 if (!Command(line.Trim()))
-                    Console.WriteLine("commands: submit | cancel | up | down | left | right | click <object> | drag <object> | press <input> | type <text> | wait <seconds> | suspend | close | quit");
+                    Console.WriteLine("commands: submit | cancel | up | down | left | right | click <object> [n] | drag <object> | press <input> | type <text> | wait <seconds> | suspend | close | quit");
             }
             return 0;
         }
@@ -106,12 +106,19 @@ namespace Example
 
         static void Click(string name) => Click(name, false);
 
+        // "<name>": the last active object of that name; "<name> <n>": the n-th of them, counted from 1 in the order they
+        // were made (e.g. the slots of the save and load screens).
         static bool Click(string name, bool hold)
         {
-            GameObject target = null;
+            int space = name.LastIndexOf(' ');
+            int n = space > 0 && int.TryParse(name.Substring(space + 1), out int nth) ? nth : 0;
+            if (n > 0)
+                name = name.Substring(0, space);
+            var found = new List<GameObject>();
             foreach (var t in UnityEngine.Object.FindObjectsOfType<Transform>())
                 if (t.name == name && t.gameObject.activeInHierarchy)
-                    target = t.gameObject;
+                    found.Add(t.gameObject);
+            GameObject target = found.Count == 0 || found.Count < n ? null : found[n > 0 ? n - 1 : found.Count - 1];
             if (target == null)
             {
                 Console.WriteLine("(nothing active is called " + name + ")");

@@ -98,14 +98,15 @@ namespace Tests
             TestHost.Do("cancel", "submit");
             Assert.False(Screens.IsScreenShowing(RenpyScreenID.NavigationScreen));
             Assert.Equal("Thanks. It is quieter here than I expected.", Say());
+
+            TestHost.Do("click History", "click Navigation2", "cancel"); // the same from the save screen
+            Assert.True(Screens.IsScreenShowing(RenpyScreenID.SaveScreen));
+            TestHost.Do("cancel");
+            Assert.False(Screens.IsScreenShowing(RenpyScreenID.NavigationScreen));
         }
 
-        static void ClickSlot(RenpyScreenID id, int index)
-        {
-            var screen = Screens.GetScreen<SaveStateLoadUI>(id);
-            screen.GetComponentsInChildren<SaveStateUIElement>().Where(e => e.transform.parent != screen.transform).ElementAt(index).Button.onClick.Invoke();
-            TestHost.Do("wait 1");
-        }
+        static string SlotText(int slot) =>
+            Screens.GetScreen<SaveStateLoadUI>(RenpyScreenID.SaveScreen).GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).First(t => t.StartsWith(slot + ": "));
 
         [Fact]
         public void SavedSlotLoadsBackTheGame()
@@ -113,19 +114,18 @@ namespace Tests
             TestHost.ToFirstLine();
             TestHost.Do("submit");
             Assert.Equal("Thanks. It is quieter here than I expected.", Say());
-            TestHost.Do("click History", "click Navigation2");
+            TestHost.Do("click History", "cancel", "down", "submit"); // by keyboard: the navigation's Save Game
             Assert.True(Screens.IsScreenShowing(RenpyScreenID.SaveScreen));
             Assert.Equal("Save", TestHost.Find<RenpyNavigationUI>().label.mainText.text);
-            ClickSlot(RenpyScreenID.SaveScreen, 0); // slot 1
-            Assert.EndsWith("1: " + Renpy.Saves.GetSlotTime(1).ToString("g"), Screens.GetScreen<SaveStateLoadUI>(RenpyScreenID.SaveScreen).GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).First(t => t.StartsWith("1: ")));
-            TestHost.Find<RenpyNavigationUI>().returnButton.buttonObject.onClick.Invoke();
-            TestHost.Do("submit");
+            TestHost.Do("down", "submit", "wait 1"); // from the first slot (1) to the second
+            Assert.Equal("2: " + Renpy.Saves.GetSlotTime(2).ToString("g"), SlotText(2));
+            Assert.Equal("1: -", SlotText(1));
+            TestHost.Do("click NavigationReturn", "submit");
             Assert.Equal("Shall we read or write today?", Say());
 
             TestHost.Do("click History", "click Navigation3");
             Assert.True(Screens.IsScreenShowing(RenpyScreenID.LoadScreen));
-            ClickSlot(RenpyScreenID.LoadScreen, 1); // slot 1 (the list starts at 0)
-            TestHost.Do("wait 2");
+            TestHost.Do("click _loadButton 3", "wait 2"); // slot 2 (the list starts at 0)
             Assert.False(Screens.IsScreenShowing(RenpyScreenID.NavigationScreen));
             Assert.Equal("Thanks. It is quieter here than I expected.", Say());
             TestHost.Do("submit");

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using TMPro;
 
@@ -29,7 +31,8 @@ public class SaveStateLoadUI : RenpyScreenBehaviour
         _closeButton.onClick.AddListener(Return);
     }
 
-    // Beside the navigation, as the other game menu screens.
+    // Beside the navigation, as the other game menu screens. Up and down move through the slots (wrapping, as the
+    // choice menu's buttons), from the first.
     public override async void OnShow()
     {
         m_ScreenManager.RequestShowScreen(RenpyScreenID.NavigationScreen);
@@ -41,11 +44,19 @@ public class SaveStateLoadUI : RenpyScreenBehaviour
         {
             SaveStateUIElement element = Instantiate(_saveStateUIElementPrefab, _buttonHolder);
             element.gameObject.SetActive(true);
-            int chosen = slot;
-            string time = await Renpy.Saves.Exists(slot) ? Renpy.Saves.GetSlotTime(slot).ToString("g") : "-";
-            element.SetData(string.Format("{0}: {1}", slot, time), () => OnSlotSelected(chosen));
             _elements.Add(element);
+            await SetSlot(element, slot);
         }
+        for (int i = 0; i < _elements.Count; ++i)
+            RenpyNavigationUI.SetNavigation(_elements[i].Button, Navigation.Mode.Explicit,
+                _elements[(i + _elements.Count - 1) % _elements.Count].Button, _elements[(i + 1) % _elements.Count].Button, null, null, true);
+        EventSystem.current.SetSelectedGameObject(GetDefaultSelectable().gameObject);
+    }
+
+    private async Task SetSlot(SaveStateUIElement element, int slot)
+    {
+        string time = await Renpy.Saves.Exists(slot) ? Renpy.Saves.GetSlotTime(slot).ToString("g") : "-";
+        element.SetData(string.Format("{0}: {1}", slot, time), () => OnSlotSelected(slot));
     }
 
     private async void OnSlotSelected(int slot)
@@ -54,7 +65,7 @@ public class SaveStateLoadUI : RenpyScreenBehaviour
         if (IsSaving)
         {
             await Renpy.Saves.Save(slot);
-            OnShow();
+            await SetSlot(_elements[slot - 1], slot); // the list of the save screen starts at slot 1
         }
         else if (await Renpy.Saves.Exists(slot))
         {
@@ -69,6 +80,19 @@ public class SaveStateLoadUI : RenpyScreenBehaviour
             }
         }
         _workingText.gameObject.SetActive(false);
+    }
+
+    // Cancel goes to this screen's entry of the navigation, and from there leaves, as the history does.
+    private void Update()
+    {
+        if (Renpy.Input.CancelInputDetected && !m_ScreenManager.AnyModalScreensActive())
+        {
+            RenpyNavigationUI navigation = m_ScreenManager.GetScreen<RenpyNavigationUI>(RenpyScreenID.NavigationScreen);
+            if (navigation.NavigationMenuCurrentlySelected())
+                Return();
+            else
+                EventSystem.current.SetSelectedGameObject((IsSaving ? navigation.GetSaveButton() : navigation.GetLoadButton()).gameObject);
+        }
     }
 
     public override void OnHide()
