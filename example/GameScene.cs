@@ -79,7 +79,10 @@ namespace Example
             foreach (RenpyScreenBehaviour screen in screens)
                 Wiring.Fill(screen, 2);
             foreach (SaveStateLoadUI screen in saveLoad) // the slot prefab is an asset, not an object of the scene
+            {
                 screen.transform.Find("_saveStateUIElementPrefab").gameObject.SetActive(false);
+                screen.MenuFocusPriority = 1; // above the navigation beside it: the keys start on a slot
+            }
 
             manager.GameUICanvas = canvas.GetComponent<Canvas>();
             manager.RenpyMainBase = main;
