@@ -297,9 +297,18 @@ namespace Example
                 list.content = Wiring.Make(list.name + "Content", list.transform).AddComponent<RectTransform>();
             var track = (jukebox.DesktopTrackListingPrefab = Prefab("JukeboxTrack", jukebox, typeof(Button), typeof(TrackListingEntry))).GetComponent<TrackListingEntry>();
             SceneCall.Add(track.GetComponent<Button>(), track, nameof(TrackListingEntry.OnClicked));
+            track.tag = "TrackListingEntry"; // the app tells a row and its buttons by it
+            track.addToPlaylistButton.transform.SetParent(track.AddToPlaylistButton.transform, false); // labels on their buttons
+            track.removeFromPlaylistButton.transform.SetParent(track.RemoveFromPlaylistButton.transform, false);
             jukebox.BlankPanel = Prefab("JukeboxBlank", jukebox, typeof(Image));
             jukebox.PlaySprites = new[] { Asset<Sprite>("play"), Asset<Sprite>("play_highlight") };
             jukebox.PauseSprites = new[] { Asset<Sprite>("pause"), Asset<Sprite>("pause_highlight") };
+            // The playlists' tabs.
+            Button all = Wiring.Add<Button>("AllSongsToggle", jukebox.transform, 0), custom = Wiring.Add<Button>("CustomSongsToggle", jukebox.transform, 0);
+            all.onClick.AddListener(jukebox.ShowAllTracks);
+            custom.onClick.AddListener(jukebox.ShowCustomPlaylist);
+            jukebox.AllSongsToggle = all;
+            jukebox.CustomSongsToggle = custom;
         }
 
         static void BuildSettings(SettingsApp settings)

@@ -229,6 +229,15 @@ namespace Tests
 
             TestHost.Do("click Loop");
             Assert.True(main.JukeboxPlayer.LoopCurrentTrack);
+            TestHost.Do("right", "up", "right", "submit", "wait 0.5"); // by keyboard: the last highlighted row, the first, its add button
+            Assert.Equal(new[] { "Walk home", "Club theme" }, main.JukeboxPlayer.GetPlaylist(JukeboxPlayer.Playlist.CustomPlaylist).ConvertAll(t => t.TrackName));
+            TestHost.Do("left", "up", "submit"); // the loop toggle, the custom playlist's tab
+            Assert.True(jukebox.PlayListParents[1].activeSelf);
+            Assert.False(jukebox.PlayListParents[0].activeSelf);
+            TestHost.Do("right", "right", "submit", "wait 0.5"); // its first row, its remove button
+            Assert.Equal(new[] { "Club theme" }, main.JukeboxPlayer.GetPlaylist(JukeboxPlayer.Playlist.CustomPlaylist).ConvertAll(t => t.TrackName));
+            TestHost.Do("click AllSongsToggle");
+            Assert.True(jukebox.PlayListParents[0].activeSelf);
             TestHost.Do("cancel", "wait 3"); // past the track's end: it plays again
             Assert.Equal(LauncherAppId.Desktop, main.ActiveAppId);
             var mini = TestHost.Find<MiniPlayer>();
@@ -237,7 +246,7 @@ namespace Tests
             Assert.True(mini.LoopToggle.isOn);
 
             main = Restart(); // closing the jukebox saved the custom playlist
-            Assert.Equal(new[] { "Walk home" }, main.JukeboxPlayer.GetPlaylist(JukeboxPlayer.Playlist.CustomPlaylist).ConvertAll(t => t.TrackName));
+            Assert.Equal(new[] { "Club theme" }, main.JukeboxPlayer.GetPlaylist(JukeboxPlayer.Playlist.CustomPlaylist).ConvertAll(t => t.TrackName));
         }
 
         [Fact]
