@@ -156,7 +156,7 @@ namespace Example
 
         static void PrintTexts()
         {
-            foreach (var text in UnityEngine.Object.FindObjectsOfType<TMP_Text>())
+            foreach (var text in UnityEngine.Object.FindObjectsOfType<TMP_Text>(true)) // hidden ones too, so that a text shown again prints again
             {
                 string shown = text.isActiveAndEnabled ? Visible(text) : null;
                 s_Shown.TryGetValue(text, out string before);
