@@ -16,6 +16,7 @@ namespace Example
         // The fonts the scripts' styles ask FontManager for (blank placeholders).
         public static readonly string[] Fonts = { "DejaVuSans SDF.asset" };
         static RectTransform s_Prefabs;
+        static readonly Dictionary<LauncherAppId, GameObject> s_NewContentDots = new Dictionary<LauncherAppId, GameObject>();
 
         static void BuildFirstScene()
         {
@@ -126,6 +127,7 @@ namespace Example
             foreach (LauncherApp app in main.apps)
             {
                 Share(app, main, main.JukeboxPlayer, volume, layer);
+                s_NewContentDots.TryGetValue(app.appId, out app.notificationIcon); // on the app's desktop icon
                 Wiring.Fill(app, 3);
                 app.notificationIcon.SetActive(false); // the new-content dot shows once the app finds something new
                 app.gameObject.SetActive(false);
@@ -192,14 +194,14 @@ namespace Example
             Transform items = desktop.StartMenuItemCanvas.transform;
             var buttons = new List<StartMenuButton>
             {
-                MenuButton(desktop, items, "Game", "Play the game", desktop.LaunchDDLC),
-                MenuButton(desktop, items, "SideStories", "Side Stories", desktop.LaunchSideStory),
-                MenuButton(desktop, items, "Mail", "Mail", desktop.LaunchMail),
-                MenuButton(desktop, items, "Files", "Files", desktop.LaunchFileBrowser),
-                MenuButton(desktop, items, "Gallery", "Gallery", desktop.LaunchGallery),
-                MenuButton(desktop, items, "Jukebox", "Jukebox", desktop.LaunchJukebox),
-                (desktop.SettingsButton = MenuButton(desktop, items, "Settings", "Settings", desktop.LaunchSettings)),
-                MenuButton(desktop, items, "Quit", "Quit", desktop.QuitLauncher),
+                MenuButton(desktop, items, "Game", "Play the game", desktop.LaunchDDLC, LauncherAppId.DokiDoki),
+                MenuButton(desktop, items, "SideStories", "Side Stories", desktop.LaunchSideStory, LauncherAppId.SideStories),
+                MenuButton(desktop, items, "Mail", "Mail", desktop.LaunchMail, LauncherAppId.Mail),
+                MenuButton(desktop, items, "Files", "Files", desktop.LaunchFileBrowser, LauncherAppId.FileBrowser),
+                MenuButton(desktop, items, "Gallery", "Gallery", desktop.LaunchGallery, LauncherAppId.Gallery),
+                MenuButton(desktop, items, "Jukebox", "Jukebox", desktop.LaunchJukebox, LauncherAppId.Jukebox),
+                (desktop.SettingsButton = MenuButton(desktop, items, "Settings", "Settings", desktop.LaunchSettings, LauncherAppId.Settings)),
+                MenuButton(desktop, items, "Quit", "Quit", desktop.QuitLauncher, LauncherAppId.None),
             };
             desktop.QuitButton = buttons[buttons.Count - 1].gameObject;
             for (int i = 0; i < buttons.Count; i++)
@@ -212,7 +214,8 @@ namespace Example
             return buttons[0];
         }
 
-        static StartMenuButton MenuButton(DesktopApp desktop, Transform parent, string name, string label, UnityAction action)
+        // A start-menu button with its app's icon and the app's new-content dot on it.
+        static StartMenuButton MenuButton(DesktopApp desktop, Transform parent, string name, string label, UnityAction action, LauncherAppId app)
         {
             var go = Wiring.Make(name + "Button", parent);
             go.AddComponent<Image>();
@@ -220,6 +223,7 @@ namespace Example
             button.Icon = Wiring.Add<Image>(name + "Icon", go.transform, 0);
             button.IconHighlight = Wiring.Add<Image>(name + "IconHighlight", go.transform, 0);
             button.Text = Wiring.Add<TextMeshProUGUI>(name + "Label", go.transform, 0);
+            s_NewContentDots[app] = Wiring.Add<Image>(name + "NewContent", go.transform, 0).gameObject;
             button.onClick.AddListener(action);
             desktop.ButtonStrings.Add(label);
             desktop.ButtonTexts.Add(button.Text);

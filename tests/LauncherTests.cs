@@ -99,7 +99,7 @@ namespace Tests
             for (int i = 0; i < 50; i++)
                 TestHost.Do("drag DesktopArea");
             main.OnLauncherLoaded();
-            Assert.True(mail.notificationIcon.activeSelf);
+            Assert.True(mail.notificationIcon.activeInHierarchy); // on the desktop's Mail icon
             TestHost.Do("click MailButton", "wait 1");
             items = mail.ContentPanel.GetComponentsInChildren<MailItemComponent>();
             Assert.Equal(new[] { "Desktop tools", "Poem deadline", "Welcome" }, Array.ConvertAll(items, i => i.SubjectText.text));
