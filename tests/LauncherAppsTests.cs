@@ -1,6 +1,7 @@
 // The launcher's jobs around the game: hand-over and back, launcher saves, settings, side stories, VM, credits, dialogs.
 using RenpyLauncher;
 using RenpyParser;
+using RenPyParser.Characters;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -146,15 +147,28 @@ namespace Tests
             Assert.Equal(LauncherAppId.SideStories, main.ActiveAppId);
             TestHost.Do("cancel", "wait 1");
 
-            // reset.sh in Files, once the game is complete: the VM's reset lines, then the game from its start.
-            UnlockSystem.Instance.Trigger("game_complete", null);
-            TestHost.Do("down", "down", "down", "submit", "wait 1", "down", "down", "down", "down", "submit");
+            // reset.sh in Files, once the game is complete (its ending completes it): the VM's reset lines, then the game
+            // from its start, without the saves and files of the finished one.
+            TestHost.Do("click GameButton", "wait 3");
+            TestHost.NewGame();
+            for (int i = 0; i < 200 && main.ActiveAppId != LauncherAppId.Desktop; i++)
+                TestHost.Do(RenpyScreenManager.Instance.IsScreenShowing(RenpyScreenID.PoemGameScreen) ? "click PoemWord1" : "submit");
+            string data = Application.persistentDataPath, autosave = System.IO.Path.Combine(data, "save_0.sav");
+            TestHost.Start(false, data); // a new start keeps the completion
+            TestHost.Do("wait 8", "submit", "wait 3");
+            main = TestHost.Find<LauncherMain>();
+            vm = main.GetApp<VMApp>(LauncherAppId.VM);
+            Assert.True(UnlockSystem.Instance.HasUnlocked("game_complete"));
+            Assert.True(System.IO.File.Exists(autosave));
+            TestHost.Do("down", "down", "down", "submit", "wait 1", "down", "down", "down", "down", "down", "submit"); // below the characters' folder
             Assert.Equal("Reset VM", main.ConfirmationWindow.Header.text);
             TestHost.Do("submit", "wait 1");
             Assert.Equal(LauncherAppId.VM, main.ActiveAppId);
             Assert.StartsWith("Resetting the virtual machine...", vm.label.text);
             TestHost.Do("wait 8");
             Assert.Equal(LauncherAppId.DokiDoki, main.ActiveAppId);
+            Assert.False(System.IO.File.Exists(autosave));
+            Assert.False(VirtualFileSystem.Entries.Contains(Characters.GetCharacterFile(Characters.MonikaCharacterName)));
             TestHost.NewGame();
             Assert.Equal("Welcome to the club.", TestHost.Find<RenpyWindowManager>().whatText.text);
         }
