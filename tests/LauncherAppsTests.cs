@@ -105,6 +105,7 @@ namespace Tests
             Assert.Equal(music + 0.1f, Renpy.Preferences.GetPreference(PreferenceType.MusicVolume), 3);
             Assert.Equal(0f, Renpy.Preferences.GetPreference(PreferenceType.Fullscreen));
             Assert.Equal(ExtendedSystemLanguage.French, Renpy.CurrentLanguage); // the launcher starts in the saved language
+            Assert.DoesNotContain(Object.FindObjectsOfType<TMPro.TMP_Text>(), text => text.text.Contains("MISSING")); // with its French lines
             foreach (PreferenceType pref in new[] { PreferenceType.Fullscreen, PreferenceType.VSync }) // the process's defaults again
                 Renpy.Preferences.SetPreference(pref, 1f);
             Renpy.Preferences.SetPreference(PreferenceType.MusicVolume, music);
