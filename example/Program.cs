@@ -15,7 +15,6 @@ namespace Example
     public static class Program
     {
         public const float FrameTime = 1f / 60f;
-        static readonly Dictionary<TMP_Text, string> s_Shown = new Dictionary<TMP_Text, string>();
         static bool s_Quit;
         static bool s_RealTime;
 
@@ -175,7 +174,7 @@ namespace Example
 
         // The blank placeholder that the scene builders give every Image (the scene's own art, which never changes).
         const string BlankSprite = "m_Sprite";
-        static readonly Dictionary<object, string> s_Drawn = new Dictionary<object, string>();
+        static readonly Dictionary<object, string> s_Drawn = new Dictionary<object, string>(); // what each text, picture, sound or screen last printed
         static readonly Dictionary<object, string> s_LastFrame = new Dictionary<object, string>(); // where an image was a frame ago
 
         // What the screen draws besides text and what the speakers play, as the engine would: the pictures of images and
@@ -295,12 +294,8 @@ namespace Example
             foreach (var text in UnityEngine.Object.FindObjectsOfType<TMP_Text>(true)) // hidden ones too, so that a text shown again prints again
             {
                 string shown = text.isActiveAndEnabled ? Visible(text) : null;
-                s_Shown.TryGetValue(text, out string before);
-                if (shown == before)
-                    continue;
-                s_Shown[text] = shown;
-                if (!string.IsNullOrEmpty(shown))
-                    Console.WriteLine("[" + text.name + "] " + shown);
+                if (Changed(text, shown, out _) && !string.IsNullOrEmpty(shown))
+                    Say(text, shown);
             }
         }
 

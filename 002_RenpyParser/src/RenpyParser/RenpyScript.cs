@@ -39,7 +39,6 @@ namespace RenpyParser
         /// </summary>
         private static readonly Regex k_KoreanParticle = new Regex(@"\[player\]([가-힣]{1,2})\(([가-힣]{1,2})\)");
 
-        [NonSerialized] private Lines m_Lines;
         [NonSerialized] private Blocks m_Blocks;
         [NonSerialized] private Dictionary<string, Func<bool>> m_Conditions = new Dictionary<string, Func<bool>>();
         [NonSerialized] private Dictionary<string, EventWithParams> m_ParamActions;
@@ -57,7 +56,6 @@ namespace RenpyParser
 
         public void SetScriptableObjects(Lines lines, Defaults globals, Defaults defaults, StyleDefinitions styles, Characters characters, Blocks blocks, AudioDefines audioDefines)
         {
-            m_Lines = lines;
             Globals = globals;
             Defaults = defaults;
             Styles = styles;
