@@ -106,6 +106,7 @@ namespace Tests
             Assert.Equal(0f, Renpy.Preferences.GetPreference(PreferenceType.Fullscreen));
             Assert.Equal(ExtendedSystemLanguage.French, Renpy.CurrentLanguage); // the launcher starts in the saved language
             Assert.DoesNotContain(Object.FindObjectsOfType<TMPro.TMP_Text>(), text => text.text.Contains("MISSING")); // with its French lines
+            Assert.Matches(@"^\d\d:\d\d$", TestHost.Find<LauncherMain>().GetApp<DesktopApp>(LauncherAppId.Desktop).ClockText.text); // and its clock
             foreach (PreferenceType pref in new[] { PreferenceType.Fullscreen, PreferenceType.VSync }) // the process's defaults again
                 Renpy.Preferences.SetPreference(pref, 1f);
             Renpy.Preferences.SetPreference(PreferenceType.MusicVolume, music);
