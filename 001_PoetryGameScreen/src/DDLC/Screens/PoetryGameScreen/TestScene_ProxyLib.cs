@@ -198,12 +198,11 @@ public class TestScene_ProxyLib : MonoBehaviour, IRenpyProxyLib
     }
 
     /// <summary>
-    /// The object has to hold a boxed float, because unboxing requires the exact type. The same
-    /// number is handed back, now boxed as a float.
+    /// Any boxed number is handed back boxed as a float; no time gives null.
     /// </summary>
     public object pause(object time = null)
     {
-	    return (float)time;
+	    return time == null ? null : (object)System.Convert.ToSingle(time);
     }
 
     public void _screen_input(object prompt)
@@ -592,6 +591,7 @@ namespace DDLC.Screens.PoetryGameScreen
             {
                 QuickMenu.RemoveButtonHighlights();
             }
+            Renpy.CurrentLanguageSet -= RefreshLocalization;
             Renpy.CurrentLanguageSet += RefreshLocalization;
         }
 
