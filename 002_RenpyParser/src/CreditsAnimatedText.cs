@@ -53,7 +53,7 @@ public class CreditsAnimatedText : MonoBehaviour
         }
         else
         {
-            float lerpValue = (timer - idleBound) / (timeForAnimation - idleBound);
+            float lerpValue = timePercent >= 1 ? 1 : (timer - idleBound) / (timeForAnimation - idleBound);
             rectTransform.position = Vector3.LerpUnclamped(centerPosition, maxPosition, section.positionOutCurve.Evaluate(lerpValue));
         }
 
