@@ -30,6 +30,7 @@ public class DDLC_Over18 : MonoBehaviour
 
     public void RunAnimation()
     {
+        completed = false;
         Over18Canvas.alpha = 0;
 
         gameObject.SetActive(true);
