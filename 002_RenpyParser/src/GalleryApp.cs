@@ -799,18 +799,19 @@ public class GalleryApp : WindowedLauncherApp
 
     void OnDisable()
     {
-        m_GallerySections.Clear();
+        m_GallerySections?.Clear();
         m_Thumbnails.Clear();
-        m_UnlockedImages.Clear();
-        m_UnlockedImageLookup.Clear();
+        m_UnlockedImages?.Clear();
+        m_UnlockedImageLookup?.Clear();
 
         ThumbnailScrollView.verticalNormalizedPosition = 1.0f;
         ThumbnailScrollArea.gameObject.DestroyChildren();
 
-        m_ThumbnailBundle.Unload(true);
+        if (m_ThumbnailBundle != null)
+            m_ThumbnailBundle.Unload(true);
         m_ThumbnailBundle = null;
 
-        if (!WallpaperIsImageBundle)
+        if (!WallpaperIsImageBundle && m_ImagesBundle != null)
             m_ImagesBundle.Unload(true);
         m_ImagesBundle = null;
 
@@ -1361,7 +1362,7 @@ public class GalleryApp : WindowedLauncherApp
         FullScreenImage.sprite = newSprite;
         PreviewImage.sprite = newSprite;   
 
-        if (oldImageSprite && dA.CustomWallpaper.sprite)
+        if (oldImageSprite)
         {
             if (oldImageSprite != dA.CustomWallpaper.sprite)
             {
