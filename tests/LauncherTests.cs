@@ -251,6 +251,12 @@ namespace Tests
 
             main = Restart(); // closing the jukebox saved the custom playlist
             Assert.Equal(new[] { "Club theme" }, main.JukeboxPlayer.GetPlaylist(JukeboxPlayer.Playlist.CustomPlaylist).ConvertAll(t => t.TrackName));
+
+            // The playing track removed from the custom playlist, which is then empty: skipping leaves the player stopped.
+            main.JukeboxPlayer.Play(0, JukeboxPlayer.Playlist.CustomPlaylist);
+            main.JukeboxPlayer.RemoveFromCustomPlaylist(0);
+            main.JukeboxPlayer.SkipForward();
+            Assert.Equal(JukeboxPlayer.PlayerState.Stopped, main.JukeboxPlayer.GetPlayerState());
         }
 
         [Fact]

@@ -333,9 +333,10 @@ public class JukeboxPlayer : MonoBehaviour, IListenToPreferences {
 
     bool AdvanceCurrentTrack(bool wrap) {
         int length = GetPlaylistLength(m_CurrentTrack.Playlist);
+        int steps = 0;
 
         for(;;) {
-            if (!wrap && ( m_CurrentTrack.Position + 1 ) >= length) {
+            if (steps++ >= length || (!wrap && ( m_CurrentTrack.Position + 1 ) >= length)) {
                 return false;
             }
 
@@ -351,13 +352,14 @@ public class JukeboxPlayer : MonoBehaviour, IListenToPreferences {
 
     public bool StepBackCurrentTrack(bool wrap) {
         int length = GetPlaylistLength(m_CurrentTrack.Playlist);
+        int steps = 0;
 
         for(;;) {
-            if (!wrap && m_CurrentTrack.Position == 0) {
+            if (steps++ >= length || (!wrap && m_CurrentTrack.Position <= 0)) {
                 return false;
             }
 
-            if (m_CurrentTrack.Position == 0) {
+            if (m_CurrentTrack.Position <= 0) {
                 m_CurrentTrack.Position = length - 1;
             } else {
                 --m_CurrentTrack.Position;
