@@ -40,6 +40,13 @@ public class LanguageSelector : MonoBehaviour, IListenToPreferences
         RenpyInputManager.Instance.ModalityChangedEvent += RefreshLanguageApplyButtonText;
     }
 
+    public void OnDestroy()
+    {
+        Renpy.Preferences.RemoveListener(this);
+        Renpy.CurrentLanguageSet -= ApplyLanguageToUI;
+        RenpyInputManager.Instance.ModalityChangedEvent -= RefreshLanguageApplyButtonText;
+    }
+
     private void ApplyLanguageToUI(ExtendedSystemLanguage language)
     {
         RefreshLanguageNameText(language);
