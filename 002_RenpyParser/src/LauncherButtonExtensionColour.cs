@@ -44,6 +44,10 @@ public class LauncherButtonExtensionColour : MonoBehaviour
 
             m_TargetColor = normalColor;
         }
+        else
+        {
+            m_TargetColor = Label != null ? Label.color : normalColor;
+        }
         m_LerpTime = Time.realtimeSinceStartup;
     }
 
@@ -61,7 +65,7 @@ public class LauncherButtonExtensionColour : MonoBehaviour
     {
         m_TargetColor = targetColor;
         m_LerpTime = Time.realtimeSinceStartup;
-        m_LerpLen = 0.5f;
+        m_LerpLen = pulseTime;
         m_Pulse = true;
     }
 
