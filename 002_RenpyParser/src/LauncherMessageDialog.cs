@@ -86,7 +86,7 @@ public class LauncherMessageDialog : MonoBehaviour {
             Renpy.Input.CurrentInputModality == RenpyInputModality.Keyboard
         ) 
 		{
-			EventSystem.current.SetSelectedGameObject (CancelButton.gameObject);
+			EventSystem.current.SetSelectedGameObject (hasCancel ? CancelButton.gameObject : ActiveConfirmButton.gameObject);
 		}
 
 		UpdateSelection ();
@@ -132,7 +132,10 @@ public class LauncherMessageDialog : MonoBehaviour {
 	{
 		if (Renpy.Input.SubmitInputDetected)
 		{
-			await ConfirmInternal();
+			if (CancelButton.gameObject.activeSelf && EventSystem.current.currentSelectedGameObject == CancelButton.gameObject)
+				await CancelInternal();
+			else
+				await ConfirmInternal();
 		}
 		else if (CancelButton.gameObject.activeSelf && Renpy.Input.CancelInputDetected)
 		{
