@@ -74,5 +74,6 @@ public class Lyrics : MonoBehaviour
             yield return null;
             timer += Time.deltaTime;
         }
+        SetFadeTimeValue(1);
     }
 }
