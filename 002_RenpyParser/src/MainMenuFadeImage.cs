@@ -8,8 +8,8 @@ public class MainMenuFadeImage : Image
 	private void Update()
 	{
 		float num = (float)(DateTime.Now - this.m_StartTime).TotalSeconds;
-		num = RenpyEasedTransform.EaseOut(num);
-		float num2 = Mathf.Lerp(1f, 0f, num / m_Duration);
+		num = RenpyEasedTransform.EaseOut(Mathf.Clamp01(num / m_Duration));
+		float num2 = Mathf.Lerp(1f, 0f, num);
 		this.color = new Color(1f, 1f, 1f, num2);
 		if (num2 <= 0f)
 		{
