@@ -268,7 +268,7 @@ namespace OverlaySequence
             {
                 SetImageValue(Mathf.Lerp(0f, 1f, (time - startTime) / duration));
             }
-            else
+            else if(time >= startTime + duration)
             {
                 SetImageValue(1f);
                 complete = true;
