@@ -44,7 +44,7 @@ public class RenpyDeveloperCommentary : MonoBehaviour, IListenToPreferences
 			DeveloperCommentaryCanvas.gameObject.SetActive(false);
 			m_Hidden = true;
 		}
-		else if (m_Hidden)
+		else if (!shouldHide && m_Hidden)
 		{
 			m_Hidden = false;
 			DeveloperCommentaryCanvas.gameObject.SetActive(Renpy.Preferences.IsPreferenceEnabled(PreferenceType.DeveloperCommentary));
