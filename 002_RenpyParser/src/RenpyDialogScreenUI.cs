@@ -34,7 +34,7 @@ public class RenpyDialogScreenUI : RenpyScreenBehaviour
 		style7.SetPropertyFromValue(StylePropertyId.spacing, new DataValue(100f));
 		StyleHelper.ApplyFrameStyle(style, this.frame, true, true);
 		StyleHelper.ApplyHVBoxStyle(style5, this.vboxLayout, true, true, true);
-		StyleHelper.ApplyHVBoxStyle(style5, this.hboxLayout, false, false, true);
+		StyleHelper.ApplyHVBoxStyle(style7, this.hboxLayout, false, false, true);
 		StyleHelper.ApplyTextStyle(style2, this.text);
 		StyleHelper.ApplyButtonStyle(style3, style4, this.button);
 		this.button.textObject.text = Renpy.Text.GetLocalisedString("OK", LocalisedStringPostProcessing.None, "persistent", false);
@@ -96,9 +96,10 @@ public class RenpyDialogScreenUI : RenpyScreenBehaviour
 			Style style3 = new Style();
 			style3.SetParentStyle(style2);
 			style3.SetPropertyFromValue(StylePropertyId.size, new DataValue(18f));
-			StyleHelper.ApplyTextStyle(style2, this.text);
+			StyleHelper.ApplyTextStyle(style3, this.text);
 			return;
 		}
+		StyleHelper.ApplyTextStyle(Renpy.CurrentContext.GetVariableObject("style.confirm_prompt_text", false) as Style, this.text);
 		this.button.enabled = true;
 		this.button.Visible = true;
 		this.hboxLayout.gameObject.SetActive(true);
