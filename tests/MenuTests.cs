@@ -141,6 +141,14 @@ namespace Tests
             Assert.Contains("<b>Mira:</b> Welcome to the club.", text);
             Assert.Contains("<b>Tomo:</b> Thanks. It is quieter here than I expected.", text);
 
+            // The script's history_set_last rewrites only the last line.
+            TestHost.Do("cancel", "cancel", "submit", "submit");
+            Renpy.HistoryManager.SetLast("The kettle is on.");
+            TestHost.Do("click History");
+            text = Screens.GetScreen<RenpyHistoryMenuUI>(RenpyScreenID.HistoryScreen).HistoryText.text;
+            Assert.Contains("<b>Tomo:</b> Thanks. It is quieter here than I expected.", text);
+            Assert.Contains("<b>Mira:</b> The kettle is on.", text);
+
             TestHost.Do("cancel", "cancel");
             Renpy.HistoryManager.ClearHistoryList();
             TestHost.Do("click History");

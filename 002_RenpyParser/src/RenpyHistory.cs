@@ -81,7 +81,7 @@ public class RenpyHistoryManager {
     /// <param name="what">The lines being transcribed.</param>
     public void AddHistoryEntry(string who, string what, string label) {
         m_HistoryLines.Enqueue(new RenpyHistoryEntry(who, what, label));
-        if (m_HistoryLines.Count >= k_MaxHistoryLinesToRecord) {
+        if (m_HistoryLines.Count > k_MaxHistoryLinesToRecord) {
             m_HistoryLines.Dequeue();
         }
     }
@@ -89,7 +89,7 @@ public class RenpyHistoryManager {
     public void AddHistoryEntry(string who, int what, string label)
     {
         m_HistoryLines.Enqueue(new RenpyHistoryEntry(who, what, label));
-        if (m_HistoryLines.Count >= k_MaxHistoryLinesToRecord)
+        if (m_HistoryLines.Count > k_MaxHistoryLinesToRecord)
         {
             m_HistoryLines.Dequeue();
         }
@@ -135,7 +135,7 @@ public class RenpyHistoryManager {
     /// <param name="history">New lines.</param>
     public void SetLast(string history) {
         m_ScratchLines.Clear();
-        for (int i = 0; i < m_HistoryLines.Count - 1; i++) {
+        for (int i = m_HistoryLines.Count - 1; i > 0; i--) {
             m_ScratchLines.Add(m_HistoryLines.Dequeue());
         }
         RenpyHistoryEntry last = m_HistoryLines.Dequeue();
