@@ -949,7 +949,7 @@ public class RenpyInputManager : StandaloneInputModule
 
     private void ProcessDebugConsoleInput()
     {
-        if (m_CurrentInputModality == RenpyInputModality.Controller)
+        if (m_CurrentInputModality == RenpyInputModality.Controller && m_ActiveJoypadController != null)
         {
             if (input.GetButtonDown(GetInputAxisNameForSubmit(m_CurrentInputModality)))
             {
