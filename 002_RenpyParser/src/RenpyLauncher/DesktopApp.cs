@@ -325,8 +325,12 @@ namespace RenpyLauncher {
         // DDLC (cold boot)
         public void LaunchDDLC(bool resetDDLC)
         {
+            if (m_StartMenuInProgress == true)
+            {
+                return;
+            }
             LaunchDDLC();
-            LauncherParameters.ResetDDLC = true;
+            LauncherParameters.ResetDDLC = resetDDLC;
             m_LaunchingSideStory = true; //we're using this as a flag so when we return to the launcher, we are not highlighting anything
         }
 
