@@ -130,7 +130,14 @@ namespace RenpyLauncher
 			{
 				if (Renpy.Input.SubmitInputDetected)
 				{
-					ConfirmInternal();
+					if (EventSystem.current.currentSelectedGameObject == CancelButton.gameObject)
+					{
+						CancelInternal();
+					}
+					else
+					{
+						ConfirmInternal();
+					}
 				}
 				else if (CancelButton.gameObject.activeSelf && Renpy.Input.CancelInputDetected)
 				{
