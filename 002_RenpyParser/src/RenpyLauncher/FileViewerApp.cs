@@ -205,6 +205,10 @@ namespace RenpyLauncher
             else
             {
                 SoundFilePlayer.UnPause();
+                if (!SoundFilePlayer.isPlaying)
+                {
+                    SoundFilePlayer.Play();
+                }
             }
             
             UpdatePlayButton(SoundFilePlayer.isPlaying);
