@@ -261,7 +261,7 @@ namespace RenpyLauncher
 
     public async Task<bool> LoadLauncher()
     {
-        await m_SaveManager.LoadLauncher();
+        var success = await m_SaveManager.LoadLauncher();
         bool lifecycleFileAttempted = false;
         bool lifecycleSuccess = false;
         var lifecycleFileExists = await m_SaveManager.HasLifecycleSaveFile();
@@ -280,7 +280,7 @@ namespace RenpyLauncher
             await m_SaveManager.DeleteLauncherLifecycle();
         }
 
-        return false;
+        return success;
     }
 
     public async Task<bool> SaveLauncherLifecycle()
@@ -723,8 +723,9 @@ namespace RenpyLauncher
         }
         if (m_LifecycleAppID != LauncherAppId.None)
         {
-            await SwitchToApp(m_LifecycleAppID);
+            var lifecycleAppId = m_LifecycleAppID;
             m_LifecycleAppID = LauncherAppId.None;
+            await SwitchToApp(lifecycleAppId);
         }
         else
         {
