@@ -240,6 +240,7 @@ namespace RenpyLauncher
 
 		public override void OnAppClose()
 		{
+			RenpyInputManager.Instance.ModalityChangedEvent -= this.RefreshLoginText;
 		}
 	}
 }
