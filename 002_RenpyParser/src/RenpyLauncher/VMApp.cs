@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using TMPro;
 using UnityEngine;
@@ -195,7 +196,7 @@ namespace RenpyLauncher
             string line;
             while ((line = m_StringReader.ReadLine()) != null)
             {
-                bool parsed = double.TryParse(line.Substring(1, line.IndexOf(']') - 1), out double numVal);
+                bool parsed = double.TryParse(line.Substring(1, line.IndexOf(']') - 1), NumberStyles.Float, CultureInfo.InvariantCulture, out double numVal);
                 line = line.Substring(line.IndexOf(']') + 1);
 
                 int pauseState = line.IndexOf("[CONNECT]");
@@ -299,6 +300,10 @@ namespace RenpyLauncher
                         {
                             yield return new WaitForSeconds(glitchPauses[glitchIndex]);
                             glitchIndex++;
+                            while (glitchIndex < glitchCount && glitchIndexes[glitchIndex] == j)
+                            {
+                                glitchIndex++;
+                            }
                             continue;
                         }
 
