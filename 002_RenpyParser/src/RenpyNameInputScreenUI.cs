@@ -137,7 +137,10 @@ public class RenpyNameInputScreenUI : RenpyScreenBehaviour
 	public override void OnRefreshStyle()
 	{
 		text.text = messageStr;
-		inputRestrictionsMessage.text = subMessageStr;
+		if ( subMessageStr != null )
+		{
+			inputRestrictionsMessage.text = subMessageStr;
+		}
 	}
 
 	public void OnButtonSelected()
