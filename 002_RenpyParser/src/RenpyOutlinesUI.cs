@@ -13,6 +13,7 @@ public class RenpyOutlinesUI : MonoBehaviour
     private List<TextMeshProUGUI> outlineTexts = new List<TextMeshProUGUI>();
     private List<RectTransform> outlineRectTransforms = new List<RectTransform>();
     private List<Color32> m_ScratchColorBuffer = new List<Color32>();
+    private Dictionary<TMP_SubMeshUI, Material> m_SubMeshMaterials = new Dictionary<TMP_SubMeshUI, Material>();
 
     public Transform rootTransform;
     public TextMeshProUGUI mainText;
@@ -201,7 +202,13 @@ public class RenpyOutlinesUI : MonoBehaviour
                 //We only need to clone the material if the submesh is not for the buttons as they will not add decorative material
                 if ((buttonUI == null) && (subMesh.sharedMaterial != null))
                 {
-                    subMesh.material = new Material(subMesh.GetModifiedMaterial(subMesh.sharedMaterial));
+                    Material clonedMaterial = new Material(subMesh.GetModifiedMaterial(subMesh.sharedMaterial));
+                    subMesh.material = clonedMaterial;
+                    if (m_SubMeshMaterials.TryGetValue(subMesh, out Material previousMaterial) && previousMaterial != null && previousMaterial != clonedMaterial)
+                    {
+                        Destroy(previousMaterial);
+                    }
+                    m_SubMeshMaterials[subMesh] = clonedMaterial;
                 }
 
                 Material parentMaterial = subMesh.transform.parent.GetComponent<TextMeshProUGUI>().materialForRendering;
@@ -312,6 +319,14 @@ public class RenpyOutlinesUI : MonoBehaviour
     private void OnDestroy()
     {
         outlineTexts.Clear();
+        foreach (Material clonedMaterial in m_SubMeshMaterials.Values)
+        {
+            if (clonedMaterial != null)
+            {
+                Destroy(clonedMaterial);
+            }
+        }
+        m_SubMeshMaterials.Clear();
         mainText = null;
     }
 
