@@ -55,7 +55,7 @@ namespace RenpyParser
             set;
         }
 
-        public string ToString()
+        public override string ToString()
         {
             // Tag "a" and text "Yes" give "a: Yes"; with no tag only "Yes" is returned.
             return (string.IsNullOrEmpty(Tag) ? string.Empty : Tag + ": ") + Text;
