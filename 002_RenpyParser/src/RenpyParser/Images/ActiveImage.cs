@@ -140,7 +140,7 @@ namespace RenPyParser.Images
                 foreach (var child in m_Children)
                 {
                     child.Ref.HideImmediate();
-                    child.Ref.Object.transform.SetParent(parent.transform.parent);
+                    child.Ref.Object.transform.SetParent(parent == Transform.Layer.Object ? parent.transform : parent.transform.parent);
                 }
                 
                 string[] oldNameParts = Object.name.Split(' ');
