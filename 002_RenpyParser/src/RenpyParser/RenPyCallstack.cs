@@ -64,9 +64,9 @@ namespace RenpyParser
 
 		public void Rewind()
 		{
-			// Rebuilds the cursor at lastLine so the next read returns that line again; with
-			// lastLine 0 nothing changes.
-			if (lastLine > 0)
+			// Rebuilds the cursor at lastLine so the next read returns that line again; when
+			// nextLine already equals lastLine nothing changes.
+			if (nextLine != lastLine)
 			{
 				enumerator = block.Contents.GetEnumerator();
 				nextLine = lastLine;
