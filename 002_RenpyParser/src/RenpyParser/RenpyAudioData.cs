@@ -50,7 +50,7 @@ namespace RenpyParser
         }
         public override int GetHashCode() {
             // Hashes only simpleAssetName, matching Equals.
-            return simpleAssetName.GetHashCode();
+            return simpleAssetName?.GetHashCode() ?? 0;
         }
         static public RenpyAudioData CreateAudioData(string audioStr) {
             RenpyAudioData audioData = default;
