@@ -119,6 +119,10 @@ namespace Tests
             Assert.True(context.TryGetLocalVariable("who", out var who));
             Assert.Equal("Mira", who.GetString());
             context.PopLocalContext();
+            context.ApplyParameters(Args("call greet(who=\"Mo=Mo\", times=2 == 2)"), greet, 0);
+            Assert.True(context.TryGetLocalVariable("who", out who));
+            Assert.Equal("Mo=Mo", who.GetString());
+            context.PopLocalContext();
 
             Assert.Throws<System.ArgumentException>(() => context.ApplyParameters(Args("call greet(times=3)"), greet, 0));
             Assert.Throws<System.ArgumentException>(() => context.ApplyParameters(Args("call greet(times=3, \"Tomo\")"), greet, 0));

@@ -2,7 +2,8 @@
  * Parses the parenthesized argument list of a label, call or define line into parameters, each
  * with a name and an optional value compiled into a SimpleExpressionEngine expression.
  * ParseParameters matches the line with a regex, strips the outer parentheses, splits on top-level
- * commas with ExtractCommaSeparatedParameters, and splits each piece at '=' into name and value.
+ * commas with ExtractCommaSeparatedParameters, and splits each piece at a leading "name =" (not
+ * "==") into name and value.
  */
 using SimpleExpressionEngine;
 using System;
@@ -56,6 +57,7 @@ namespace RenpyParser
 		/// optional colon, e.g. "label start(a, b=2):" captures "start" and "(a, b=2)".
 		/// </summary>
 		private static readonly Regex labelRegex = new Regex(@"(?:\w+\s+)?(\w+)\s*(\(.*\))?:?", RegexOptions.Compiled);
+		private static readonly Regex keywordRegex = new Regex(@"^\s*(\w+)\s*=(?!=)(.*)$", RegexOptions.Compiled | RegexOptions.Singleline);
 		public static Tuple<string,RenpyCallParameter[]> ParseParameters(string labelLine, bool isCallParameter)
 		{
 			Match labelMatch = labelRegex.Match(labelLine);
@@ -80,7 +82,8 @@ namespace RenpyParser
 						arguments = new RenpyCallParameter[parameters.Length];
 						for (int i = 0; i < parameters.Length; i++)
 						{
-							string[] keypair = parameters[i].Split(new[] { '=' });
+							Match keyMatch = keywordRegex.Match(parameters[i]);
+							string[] keypair = keyMatch.Success ? new[] { keyMatch.Groups[1].Value, keyMatch.Groups[2].Value } : new[] { parameters[i] };
 							if (keypair.Length >= 2) {
 								arguments[i] = new RenpyCallParameter(keypair[0].Trim(), keypair[1].Trim());
 							} else {
