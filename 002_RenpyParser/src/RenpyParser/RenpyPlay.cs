@@ -17,7 +17,7 @@ namespace RenpyParser
 
         public override bool IsValid()
         {
-            return PlayData.Length > 0;
+            return !string.IsNullOrEmpty(PlayData);
         }
 
         public IScriptLine ToWrapper(RenpyScript renpyScript)
