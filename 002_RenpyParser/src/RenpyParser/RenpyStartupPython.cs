@@ -27,7 +27,7 @@ namespace RenpyParser
                 parentLabel = "python early";
             }
 
-            if (int.TryParse(parentLabel.Replace("init python ", ""), out priority))
+            else if (int.TryParse(parentLabel.Replace("init python ", ""), out priority))
             {
                 parentLabel = "init python";
             }
