@@ -17,7 +17,7 @@ namespace RenpyParser
 
         public override bool IsValid()
         {
-            return StopData.Length > 0;
+            return !string.IsNullOrEmpty(StopData);
         }
 
         public IScriptLine ToWrapper(RenpyScript renpyScript)
