@@ -54,13 +54,13 @@ namespace RenpyParser {
             {
                 HasLayer = true;
                 Layer = criteria[0];
-                Image = criteria[1];
+                Image = criteria[1].Trim();
             }
             else
             {
                 HasLayer = false;
                 Layer = "bg";
-                // Only this branch trims, removing a trailing newline or tab from a lone image
+                // Trimming removes a trailing newline or tab from a lone image
                 // name.
                 Image = criteria[0].Trim();
             }
