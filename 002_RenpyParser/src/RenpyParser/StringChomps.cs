@@ -34,11 +34,11 @@ namespace RenpyParser
 		{
 			asset= "";
 			line = "";
-			if (!string.IsNullOrEmpty(stringToParse) && stringToParse.Substring(0, 2) == startSeperator)
+			if (!string.IsNullOrEmpty(stringToParse) && stringToParse.Length >= 2 && stringToParse.Substring(0, 2) == startSeperator)
 			{
 				// Extract the Expression name if present
 				stringToParse = stringToParse.Substring(2, stringToParse.Length - 2);
-				stringToParse = stringToParse.ChompStringUntil("))", out asset);
+				stringToParse = stringToParse.ChompStringUntil(endSeperator, out asset);
 				line = stringToParse.TrimStart(m_StripChars);
 			}
 			else
