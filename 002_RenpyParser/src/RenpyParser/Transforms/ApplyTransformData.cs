@@ -19,7 +19,7 @@ namespace RenPyParser.Transforms{
         
         static Vector2 CheckCache(TMP_Text t, string s){
             int hash = s.GetHashCode();
-            long key = (long)t.GetHashCode() << 32 | hash;
+            long key = (long)t.GetHashCode() << 32 | (uint)hash;
             if(m_TmpCache.ContainsKey(key)){
                 return m_TmpCache[key];
             }
