@@ -51,7 +51,10 @@ namespace RenPyParser.Transforms
 			//create new screen RenderTexture if it changed size
 			var res = GetResolution();
 			if (m_ScreenShotRT.width != res.x || m_ScreenShotRT.height != res.y)
+			{
+				Object.Destroy(m_ScreenShotRT);
 				m_ScreenShotRT = new RenderTexture(res.x, res.y, 24);
+			}
 		}
 
 		public void ResetSaveScreenshotResolution()
@@ -106,11 +109,13 @@ namespace RenPyParser.Transforms
 			Object.Destroy(m_After);
 			Object.Destroy(m_Before);
 			Object.Destroy(m_Transform);
+			Object.Destroy(m_Stash);
 			Object.Destroy(SaveScreenshot);
 			m_ScreenShotRT = null;
 			m_After = null;
 			m_Before = null;
 			m_Transform = null;
+			m_Stash = null;
 			SaveScreenshot = null;
 		}
 
