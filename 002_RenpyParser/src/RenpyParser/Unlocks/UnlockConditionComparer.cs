@@ -50,10 +50,10 @@ namespace RenPyParser.Unlocks{
             var value = contextValue.GetFloat();
             switch(conditionType){
                 case UnlockInfo.UnlockCondition.ConditionType.Greater:
-                    progress = Mathf.Min(Mathf.Round(value / (unlockValue + 0.5f)) , 100);
+                    progress = Mathf.Min(value / (unlockValue + 0.5f) , 1);
                     return true;
                 case UnlockInfo.UnlockCondition.ConditionType.GreaterEqual:
-                    progress = Mathf.Min(value / unlockValue , 100);
+                    progress = Mathf.Min(value / unlockValue , 1);
                     return true;
             }
 
@@ -95,16 +95,14 @@ namespace RenPyParser.Unlocks{
         static bool Contains(string[] subset, string[] set, int containMinimum){
             if(set.Length < containMinimum) return false;
             Array.Sort(set);
-            int setIndex = 0;
-            for(int i = 0; i < containMinimum;){
-                if(setIndex >= set.Length) return false;
-                if(subset[i] == set[setIndex]){
-                    i++;
+            int found = 0;
+            for(int i = 0; i < subset.Length && found < containMinimum; i++){
+                if(Array.BinarySearch(set, subset[i]) >= 0){
+                    found++;
                 }
-                setIndex++;
             }
 
-            return true;
+            return found >= containMinimum;
         }
         
         static bool CompareListOfString(UnlockInfo.UnlockCondition.ConditionType conditionType, string[] unlockValue, DataValue contextValue){
