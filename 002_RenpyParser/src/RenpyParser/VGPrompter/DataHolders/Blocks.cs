@@ -817,7 +817,7 @@ namespace RenPyParser.VGPrompter.DataHolders
             if (isImageBlock)
             {
                 var parentIndex = nestedLabel.Parent.Contents.IndexOf(nestedLabel);
-                if (parentIndex >= 0 && parentIndex < nestedLabel.Parent.Contents.Count - 2)
+                if (parentIndex >= 0 && parentIndex < nestedLabel.Parent.Contents.Count - 1)
                 {
                     var waitInstruction = nestedLabel.Parent.Contents[parentIndex + 1];
                     RenpyTime waitTimeInstruction;
