@@ -214,6 +214,8 @@ namespace RenPyParser.VGPrompter.DataHolders
 			expressionList = other.expressionList;
 
 			scopes = other.scopes;
+
+			OnAfterDeserialize();
 		}
 	
 		#region ISerializationCallbackReceiver
