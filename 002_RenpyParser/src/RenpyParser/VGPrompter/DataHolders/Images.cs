@@ -12,6 +12,8 @@ namespace RenPyParser.VGPrompter.DataHolders
         public List<string> imageValues;
         public void OnBeforeSerialize()
         {
+            if (images == null)
+                return;
             imageKeys = new List<string>();
             imageValues = new List<string>();
             foreach (var kvp in images)
