@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
@@ -208,9 +209,8 @@ namespace RenPyParser.VGPrompter.DataHolders
         {
             RenpyExecutionContext context = new RenpyExecutionContext(m_ExecutionVariables, m_LibObjects, m_ContextControl, script, itransformable);
             context.m_IsForked = true;
-            context.PushLocalContext();
 
-            foreach (var oldLocalContext in m_LocalVariables)
+            foreach (var oldLocalContext in m_LocalVariables.Reverse())
             {
                 Dictionary<string, DataValue> newLocalContext = new Dictionary<string, DataValue>();
                 foreach (var kvp in oldLocalContext)
@@ -220,6 +220,7 @@ namespace RenPyParser.VGPrompter.DataHolders
                 }
                 context.m_LocalVariables.Push(newLocalContext);
             }
+            context.PushLocalContext();
 
             return context;
         }
@@ -316,7 +317,7 @@ namespace RenPyParser.VGPrompter.DataHolders
 
                 if (CallMethodWithObject(m_LibObjects[i], name, arguments, namedArgument, out outputValue))
                 {
-                    m_KnownFunctionCache.Add(nameHash, m_LibObjects[i]);
+                    m_KnownFunctionCache[nameHash] = m_LibObjects[i];
                     return true;
                 }
             }
