@@ -522,7 +522,7 @@ namespace RenPyParser.VGPrompter.DataHolders
                             var outlineData = outlines.outlines[0];
                             float r = outlineData.size / 2.0f;
                             float r2 = outline.size / 2.0f;
-                            if ((outlineData.color == outline.color && (r >= (outline.offsetX + r2)|| r >= (outline.offsetY+r2)))) 
+                            if ((outlineData.color == outline.color && (r >= (outline.offsetX + r2) && r >= (outline.offsetY+r2)))) 
                             {
                                 //if they're both solid
                                 continue;
@@ -550,11 +550,11 @@ namespace RenPyParser.VGPrompter.DataHolders
 
             DataValue dataValue;
 
-            if (val != null)
+            if (val is string)
             {
                 string fontName = val as string;
                 int lastDot = fontName.LastIndexOf('.');
-                string sans = fontName.Substring(0, lastDot) + " SDF.asset";
+                string sans = (lastDot >= 0 ? fontName.Substring(0, lastDot) : fontName) + " SDF.asset";
                 TMP_FontAsset sdfFont = FontManager.GetFontAsset(sans);
                 Material material = FontManager.GetFontMaterial(sans);
                 if (sdfFont != null)
