@@ -101,7 +101,7 @@ public class RenpyPoemUI : RenpyScreenBehaviour
 	{
 		if (m_Poem.author == "yuri" && m_Poem.yuri_2)
 		{
-			return "yuri_text";
+			return "yuri_text_2";
 		}
 		if (m_Poem.author == "yuri" && m_Poem.yuri_3)
 		{
