@@ -268,7 +268,7 @@ public class RenpyPreferencesMenuUI : RenpyScreenBehaviour
 			}
 			if (!handled)
 			{
-				if (m_NavigationScreen.NavigationMenuCurrentlySelected() || m_ScreenManager.InMainMenu)
+				if (m_NavigationScreen.NavigationMenuCurrentlySelected())
 				{
 					Return();
 				}
