@@ -560,10 +560,11 @@ public class RenpyStandardProxyLib : IRenpyProxyLib
 
 		public T[] intersection(T[] t)
 		{
-			m_Set.IntersectWith(t);
-			T[] r = new T[m_Set.Count];
+			HashSet<T> result = new HashSet<T>(m_Set);
+			result.IntersectWith(t);
+			T[] r = new T[result.Count];
 			int c = 0;
-			foreach (T v in m_Set)
+			foreach (T v in result)
 			{
 				r[c++] = v;
 			}
@@ -2241,6 +2242,10 @@ public class RenpyStandardProxyLib : IRenpyProxyLib
 
 			From = null;
 			To = null;
+			if (m_ScreenWipe != null)
+			{
+				GameObject.Destroy(m_ScreenWipe);
+			}
 			m_ScreenWipe = null;
 			m_WipeMaterial = null;
 			m_CanvasGroup = null;
@@ -2304,7 +2309,7 @@ public class RenpyStandardProxyLib : IRenpyProxyLib
 			ImageAsset = Parse(imagePath);
 			Duration = duration;
 			Ramplen = ramplen;
-			UseAlpha = true;
+			UseAlpha = useAlpha;
 		}
 
 		public string GetImageDissolveInfo()
@@ -2741,7 +2746,7 @@ public class RenpyStandardProxyLib : IRenpyProxyLib
 						prevArg = processingInstructions[i - 1];
 					}
 
-					if (i < (processInstructionCount - 2))
+					if (i < (processInstructionCount - 1))
 					{
 						nextArg = processingInstructions[i + 1];
 					}
