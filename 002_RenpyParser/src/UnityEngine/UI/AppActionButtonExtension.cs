@@ -47,6 +47,16 @@ namespace UnityEngine.UI
             }
         }
 
+        protected override void OnDestroy()
+        {
+            base.OnDestroy();
+            if (Application.isPlaying && RenpyInputManager.Instance != null)
+            {
+                RenpyInputManager.Instance.ModalityChangedEvent -= RefreshButtonText;
+                RenpyInputManager.Instance.ModalityChangedEvent -= SetSpriteAsset;
+            }
+        }
+
         // Set sprite asset only
         void SetSpriteAsset(RenpyInputModality newModality)
         {
