@@ -27,6 +27,11 @@ namespace UnityEngine.UI
                 m_AppActionButton.onStateChanged.AddListener(OnStateChange);
                 m_TargetColor = m_AppActionButton.colors.normalColor;
             }
+            else
+            {
+                m_TargetColor = Label.color;
+                m_LerpLen = 0.5f;
+            }
 
             m_LerpTime = Time.realtimeSinceStartup;
         }
@@ -45,7 +50,7 @@ namespace UnityEngine.UI
         {
             m_TargetColor = targetColor;
             m_LerpTime = Time.realtimeSinceStartup;
-            m_LerpLen = 0.5f;
+            m_LerpLen = pulseTime;
             m_Pulse = true;
         }
 
