@@ -373,7 +373,7 @@ public class UnlockSystem
         m_UnlocksCompleted = 0;
         foreach (var unlock in m_UnlockProgress)
         {
-            if (unlock.Value.Completed && !m_Unlocks[unlock.Key].IgnoreInCompletion)
+            if (unlock.Value.Completed && m_Unlocks.ContainsKey(unlock.Key) && !m_Unlocks[unlock.Key].IgnoreInCompletion)
             {
                 ++m_UnlocksCompleted;
                 Debug.Log("Already Completed Unlock: (uint) " + unlock.Key);
