@@ -60,13 +60,15 @@ public class UnlockValue : ISerializationCallbackReceiver
 
     private void TrySort()
     {
-        if (SortedListOfStringsValue == null)
+        SortedListOfStringsValue = null;
+        if (ListOfStringsValue != null)
         {
             SortedListOfStringsValue = new string[ListOfStringsValue.Length];
             Array.Copy(ListOfStringsValue, SortedListOfStringsValue, ListOfStringsValue.Length);
         }
 
-        if (SortedListOfNumbersValue == null)
+        SortedListOfNumbersValue = null;
+        if (ListOfNumbersValue != null)
         {
             SortedListOfNumbersValue = new float[ListOfNumbersValue.Length];
             Array.Copy(ListOfNumbersValue, SortedListOfNumbersValue, ListOfNumbersValue.Length);
