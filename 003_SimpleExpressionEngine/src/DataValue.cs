@@ -178,7 +178,7 @@ namespace SimpleExpressionEngine
                 case DataType.Float:
                     return floatVal.ToString();                    
                 case DataType.ObjectRef:
-                    return objectRef.ToString();
+                    return Convert.ToString(objectRef);
                 case DataType.None:
                     return "None";
                 default:
@@ -217,6 +217,8 @@ namespace SimpleExpressionEngine
                     if (array.Length > index && index >= 0)
                     {
                         object element = array.GetValue(index);
+                        if (element == null)
+                            return new DataValue((object)null);
                         return ExpressionReflectionContext.ConvertToDataValue(element.GetType(), element);
                     }
                     else
@@ -317,6 +319,9 @@ namespace SimpleExpressionEngine
                 {
                     var left = GetObject();
                     var right = other.GetObject();
+
+                    if (left == null || right == null)
+                        return left == right;
 
                     if (left.GetType() == right.GetType())
                     {
