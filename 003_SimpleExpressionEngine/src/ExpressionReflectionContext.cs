@@ -146,7 +146,7 @@ namespace SimpleExpressionEngine
             if (info != null)
             {
                 var fieldType = info.FieldType;
-                info.SetValue(objRef, valueData.GetObject());
+                info.SetValue(objRef, ConvertFromDataValue(fieldType, valueData));
                 return;
             }
 
@@ -154,7 +154,7 @@ namespace SimpleExpressionEngine
             if (propertyInfo != null)
             {
                 var propertyType = propertyInfo.PropertyType;
-                propertyInfo.SetValue(objRef, valueData.GetObject());
+                propertyInfo.SetValue(objRef, ConvertFromDataValue(propertyType, valueData));
                 return;
             }
 
