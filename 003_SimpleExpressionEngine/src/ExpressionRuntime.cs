@@ -25,9 +25,17 @@ namespace SimpleExpressionEngine
                 throw new InvalidOperationException("Execution Runtime is being used or corrupted");
             }
             
-            foreach (var instruction in compiled.instructions)
+            try
             {
-                ExecuteInstruction(compiled, instruction, context);
+                foreach (var instruction in compiled.instructions)
+                {
+                    ExecuteInstruction(compiled, instruction, context);
+                }
+            }
+            catch
+            {
+                executionStack.Clear();
+                throw;
             }
             
             return executionStack.Pop();

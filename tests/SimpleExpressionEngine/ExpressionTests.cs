@@ -91,6 +91,9 @@ namespace Tests.SimpleExpressionEngine
             Assert.Equal(7f, context.Variables["b"].GetFloat());
             Run("o.f = 7", context);
             Assert.Equal(7f, context.Obj.f);
+            // A failed expression leaves the shared runtime usable.
+            Assert.ThrowsAny<System.Exception>(() => Run("1 + missing", context));
+            Assert.Equal(3f, Run("1 + 2", context).GetFloat());
         }
 
         [Theory]
