@@ -16,13 +16,10 @@ namespace SimpleExpressionEngine
         public override DataValue Eval(IContext ctx)
         {
             var cond = conditionNode.Eval(ctx);
-            var trueVal = trueNode.Eval(ctx);
-            var falseVal = falseNode.Eval(ctx);
-
             if (cond.GetBool())
-                return trueVal;
+                return trueNode.Eval(ctx);
             else
-                return falseVal;
+                return falseNode.Eval(ctx);
         }
 
         public override void Compile(CompiledExpression expression)
