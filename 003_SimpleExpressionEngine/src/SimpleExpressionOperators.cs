@@ -24,7 +24,9 @@ namespace SimpleExpressionEngine
                 object a1 = a.GetObject();
                 object b1 = b.GetObject();
 
-                return new DataValue((a1.GetType().GetMethod("op_Addition", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public) as System.Reflection.MethodBase).Invoke(null, new object[] { a1, b1 }));
+                System.Reflection.MethodBase m = a1?.GetType().GetMethod("op_Addition", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
+                if (m != null)
+                    return new DataValue(m.Invoke(null, new object[] { a1, b1 }));
             }
             throw new InvalidOperationException($"Add not supported on type {a.GetSystemType()} and {b.GetSystemType()}");
         }
@@ -39,7 +41,9 @@ namespace SimpleExpressionEngine
                 object a1 = a.GetObject();
                 object b1 = b.GetObject();
 
-                return new DataValue((a1.GetType().GetMethod("op_Subtraction", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public) as System.Reflection.MethodBase).Invoke(null, new object[] { a1, b1 }));
+                System.Reflection.MethodBase m = a1?.GetType().GetMethod("op_Subtraction", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public);
+                if (m != null)
+                    return new DataValue(m.Invoke(null, new object[] { a1, b1 }));
             }
             throw new InvalidOperationException($"Substract not supported on type {a.GetSystemType()} and {b.GetSystemType()}");
         }
