@@ -271,7 +271,7 @@ namespace SimpleExpressionEngine
                                 {
                                     stringBuilder.Append(_currentChar);
                                 }
-                                foundPoint = _currentChar == '.' || _currentChar == ',';
+                                foundPoint = foundPoint || _currentChar == '.' || _currentChar == ',';
                                 NextChar();
                             }
                             string numberOrPoint = stringBuilder.ToString();
@@ -297,7 +297,7 @@ namespace SimpleExpressionEngine
                             while (char.IsDigit(_currentChar) || (!foundPoint && (_currentChar == '.')))
                             {
                                 stringBuilder.Append(_currentChar);
-                                foundPoint = _currentChar == '.';
+                                foundPoint = foundPoint || _currentChar == '.';
                                 NextChar();
                             }
                             string numberOrPoint = stringBuilder.ToString();
@@ -371,7 +371,7 @@ namespace SimpleExpressionEngine
                         item._currentToken = Token.Identifier;
                         return;
                     }
-                    break;
+                    throw new Exception($"Found unsupported character '{_currentChar}'.");
             }
         }
     }
