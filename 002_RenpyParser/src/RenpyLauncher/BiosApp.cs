@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 using TMPro;
@@ -100,7 +101,7 @@ namespace RenpyLauncher
 					break;
 
 				double t = 0;
-				double.TryParse((line.Substring(1, line.IndexOf(']') - 1)), out t);
+				double.TryParse((line.Substring(1, line.IndexOf(']') - 1)), NumberStyles.Float, CultureInfo.InvariantCulture, out t);
 				line = line.Substring(line.IndexOf(']') + 1);
 				if (line.IndexOf("[HIT_DEL]") >= 0)
 				{

@@ -10,6 +10,7 @@ namespace RenpyParser
     using System;
     using System.Collections;
     using System.Collections.Generic;
+    using System.Globalization;
     using RenPyParser;
     using RenPyParser.AssetManagement;
     using RenPyParser.Assets;
@@ -134,7 +135,7 @@ namespace RenpyParser
             {
                 // A string result is parsed as a float, and text that cannot be parsed logs an
                 // error.
-                if(!float.TryParse(d.GetString(), out float ret))
+                if(!float.TryParse(d.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out float ret))
                 {
                     Debug.LogError("Pause cannot interpret " + d.GetString());
                 }
