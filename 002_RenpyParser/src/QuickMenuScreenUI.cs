@@ -26,15 +26,15 @@ public class QuickMenuScreenUI : RenpyScreenBehaviour
 
 	public override void OnInitializeStyle()
 	{
-		Style style = Renpy.CurrentContext.GetVariableObject("style.quick_button", false) as Style;
-		Style style2 = Renpy.CurrentContext.GetVariableObject("style.quick_button_text", false) as Style;
+		Style buttonStyle = Renpy.CurrentContext.GetVariableObject("style.quick_button", false) as Style;
+		Style buttonTextStyle = Renpy.CurrentContext.GetVariableObject("style.quick_button_text", false) as Style;
 		foreach (RenpyButtonUI button in this.buttons)
 		{
-			StyleHelper.ApplyButtonStyle(style, style2, button);
+			StyleHelper.ApplyButtonStyle(buttonStyle, buttonTextStyle, button);
 		}
 		foreach (RenpyToggleButtonUI toggle in this.toggles)
 		{
-			StyleHelper.ApplyButtonStyle(style, style2, toggle);
+			StyleHelper.ApplyButtonStyle(buttonStyle, buttonTextStyle, toggle);
 		}
 	}
 

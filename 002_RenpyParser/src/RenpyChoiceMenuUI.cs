@@ -38,11 +38,11 @@ public class RenpyChoiceMenuUI : RenpyScreenBehaviour
 
 	public override void OnInitializeStyle()
 	{
-		Style style = Renpy.CurrentContext.GetVariableObject("style.choice_button", false) as Style;
-		Style style2 = Renpy.CurrentContext.GetVariableObject("style.choice_button_text", false) as Style;
+		Style buttonStyle = Renpy.CurrentContext.GetVariableObject("style.choice_button", false) as Style;
+		Style buttonTextStyle = Renpy.CurrentContext.GetVariableObject("style.choice_button_text", false) as Style;
 		foreach (RenpyButtonUI button in this.buttons)
 		{
-			StyleHelper.ApplyButtonStyle(style, style2, button);
+			StyleHelper.ApplyButtonStyle(buttonStyle, buttonTextStyle, button);
 		}
 	}
 

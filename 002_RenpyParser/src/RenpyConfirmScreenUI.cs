@@ -10,23 +10,23 @@ public class RenpyConfirmScreenUI : RenpyScreenBehaviour
 {
 	public override void OnInitializeStyle()
 	{
-		Style style = Renpy.CurrentContext.GetVariableObject("style.confirm_frame", false) as Style;
-		Style style2 = Renpy.CurrentContext.GetVariableObject("style.confirm_prompt_text", false) as Style;
-		Style style3 = Renpy.CurrentContext.GetVariableObject("style.confirm_button", false) as Style;
-		Style style4 = Renpy.CurrentContext.GetVariableObject("style.confirm_button_text", false) as Style;
-		Style style5 = new Style();
-		style5.SetPropertyFromValue(StylePropertyId.xalign, new DataValue(0.5f));
-		style5.SetPropertyFromValue(StylePropertyId.yalign, new DataValue(0.5f));
-		style5.SetPropertyFromValue(StylePropertyId.spacing, new DataValue(30f));
-		Style style6 = new Style();
-		style6.SetPropertyFromValue(StylePropertyId.xalign, new DataValue(0.5f));
-		style6.SetPropertyFromValue(StylePropertyId.spacing, new DataValue(100f));
-		StyleHelper.ApplyFrameStyle(style, this.frame, true, true);
-		StyleHelper.ApplyHVBoxStyle(style5, this.vboxLayout, true, true, true);
-		StyleHelper.ApplyHVBoxStyle(style6, this.hboxLayout, false, false, true);
-		StyleHelper.ApplyTextStyle(style2, this.text);
-		StyleHelper.ApplyButtonStyle(style3, style4, this.yesButton);
-		StyleHelper.ApplyButtonStyle(style3, style4, this.noButton);
+		Style frameStyle = Renpy.CurrentContext.GetVariableObject("style.confirm_frame", false) as Style;
+		Style promptTextStyle = Renpy.CurrentContext.GetVariableObject("style.confirm_prompt_text", false) as Style;
+		Style buttonStyle = Renpy.CurrentContext.GetVariableObject("style.confirm_button", false) as Style;
+		Style buttonTextStyle = Renpy.CurrentContext.GetVariableObject("style.confirm_button_text", false) as Style;
+		Style vboxStyle = new Style();
+		vboxStyle.SetPropertyFromValue(StylePropertyId.xalign, new DataValue(0.5f));
+		vboxStyle.SetPropertyFromValue(StylePropertyId.yalign, new DataValue(0.5f));
+		vboxStyle.SetPropertyFromValue(StylePropertyId.spacing, new DataValue(30f));
+		Style hboxStyle = new Style();
+		hboxStyle.SetPropertyFromValue(StylePropertyId.xalign, new DataValue(0.5f));
+		hboxStyle.SetPropertyFromValue(StylePropertyId.spacing, new DataValue(100f));
+		StyleHelper.ApplyFrameStyle(frameStyle, this.frame, true, true);
+		StyleHelper.ApplyHVBoxStyle(vboxStyle, this.vboxLayout, true, true, true);
+		StyleHelper.ApplyHVBoxStyle(hboxStyle, this.hboxLayout, false, false, true);
+		StyleHelper.ApplyTextStyle(promptTextStyle, this.text);
+		StyleHelper.ApplyButtonStyle(buttonStyle, buttonTextStyle, this.yesButton);
+		StyleHelper.ApplyButtonStyle(buttonStyle, buttonTextStyle, this.noButton);
 		this.yesButton.textObject.text = Renpy.Text.GetLocalisedString("Yes", LocalisedStringPostProcessing.None, "persistent", false);
 		this.noButton.textObject.text = Renpy.Text.GetLocalisedString("No", LocalisedStringPostProcessing.None, "persistent", false);
 		this.text.spriteAsset = RenpyInputManager.Instance.SpriteAsset;

@@ -18,25 +18,25 @@ public class RenpyDialogScreenUI : RenpyScreenBehaviour
 
 	public override void OnInitializeStyle()
 	{
-		Style style = Renpy.CurrentContext.GetVariableObject("style.confirm_frame", false) as Style;
-		Style style2 = Renpy.CurrentContext.GetVariableObject("style.confirm_prompt_text", false) as Style;
-		Style style3 = Renpy.CurrentContext.GetVariableObject("style.confirm_button", false) as Style;
-		Style style4 = Renpy.CurrentContext.GetVariableObject("style.confirm_button_text", false) as Style;
-		Style style5 = new Style();
-		style5.SetPropertyFromValue(StylePropertyId.xalign, new DataValue(0.5f));
-		style5.SetPropertyFromValue(StylePropertyId.yalign, new DataValue(0.5f));
-		style5.SetPropertyFromValue(StylePropertyId.spacing, new DataValue(30f));
-		Style style6 = new Style();
-		style6.SetParentStyle(style2);
-		style6.SetPropertyFromValue(StylePropertyId.xalign, new DataValue(0.5f));
-		Style style7 = new Style();
-		style7.SetPropertyFromValue(StylePropertyId.xalign, new DataValue(0.5f));
-		style7.SetPropertyFromValue(StylePropertyId.spacing, new DataValue(100f));
-		StyleHelper.ApplyFrameStyle(style, this.frame, true, true);
-		StyleHelper.ApplyHVBoxStyle(style5, this.vboxLayout, true, true, true);
-		StyleHelper.ApplyHVBoxStyle(style7, this.hboxLayout, false, false, true);
-		StyleHelper.ApplyTextStyle(style2, this.text);
-		StyleHelper.ApplyButtonStyle(style3, style4, this.button);
+		Style frameStyle = Renpy.CurrentContext.GetVariableObject("style.confirm_frame", false) as Style;
+		Style promptTextStyle = Renpy.CurrentContext.GetVariableObject("style.confirm_prompt_text", false) as Style;
+		Style buttonStyle = Renpy.CurrentContext.GetVariableObject("style.confirm_button", false) as Style;
+		Style buttonTextStyle = Renpy.CurrentContext.GetVariableObject("style.confirm_button_text", false) as Style;
+		Style vboxStyle = new Style();
+		vboxStyle.SetPropertyFromValue(StylePropertyId.xalign, new DataValue(0.5f));
+		vboxStyle.SetPropertyFromValue(StylePropertyId.yalign, new DataValue(0.5f));
+		vboxStyle.SetPropertyFromValue(StylePropertyId.spacing, new DataValue(30f));
+		Style centredPromptTextStyle = new Style();
+		centredPromptTextStyle.SetParentStyle(promptTextStyle);
+		centredPromptTextStyle.SetPropertyFromValue(StylePropertyId.xalign, new DataValue(0.5f));
+		Style hboxStyle = new Style();
+		hboxStyle.SetPropertyFromValue(StylePropertyId.xalign, new DataValue(0.5f));
+		hboxStyle.SetPropertyFromValue(StylePropertyId.spacing, new DataValue(100f));
+		StyleHelper.ApplyFrameStyle(frameStyle, this.frame, true, true);
+		StyleHelper.ApplyHVBoxStyle(vboxStyle, this.vboxLayout, true, true, true);
+		StyleHelper.ApplyHVBoxStyle(hboxStyle, this.hboxLayout, false, false, true);
+		StyleHelper.ApplyTextStyle(promptTextStyle, this.text);
+		StyleHelper.ApplyButtonStyle(buttonStyle, buttonTextStyle, this.button);
 		this.button.textObject.text = Renpy.Text.GetLocalisedString("OK", LocalisedStringPostProcessing.None, "persistent", false);
 		this.text.spriteAsset = RenpyInputManager.Instance.SpriteAsset;
 	}
@@ -83,20 +83,20 @@ public class RenpyDialogScreenUI : RenpyScreenBehaviour
 	{
 		this.modalbackground.SetActive(this.modal);
 		this.text.text = this.messageStr;
-		Style style = Renpy.CurrentContext.GetVariableObject("style.confirm_frame", false) as Style;
-		style.SetPropertyFromValue(StylePropertyId.xalign, new DataValue(this.xalign));
-		style.SetPropertyFromValue(StylePropertyId.yalign, new DataValue(this.yalign));
-		StyleHelper.ApplyFrameStyle(style, this.frame, true, true);
+		Style frameStyle = Renpy.CurrentContext.GetVariableObject("style.confirm_frame", false) as Style;
+		frameStyle.SetPropertyFromValue(StylePropertyId.xalign, new DataValue(this.xalign));
+		frameStyle.SetPropertyFromValue(StylePropertyId.yalign, new DataValue(this.yalign));
+		StyleHelper.ApplyFrameStyle(frameStyle, this.frame, true, true);
 		if (!this.displayButton)
 		{
 			this.button.enabled = false;
 			this.button.Visible = false;
 			this.hboxLayout.gameObject.SetActive(false);
-			Style style2 = Renpy.CurrentContext.GetVariableObject("style.confirm_prompt_text", false) as Style;
-			Style style3 = new Style();
-			style3.SetParentStyle(style2);
-			style3.SetPropertyFromValue(StylePropertyId.size, new DataValue(18f));
-			StyleHelper.ApplyTextStyle(style3, this.text);
+			Style promptTextStyle = Renpy.CurrentContext.GetVariableObject("style.confirm_prompt_text", false) as Style;
+			Style smallPromptTextStyle = new Style();
+			smallPromptTextStyle.SetParentStyle(promptTextStyle);
+			smallPromptTextStyle.SetPropertyFromValue(StylePropertyId.size, new DataValue(18f));
+			StyleHelper.ApplyTextStyle(smallPromptTextStyle, this.text);
 			return;
 		}
 		StyleHelper.ApplyTextStyle(Renpy.CurrentContext.GetVariableObject("style.confirm_prompt_text", false) as Style, this.text);
