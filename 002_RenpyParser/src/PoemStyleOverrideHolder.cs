@@ -20,7 +20,6 @@ public class PoemStyleOverrideHolder : ScriptableObject
 
 	public PoemStyleOverride GetReplacementStyle(string poemAuthor, ExtendedSystemLanguage currentLanguage)
 	{
-		PoemStyleOverride[] array = overrides;
-		return Array.Find(array, (PoemStyleOverride item) => Array.FindIndex(item.authors, (string author) => author == poemAuthor) >= 0 && Array.FindIndex(item.languages, (ExtendedSystemLanguage language) => language == currentLanguage) >= 0);
+		return Array.Find(overrides, (PoemStyleOverride item) => Array.FindIndex(item.authors, (string author) => author == poemAuthor) >= 0 && Array.FindIndex(item.languages, (ExtendedSystemLanguage language) => language == currentLanguage) >= 0);
 	}
 }

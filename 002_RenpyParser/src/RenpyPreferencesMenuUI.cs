@@ -125,13 +125,13 @@ public class RenpyPreferencesMenuUI : RenpyScreenBehaviour
 		for (i = 0; i < entries.Count; i++)
 		{
 			RenpyNavigationGroupButtonUI groupButton = NavigationGroupButtons[i];
-			groupButton.gameObject.SetActive(value: true);
+			groupButton.gameObject.SetActive(true);
 			groupButton.textObject.text = Renpy.Text.GetLocalisedString(entries[i].Text);
 			groupButton.OnShow();
 		}
 		while (i < NavigationGroupButtons.Count)
 		{
-			NavigationGroupButtons[i].gameObject.SetActive(value: false);
+			NavigationGroupButtons[i].gameObject.SetActive(false);
 			i++;
 		}
 	}
