@@ -172,7 +172,7 @@ public class JukeboxApp : WindowedLauncherApp
             long unlockCompletionTime = playlist[i].GetUnlockCompletionTime();
             if (m_LastTimeViewed <= unlockCompletionTime)
             {
-                notificationIcon.SetActive(value: true);
+                notificationIcon.SetActive(true);
                 break;
             }
         }
@@ -235,7 +235,7 @@ public class JukeboxApp : WindowedLauncherApp
             TrackImageBoundsRectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 400f);
             TrackImageBoundsRectTransform.anchoredPosition = new Vector2(0f,-200f);
 
-            ControlsHorizontalDivider.SetActive(value: false);
+            ControlsHorizontalDivider.SetActive(false);
         }
         else
         {
@@ -360,7 +360,7 @@ public class JukeboxApp : WindowedLauncherApp
     public override void OnAppClose()
     {
         m_LastTimeViewed = DateTime.Now.ToFileTimeUtc();
-        notificationIcon.SetActive(value: false);
+        notificationIcon.SetActive(false);
         m_HighlightedTrackListing = null;
         m_CurrentlyPlayingTrackListing = null;
         ClearAllTracksPlaylist();
@@ -732,17 +732,17 @@ public class JukeboxApp : WindowedLauncherApp
 
     private void ShowTrackImageAndInfo(UnityPS.SpriteAssetBundleRef newImageRef)
     {
-        string text = null;
+        string currentImageName = null;
         if (TrackImage.sprite != null)
         {
-            text = TrackImage.sprite.name;
+            currentImageName = TrackImage.sprite.name;
         }
-        string text2 = null;
+        string newImageName = null;
         if (newImageRef != null)
         {
-            text2 = newImageRef.AssetName;
+            newImageName = newImageRef.AssetName;
         }
-        if (text == text2)
+        if (currentImageName == newImageName)
         {
             return;
         }
@@ -754,10 +754,10 @@ public class JukeboxApp : WindowedLauncherApp
         }
         if (newImageRef == null)
         {
-            TrackImage.gameObject.SetActive(value: false);
+            TrackImage.gameObject.SetActive(false);
             return;
         }
-        TrackImage.gameObject.SetActive(value: true);
+        TrackImage.gameObject.SetActive(true);
         TrackImage.sprite = newImageRef.Load(m_JukeboxImagesBundle);
     }
 
@@ -881,21 +881,21 @@ public class JukeboxApp : WindowedLauncherApp
         {
             UnityPS.UIHelper.LerpItemIntoViewNew(PlaylistScrollviews[(int)m_CurrentView], m_HighlightedTrackListing.transform as RectTransform, m_LastScrollPosition, m_LastSelectedTime, Vector2.zero, 0f, 0.5f, new Vector2(0f, 150f));
         }
-        bool flag = currentSelectedGameObject == null;
-        bool flag2 = false;
+        bool selectionOutsideJukebox = currentSelectedGameObject == null;
+        bool navigatableSelected = false;
         if (currentSelectedGameObject != null)
         {
             for (int i = 0; i < m_NavigatableObjects.Count; i++)
             {
                 if (currentSelectedGameObject == m_NavigatableObjects[i])
                 {
-                    flag2 = true;
+                    navigatableSelected = true;
                     break;
                 }
             }
-            flag = flag || (!flag2 && !currentSelectedGameObject.CompareTag("TrackListingEntry") && !currentSelectedGameObject.transform.parent.CompareTag("TrackListingEntry"));
+            selectionOutsideJukebox = selectionOutsideJukebox || (!navigatableSelected && !currentSelectedGameObject.CompareTag("TrackListingEntry") && !currentSelectedGameObject.transform.parent.CompareTag("TrackListingEntry"));
         }
-        if (!flag)
+        if (!selectionOutsideJukebox)
         {
             if (currentSelectedGameObject.transform.parent.CompareTag("TrackListingEntry"))
             {
@@ -914,17 +914,17 @@ public class JukeboxApp : WindowedLauncherApp
             }
             else
             {
-                TrackListingEntry component2 = currentSelectedGameObject.GetComponent<TrackListingEntry>();
-                if ((bool)component2)
+                TrackListingEntry trackEntry = currentSelectedGameObject.GetComponent<TrackListingEntry>();
+                if (trackEntry)
                 {
-                    SetHighlightedTrack(component2);
-                    component2.SetHighlighted(true);
+                    SetHighlightedTrack(trackEntry);
+                    trackEntry.SetHighlighted(true);
 
-                    SetRightNavigation(component2);
+                    SetRightNavigation(trackEntry);
                 }
             }
         }
-        if (flag && currentInputModality != RenpyInputModality.Mouse && currentInputModality != RenpyInputModality.Touch)
+        if (selectionOutsideJukebox && currentInputModality != RenpyInputModality.Mouse && currentInputModality != RenpyInputModality.Touch)
         {
             if (m_HighlightedTrackListing == null)
             {
@@ -1040,16 +1040,16 @@ public class JukeboxApp : WindowedLauncherApp
 
     private void ShowPlaylist(JukeboxPlayer.Playlist playlistType)
     {
-        bool flag = playlistType == JukeboxPlayer.Playlist.CustomPlaylist;
-        PlayListParents[0].SetActive(!flag);
-        PlayListParents[1].SetActive(flag);
+        bool isCustomPlaylist = playlistType == JukeboxPlayer.Playlist.CustomPlaylist;
+        PlayListParents[0].SetActive(!isCustomPlaylist);
+        PlayListParents[1].SetActive(isCustomPlaylist);
         if (m_AddToPlaylistButton != null)
         {
-            m_AddToPlaylistButton.SetActive(!flag);
+            m_AddToPlaylistButton.SetActive(!isCustomPlaylist);
         }
         if (m_RemoveFromPlaylistButton != null)
         {
-            m_RemoveFromPlaylistButton.SetActive(flag);
+            m_RemoveFromPlaylistButton.SetActive(isCustomPlaylist);
         }
         UpdateLoopNavigationPlaylist(playlistType);
         UpdateNavigationForPlaylist(playlistType);

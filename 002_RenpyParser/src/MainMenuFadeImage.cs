@@ -7,11 +7,11 @@ public class MainMenuFadeImage : Image
 {
 	private void Update()
 	{
-		float num = (float)(DateTime.Now - this.m_StartTime).TotalSeconds;
-		num = RenpyEasedTransform.EaseOut(Mathf.Clamp01(num / m_Duration));
-		float num2 = Mathf.Lerp(1f, 0f, num);
-		this.color = new Color(1f, 1f, 1f, num2);
-		if (num2 <= 0f)
+		float progress = (float)(DateTime.Now - this.m_StartTime).TotalSeconds;
+		progress = RenpyEasedTransform.EaseOut(Mathf.Clamp01(progress / m_Duration));
+		float alpha = Mathf.Lerp(1f, 0f, progress);
+		this.color = new Color(1f, 1f, 1f, alpha);
+		if (alpha <= 0f)
 		{
 			base.gameObject.SetActive(false);
 		}

@@ -63,22 +63,22 @@ namespace RenpyLauncher
 			m_WindowType = type;
 			Message.text = message;
 			Header.text = header;
-			base.gameObject.SetActive(value: true);
+			gameObject.SetActive(true);
 			m_ConfirmAction = confirm;
 			switch (type)
 			{
 			case DesktopConfirmationType.Confirm:
 				LauncherMain.PlayDialogNotify();
-				CancelButton.gameObject.SetActive(value: true);
-				ConfirmButton.gameObject.SetActive(value: true);
-				OKButton.gameObject.SetActive(value: false);
+				CancelButton.gameObject.SetActive(true);
+				ConfirmButton.gameObject.SetActive(true);
+				OKButton.gameObject.SetActive(false);
 				m_CancelAction = cancel;
 				break;
 			case DesktopConfirmationType.OK:
 				LauncherMain.PlayDialogError();
-				CancelButton.gameObject.SetActive(value: false);
-				ConfirmButton.gameObject.SetActive(value: false);
-				OKButton.gameObject.SetActive(value: true);
+				CancelButton.gameObject.SetActive(false);
+				ConfirmButton.gameObject.SetActive(false);
+				OKButton.gameObject.SetActive(true);
 				m_CancelAction = confirm;
 				break;
 			}
@@ -98,7 +98,7 @@ namespace RenpyLauncher
 
 		public void HideMessageDialog()
 		{
-			base.gameObject.SetActive(value: false);
+			gameObject.SetActive(false);
 			m_ConfirmAction = null;
 		}
 
@@ -165,15 +165,15 @@ namespace RenpyLauncher
 		private void UpdateSelection()
 		{
 			GameObject currentSelectedGameObject = EventSystem.current.currentSelectedGameObject;
-			bool flag = currentSelectedGameObject == CancelButton.gameObject;
-			bool flag2 = currentSelectedGameObject == ConfirmButton.gameObject;
-			if (ConfirmSelected.enabled != flag2)
+			bool cancelSelected = currentSelectedGameObject == CancelButton.gameObject;
+			bool confirmSelected = currentSelectedGameObject == ConfirmButton.gameObject;
+			if (ConfirmSelected.enabled != confirmSelected)
 			{
-				ConfirmSelected.enabled = flag2;
+				ConfirmSelected.enabled = confirmSelected;
 			}
-			if (CancelSelected.enabled != flag)
+			if (CancelSelected.enabled != cancelSelected)
 			{
-				CancelSelected.enabled = flag;
+				CancelSelected.enabled = cancelSelected;
 			}
 		}
 	}
