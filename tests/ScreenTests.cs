@@ -1,4 +1,4 @@
-// The in-game screens (issue 6, jobs 5-9): settings, prompts, quick menu, unlock toasts, poem reading.
+// The in-game screens: settings, prompts, quick menu, unlock toasts, poem reading.
 using RenpyParser;
 using UnityEngine;
 using Xunit;

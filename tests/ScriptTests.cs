@@ -1,4 +1,4 @@
-// The sample script run from the start: dialogue, conditional choices, flow, images and audio (issue 5, jobs 1-5).
+// The sample script run from the start: dialogue, conditional choices, flow, images and audio.
 using RenPyParser.Transforms;
 using RenpyParser;
 using UnityEngine;
