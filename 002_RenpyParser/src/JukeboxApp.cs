@@ -524,12 +524,12 @@ public class JukeboxApp : WindowedLauncherApp
 
     public void AddHighlightedToCustomPlaylist()
     {
-        if ((bool)m_HighlightedTrackListing)
+        if (m_HighlightedTrackListing)
         {
             AddToCustomPlaylist(m_HighlightedTrackListing);
             return;
         }
-        if ((bool)m_CurrentlyPlayingTrackListing)
+        if (m_CurrentlyPlayingTrackListing)
         {
             AddToCustomPlaylist(m_CurrentlyPlayingTrackListing);
         }
@@ -544,12 +544,12 @@ public class JukeboxApp : WindowedLauncherApp
 
     public void RemoveHighlightedFromCustomPlaylist()
     {
-        if ((bool)m_HighlightedTrackListing)
+        if (m_HighlightedTrackListing)
         {
             RemoveFromCustomPlaylist(m_HighlightedTrackListing);
             return;
         }
-        if ((bool)m_CurrentlyPlayingTrackListing)
+        if (m_CurrentlyPlayingTrackListing)
         {
             RemoveFromCustomPlaylist(m_CurrentlyPlayingTrackListing);
         }
@@ -775,11 +775,11 @@ public class JukeboxApp : WindowedLauncherApp
         }
         if (trackListingEntry != m_CurrentlyPlayingTrackListing)
         {
-            if ((bool)m_CurrentlyPlayingTrackListing)
+            if (m_CurrentlyPlayingTrackListing)
             {
                 m_CurrentlyPlayingTrackListing.SetPlaying(false);
             }
-            if ((bool)trackListingEntry)
+            if (trackListingEntry)
             {
                 trackListingEntry.SetPlaying(true);
             }
@@ -1055,7 +1055,7 @@ public class JukeboxApp : WindowedLauncherApp
         UpdateNavigationForPlaylist(playlistType);
         TrackListingEntry trackListingEntry = null;
         List<TrackListingEntry> playlist = GetPlaylist(playlistType);
-        if ((bool)JukeboxPlayer)
+        if (JukeboxPlayer)
         {
             UpdatePlayingTrack();
             JukeboxPlayer.CurrentTrack currentTrack = JukeboxPlayer.GetCurrentTrack();
@@ -1110,7 +1110,7 @@ public class JukeboxApp : WindowedLauncherApp
             m_HighlightedTrackListing.SetHighlighted(false);
         }
         m_HighlightedTrackListing = trackListingEntry;
-        if ((bool)m_HighlightedTrackListing)
+        if (m_HighlightedTrackListing)
         {
             m_HighlightedTrackListing.SetHighlighted(true);
         }
@@ -1147,7 +1147,7 @@ public class JukeboxApp : WindowedLauncherApp
 
     public void ToggleLoop(Toggle toggle)
     {
-        if ((bool)JukeboxPlayer)
+        if (JukeboxPlayer)
         {
             JukeboxPlayer.SetLooping(toggle.isOn);
         }

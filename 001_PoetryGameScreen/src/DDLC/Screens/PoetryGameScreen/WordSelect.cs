@@ -65,7 +65,7 @@ namespace DDLC.Screens.PoetryGameScreen
 
         public void RefreshWordLocalization()
         {
-            if ((bool)m_textComponent && Renpy.Resources.ActiveLabel == "poem")
+            if (m_textComponent && Renpy.Resources.ActiveLabel == "poem")
             {
                 if (Mathf.RoundToInt(Renpy.CurrentContext.GetVariableFloat("persistent.playthrough")) == 3)
                 {
