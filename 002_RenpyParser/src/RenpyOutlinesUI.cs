@@ -204,7 +204,7 @@ public class RenpyOutlinesUI : MonoBehaviour
                 {
                     Material clonedMaterial = new Material(subMesh.GetModifiedMaterial(subMesh.sharedMaterial));
                     subMesh.material = clonedMaterial;
-                    if (m_SubMeshMaterials.TryGetValue(subMesh, out Material previousMaterial) && previousMaterial != null && previousMaterial != clonedMaterial)
+                    if (m_SubMeshMaterials.TryGetValue(subMesh, out Material previousMaterial) && previousMaterial != null)
                     {
                         Destroy(previousMaterial);
                     }
