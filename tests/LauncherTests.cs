@@ -242,6 +242,9 @@ namespace Tests
             Assert.Equal(new[] { "Club theme" }, main.JukeboxPlayer.GetPlaylist(JukeboxPlayer.Playlist.CustomPlaylist).ConvertAll(t => t.TrackName));
             TestHost.Do("click AllSongsToggle");
             Assert.True(jukebox.PlayListParents[0].activeSelf);
+            jukebox.SwitchPlaylists(); // to the custom playlist: up from the player reaches the other tab
+            Assert.True(jukebox.PlayListParents[1].activeSelf);
+            Assert.Same(jukebox.AllSongsToggle, info.Loop.navigation.selectOnUp);
             TestHost.Do("cancel", "wait 3"); // past the track's end: it plays again
             Assert.Equal(LauncherAppId.Desktop, main.ActiveAppId);
             var mini = TestHost.Find<MiniPlayer>();

@@ -1013,12 +1013,12 @@ public class JukeboxApp : WindowedLauncherApp
     {
         if (m_CurrentView == JukeboxPlayer.Playlist.AllTracks)
         {
-            ToggleMusicTab(true, false);
+            ToggleMusicTab(false, false);
             m_CurrentView = JukeboxPlayer.Playlist.CustomPlaylist;
         }
         else if (m_CurrentView == JukeboxPlayer.Playlist.CustomPlaylist)
         {
-            ToggleMusicTab(false, false);
+            ToggleMusicTab(true, false);
             m_CurrentView = JukeboxPlayer.Playlist.AllTracks;
         }
         ShowPlaylist(m_CurrentView);
