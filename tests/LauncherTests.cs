@@ -162,6 +162,13 @@ namespace Tests
             Assert.Equal(new[] { "club/chime.wav", "club/photo.png" }, Rows(files));
             Assert.False(RenpyParser.VirtualFileSystem.Entries.GetEntryAt("club/old draft.txt").Visible);
 
+            // An entry whose asset has no type opens nothing, and the browser still answers.
+            RenpyParser.VirtualFileSystem.Entries.GetEntryAt("club/chime.wav").Asset.Type = FileBrowserEntries.AssetReference.AssetTypes.None;
+            TestHost.Do("up", "submit", "wait 0.5", "down", "submit", "wait 0.5");
+            Assert.Equal(LauncherAppId.FileViewer, main.ActiveAppId);
+            Assert.True(viewer.ImagePanel.gameObject.activeSelf);
+            TestHost.Do("cancel", "wait 0.5");
+
             TestHost.Do("cancel", "wait 1", "cancel", "wait 1"); // closing saves the entries
             Restart();
             Assert.False(RenpyParser.VirtualFileSystem.Entries.GetEntryAt("club/old draft.txt").Visible);

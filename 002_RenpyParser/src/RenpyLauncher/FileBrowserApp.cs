@@ -199,6 +199,7 @@ namespace RenpyLauncher
 			else
 			{
 				// No way to open the contents
+				m_inputEnabled = true;
 				return;
 			}
 
