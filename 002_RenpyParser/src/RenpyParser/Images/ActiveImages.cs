@@ -166,8 +166,8 @@ namespace RenPyParser.Images
                 {
                     image.Ref.Hide(() =>
                     {
-                        ReleaseImage(image);
                         HideChildren(image);
+                        ReleaseImage(image);
                         next?.Invoke();
                     });
                 }
